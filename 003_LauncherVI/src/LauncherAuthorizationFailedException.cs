@@ -1,0 +1,13 @@
+using System;
+
+namespace LauncherVI;
+
+/// <summary>
+/// Carries no message; the exception type alone signals this failure.
+/// </summary>
+internal sealed class LauncherAuthorizationFailedException : Exception
+{
+    public LauncherAuthorizationFailedException() : base()
+    {
+    }
+}
