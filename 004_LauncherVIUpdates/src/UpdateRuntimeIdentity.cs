@@ -83,6 +83,13 @@ public static class UpdateRuntimeIdentity
 
 public sealed class UpdateRuntimeChangedException : InvalidOperationException
 {
+    public UpdateRuntimeChangedException(string installed, string required)
+        : base("The installed runtime (" + installed + ") differs from the one the update requires (" + required + ").")
+    {
+        Installed = installed;
+        Required = required;
+    }
+
     public string Installed { get; }
     public string Required { get; }
 }

@@ -9,7 +9,11 @@ public enum UpdateUiActivity
     StartingHelper,
     UpToDate,
     Available,
-    Failed
+    Failed,
+    /// <summary>The package is downloaded and verified; the launcher restarts into the helper.</summary>
+    ReadyToRestart,
+    /// <summary>An automatic check running without the user asking for it.</summary>
+    BackgroundCheck
 }
 
 public sealed record UpdateUiSnapshot(
@@ -23,6 +27,34 @@ public sealed record UpdateUiSnapshot(
     bool NotesFailed = false,
     string? SkippedTag = null)
 {
+    /// <summary>
+    /// Text shown in place of the StatusKey text, such as a failure message.
+    /// </summary>
+    public string? Status { get; init; }
+
+    /// <summary>
+    /// Whether the running action may still be cancelled from the UI.
+    /// </summary>
+    public bool CanCancel { get; init; }
+
+    public static UpdateUiSnapshot Available(UpdateRelease release, bool isSkipped = false)
+        => new(UpdateUiActivity.Available, release.Version, null, false, true, true, null, false, isSkipped ? release.Version : null);
+
+    public static UpdateUiSnapshot Preparing(string version)
+        => new(UpdateUiActivity.Downloading, version, null, true, false, true);
+
+    /// <summary>
+    /// An indeterminate state has no progress value and shows as working.
+    /// </summary>
+    public static UpdateUiSnapshot FromUiThread(UpdateUiActivity activity, string version, bool IsIndeterminate, bool CanCancel)
+        => new(activity, version, null, IsIndeterminate, false, true) { CanCancel = CanCancel };
+
+    public static UpdateUiSnapshot Failed(string message)
+        => new(UpdateUiActivity.Failed, null, null, false, false, true) { Status = message };
+
+    public static UpdateUiSnapshot Idle(string version)
+        => new(UpdateUiActivity.Idle, version, null, false, false, true);
+
     /// <summary>
     /// Null when no progress is set or it is NaN or infinite. Otherwise clamped to 0..100, e.g. 130
     /// becomes 100 and -5 becomes 0.
@@ -52,6 +84,8 @@ public sealed record UpdateUiSnapshot(
         UpdateUiActivity.UpToDate => "updateLatest",
         UpdateUiActivity.Available => "updateAvailable",
         UpdateUiActivity.Failed => "updateFailed",
+        UpdateUiActivity.ReadyToRestart => "updateReadyToRestart",
+        UpdateUiActivity.BackgroundCheck => "updateChecking",
         _ => "updateFailed"
     };
 }
