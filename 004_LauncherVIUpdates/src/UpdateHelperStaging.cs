@@ -487,6 +487,14 @@ internal sealed class UpdateHelperStaging
 
     private static bool CreateDirectoryNew(string path)
     {
+        // kernel32 exists only on Windows; elsewhere (tests) an existing path counts as taken.
+        if (!OperatingSystem.IsWindows())
+        {
+            if (Directory.Exists(path) || File.Exists(path))
+                return false;
+            Directory.CreateDirectory(path);
+            return true;
+        }
         if (CreateDirectoryW(path, IntPtr.Zero))
             return true;
         var error = Marshal.GetLastWin32Error();
