@@ -1,6 +1,5 @@
 using System.IO.Pipes;
 using System.Text.Json;
-using DeepSeekHarnessLauncher;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using WinRT;
@@ -44,11 +43,7 @@ internal static class Program
         // The first argument must be the prefix plus a 32-digit "N" GUID, which also names the
         // pipe. The second must be the id of a running process. Otherwise the process exits
         // without showing anything.
-        if (args.Length < 2
-            || !args[0].StartsWith(SessionPrefix, StringComparison.Ordinal)
-            || !Guid.TryParseExact(args[0][SessionPrefix.Length..], "N", out _)
-            || !int.TryParse(args[1], out var parentId)
-            || !IsParentRunning(parentId))
+        if (!HasLiveSession(args))
         {
             return;
         }
@@ -70,6 +65,15 @@ internal static class Program
         catch (Exception)
         {
         }
+    }
+
+    internal static bool HasLiveSession(string[] args)
+    {
+        return args.Length >= 2
+            && args[0].StartsWith(SessionPrefix, StringComparison.Ordinal)
+            && Guid.TryParseExact(args[0][SessionPrefix.Length..], "N", out _)
+            && int.TryParse(args[1], out var parentId)
+            && IsParentRunning(parentId);
     }
 
     private static bool IsParentRunning(int parentId)
@@ -160,23 +164,7 @@ public sealed partial class InfoApplication : Microsoft.UI.Xaml.Application
             {
                 throw new InvalidDataException("Invalid notification payload.");
             }
-            var message = JsonSerializer.Deserialize<InfoMessage>(payload);
-            // Explicit nulls from the JSON are rejected here. Accent is only length-checked, and a
-            // value that fails hex parsing leaves the launch-time brush in place.
-            if (message is null
-                || message.Command != "Notice"
-                || string.IsNullOrWhiteSpace(message.NoticeId)
-                || string.IsNullOrWhiteSpace(message.Title)
-                || message.Detail is null
-                || message.Title.Length > 256
-                || message.Detail.Length > 4096
-                || message.NoticeId.Length > 128
-                || message.Accent is null
-                || message.Accent.Length != 7
-                || (message.Buttons?.Length ?? 0) > 2)
-            {
-                throw new InvalidDataException("Invalid notification message.");
-            }
+            var message = ParseNotice(payload);
             // The message's styling overrides the command-line styling already applied at launch.
             ApplyAppearance(message.Theme, message.Material, message.WindowStyle, message.Accent);
             _window!.Show();
@@ -189,6 +177,29 @@ public sealed partial class InfoApplication : Microsoft.UI.Xaml.Application
             Exit();
         }
     }
+
+    internal static InfoMessage ParseNotice(string payload)
+    {
+        var message = JsonSerializer.Deserialize<InfoMessage>(payload);
+        // Explicit nulls from the JSON are rejected here. Accent is only length-checked, and a
+        // value that fails hex parsing leaves the launch-time brush in place.
+        if (message is null
+            || message.Command != "Notice"
+            || string.IsNullOrWhiteSpace(message.NoticeId)
+            || string.IsNullOrWhiteSpace(message.Title)
+            || message.Detail is null
+            || message.Title.Length > 256
+            || message.Detail.Length > 4096
+            || message.NoticeId.Length > 128
+            || message.Accent is null
+            || message.Accent.Length != 7
+            || (message.Buttons?.Length ?? 0) > 2)
+        {
+            throw new InvalidDataException("Invalid notification message.");
+        }
+        return message;
+    }
+
     private static async Task RunStarScoutDemoAsync(InfoWindow window)
     {
         try
