@@ -250,7 +250,7 @@ public sealed partial class ConnectionPane : UserControl
             return Text("testUnavailable");
         return result.State switch
         {
-            LauncherProbeState.Reachable => $"{result.Milliseconds} ms",
+            LauncherProbeState.Available => $"{result.Milliseconds} ms",
             LauncherProbeState.TimedOut => Text("testTimeout"),
             _ => Text("testUnavailable")
         };
@@ -275,7 +275,7 @@ public sealed partial class ConnectionPane : UserControl
         if (LauncherConnectionRuntime.HasProbeResults)
         {
             var reachable = LauncherConnectionRuntime.LastProbeResults.Values
-                .Count(result => result.State == LauncherProbeState.Reachable);
+                .Count(result => result.State == LauncherProbeState.Available);
             // The format receives the reachable count as {0} and the total route count as {1}.
             TestStatus.Text = string.Format(
                 CultureInfo.CurrentCulture,

@@ -109,7 +109,7 @@ internal sealed record LauncherAppearanceSettings(
     /// </summary>
     internal static LauncherAppearanceSettings Defaults { get; } = new(
         AppearanceTheme.Dark,
-        OperatingSystem.IsWindowsVersionAtLeast(10, 0, 22000) ? AppearanceWindowStyle.Frosted : AppearanceWindowStyle.Solid,
+        OperatingSystem.IsWindowsVersionAtLeast(10, 0, 22000) ? AppearanceWindowStyle.Windows11 : AppearanceWindowStyle.Windows10,
         AppearanceMaterial.Mica,
         AppearanceMotionEffects.Full,
         null,

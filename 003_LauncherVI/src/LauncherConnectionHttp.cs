@@ -25,7 +25,7 @@ internal static class LauncherConnectionHttp
         // behave the same.
         var handler = CreateDirectHandler();
         var (mode, proxyUri) = settings.ProxyFor(scope);
-        if (mode == LauncherProxyMode.None) return handler;
+        if (mode == LauncherProxyMode.Disabled) return handler;
         IWebProxy inner = mode != LauncherProxyMode.System
             ? new WebProxy(proxyUri!)
             : WebRequest.GetSystemWebProxy();

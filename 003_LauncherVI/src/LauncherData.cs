@@ -16,6 +16,18 @@ internal static class LauncherData
         ConnectTimeout = TimeSpan.FromSeconds(5)
     });
 
+    /// <summary>
+    /// Reads an embedded JSON resource of the launcher assembly with <see cref="Json" />. A missing
+    /// or empty resource throws InvalidOperationException.
+    /// </summary>
+    internal static T ReadResource<T>(string manifestResourceName)
+    {
+        using var stream = typeof(LauncherData).Assembly.GetManifestResourceStream(manifestResourceName)
+            ?? throw new InvalidOperationException("Embedded resource missing: " + manifestResourceName);
+        return JsonSerializer.Deserialize<T>(stream, Json)
+            ?? throw new InvalidOperationException("Embedded resource is empty: " + manifestResourceName);
+    }
+
     internal static Uri ServiceOrigin(string variable, string production)
     {
         var candidate = Environment.GetEnvironmentVariable(variable);

@@ -39,12 +39,12 @@ internal readonly record struct LauncherPalette(
         if (highContrast)
         {
             var bg = ui.GetColorValue(UIColorType.Background);
-            var text = ui.GetColorValue(UIColorType.Foreground);
-            var accent = ui.UIElementColor(UIElementType.Highlight);
-            var accentText = ui.UIElementColor(UIElementType.HighlightText);
+            var fg = ui.GetColorValue(UIColorType.Foreground);
+            var highlight = ui.UIElementColor(UIElementType.Highlight);
+            var highlightText = ui.UIElementColor(UIElementType.HighlightText);
             // High contrast uses system colors only. IsDark comes from the background's luminance,
             // not from the dark argument.
-            return new LauncherPalette(bg, bg, bg, text, text, text, accent, accentText, text, accent, accentText, Luminance(bg) < .5);
+            return new LauncherPalette(bg, bg, bg, fg, fg, fg, highlight, highlightText, fg, highlight, highlightText, Luminance(bg) < .5);
         }
         var localAccent = TryParseColor(localAccentOverride, out var localAccentColor);
         var danmakuAccentColor = default(UWPColor);

@@ -27,7 +27,7 @@ public sealed partial class LauncherRepositoryPane
         LauncherRuntime.Settings.Ui.SelectedRepo = repository.Repo; LauncherRuntime.Save();
         string directory = LauncherRuntime.Settings.RepoDirFor(repository.Repo, version.Name, build.Id);
         _cancellation = new CancellationTokenSource();
-        LauncherJob job = LauncherRuntime.Jobs.Start("download", repository.Repo, $"{repository.Repo} {version.Name} {build.Id}");
+        LauncherJob job = LauncherRuntime.Jobs.Start("download", $"{repository.Repo} {version.Name} {build.Id}", repository.Repo);
         _job = job;
         DemoProgressCard.Visibility = Visibility.Visible; DemoProgressCard.Opacity = 1; DemoProgressMotion.Y = 0;
         DemoProgressBar.Value = 0; DemoProgressPercent.Text = "0%"; DemoProgressStep.Text = Get("repositoryDemoStepPreparing");
@@ -103,7 +103,7 @@ public sealed partial class LauncherRepositoryPane
             // message.
             if (ReferenceEquals(_job, job))
             {
-                job.Finish(installed ? LauncherJobState.Success : LauncherJobState.Failed);
+                job.Finish(installed ? LauncherJobState.Done : LauncherJobState.Failed);
                 _job = null;
                 _cancellation?.Dispose(); _cancellation = null;
                 DemoCancelButton.Visibility = Visibility.Collapsed;

@@ -440,7 +440,7 @@ public sealed partial class LauncherRepositoryPickerPanel : UserControl
         var fetched = false;
         try
         {
-            var downloader = new RepositoryDownloader(LauncherHttpAccess.Client, "https://console.repository.example", "https://api.repository.example/repos");
+            var downloader = new RepositoryDownloader(LauncherHttpAccess.Client, "https://console.launcher.example", "https://api.launcher.example/repos");
             // The continuation must run on the UI thread because everything after the await
             // touches controls.
             var catalog = await downloader.FetchCatalogAsync(CancellationToken.None).ConfigureAwait(true);

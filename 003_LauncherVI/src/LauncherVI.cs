@@ -32,7 +32,7 @@ sealed class StarScoutReportHost : IDisposable
             if (!File.Exists(path))
                 return null;
             // Tell the child which theme to render, following the launcher's own theme setting.
-            var themeSwitch = LauncherAppearanceFile.Load().Theme == LauncherTheme.Light ? "--theme=Light" : "--theme=Dark";
+            var themeSwitch = LauncherAppearanceFile.Load().Theme == AppearanceTheme.Light ? "--theme=Light" : "--theme=Dark";
             var process = Process.Start(new ProcessStartInfo(path, "--star-scout-report " + themeSwitch)
             {
                 UseShellExecute = false,

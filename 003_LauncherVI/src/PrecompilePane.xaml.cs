@@ -391,7 +391,7 @@ public sealed partial class PrecompilePane : UserControl
         }
 
         _cancellation = new CancellationTokenSource();
-        _job = LauncherRuntime.Jobs.Start("precompile", repo, "");
+        _job = LauncherRuntime.Jobs.Start("precompile", repo, repo);
         RunButton.IsEnabled = false;
         RunProgress.Visibility = Visibility.Visible;
         RunProgress.Value = 0;
@@ -451,7 +451,7 @@ public sealed partial class PrecompilePane : UserControl
             // Otherwise it could clear the job or token source of a newer run.
             if (ReferenceEquals(_job, job))
             {
-                job.Finish(completed ? LauncherJobState.Succeeded : LauncherJobState.Failed);
+                job.Finish(completed ? LauncherJobState.Done : LauncherJobState.Failed);
                 _job = null;
                 _cancellation?.Dispose();
                 _cancellation = null;

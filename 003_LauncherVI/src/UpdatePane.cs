@@ -173,9 +173,9 @@ public sealed partial class UpdatePane : UserControl
         // Only the three mirror sources take the mirror wording; every other source reads as
         // direct.
         var mirror = decision.EffectiveSource is
-            LauncherConnectionSource.Mirror0 or
-            LauncherConnectionSource.Mirror1 or
-            LauncherConnectionSource.Mirror2;
+            LauncherConnectionSource.GhproxyNet or
+            LauncherConnectionSource.GhProxyCom or
+            LauncherConnectionSource.Ghfast;
         return string.Format(CultureInfo.CurrentCulture, _loc(mirror ? "updateSourceMirrorFormat" : "updateSourceDirectFormat"), label);
     }
 

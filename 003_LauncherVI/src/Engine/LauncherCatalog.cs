@@ -108,59 +108,59 @@ internal sealed class LauncherCatalog
         // When force is false, the last validators make this a conditional GET. The ETag wins over
         // Last-Modified because only one of the two is sent. When force is true, no validators go
         // out, so the server has to return a full body.
-        var meta = _cache;
-        var headers = new Dictionary<string, string>();
-        if (!force)
-        {
-            var current = meta.ReadMeta();
-            if (!string.IsNullOrWhiteSpace(current.ETag))
-            {
-                headers["If-None-Match"] = current.ETag;
-            }
-            else if (!string.IsNullOrWhiteSpace(current.LastModified))
-            {
-                headers["If-Modified-Since"] = current.LastModified;
-            }
-        }
+        var url = LauncherSettingsStore.Current.Cloud.DashboardUrl;
+        var validators = force ? null : _cache.ReadMeta();
 
         HttpDocument document;
         try
         {
-            document = await ProjectSources.HttpClient
-                .GetDocumentAsync(
-                    ProjectSources.DashboardUrl,
-                    headers,
+            document = await LauncherNet
+                .GetTextAsync(
+                    url,
+                    validators,
                     MaxDashboardBytes,
-                    Encoding.UTF8,
-                    TimeSpan.FromSeconds(12),
                     cancellation,
-                    "catalog")
+                    TimeSpan.FromSeconds(12))
                 .ConfigureAwait(false);
         }
         catch (HttpRequestException ex)
         {
             // Cached reports whether any dashboard is still held. Stale means what is held is only
-            // the built-in seed.
+            // the built-in seed. A non-2xx answer arrives here too.
             return new CatalogRefresh(Ok: false, Cached: HasDashboard, Stale: UsingSeed, Error: ex.Message);
         }
         catch (OperationCanceledException)
         {
             return new CatalogRefresh(Ok: false, Cached: HasDashboard, Stale: UsingSeed, Error: "请求已取消");
         }
+        catch (Exception ex) when (ex is InvalidDataException or IOException)
+        {
+            return new CatalogRefresh(Ok: false, Cached: HasDashboard, Stale: UsingSeed, Error: ex.Message);
+        }
 
         // A 304 has no body. The dashboard in memory stays as it is, and only the revalidation is
         // recorded.
-        if (document.StatusCode == 304)
+        if (!document.HasBody)
         {
-            _cache.RecordRevalidated(document.FinalUrl);
+            var cachedBody = _cache.ReadBody();
+            if (cachedBody is not null)
+            {
+                _cache.Write(cachedBody, new HttpCacheMeta
+                {
+                    ETag = document.Meta.ETag,
+                    LastModified = document.Meta.LastModified,
+                    FetchedAt = DateTime.UtcNow.ToString("o"),
+                    Url = url
+                });
+            }
             LauncherLog.Write("catalog", "云档案未变化（304）");
             return new CatalogRefresh(Ok: true, Cached: true, Stale: false, Error: string.Empty);
         }
 
         // An empty 2xx body counts as a failure, so the cache is never overwritten with nothing.
-        if (document.StatusCode < 200 || document.StatusCode >= 300 || string.IsNullOrWhiteSpace(document.Body))
+        if (string.IsNullOrWhiteSpace(document.Body))
         {
-            return new CatalogRefresh(Ok: false, Cached: HasDashboard, Stale: UsingSeed, Error: $"HTTP {document.StatusCode}");
+            return new CatalogRefresh(Ok: false, Cached: HasDashboard, Stale: UsingSeed, Error: "云档案为空");
         }
 
         JsonObject parsed;
@@ -186,7 +186,7 @@ internal sealed class LauncherCatalog
             ApplyLabelMaps(parsed);
         }
 
-        _cache.Record(document.ETag, document.LastModified, document.Body);
+        _cache.Write(document.Body, document.Meta);
         LauncherLog.Write("catalog", $"云档案已更新（{(parsed["projects"] as JsonArray)?.Count ?? 0} 个项目）");
         return new CatalogRefresh(Ok: true, Cached: false, Stale: false, Error: string.Empty);
     }
@@ -325,6 +325,20 @@ internal sealed class LauncherCatalog
             InstalledVersion = installed?.Version ?? string.Empty,
             IconPath = LauncherIcons.Resolve(repo, project["logo"]?.GetValue<string>() ?? adapter?.Logo ?? string.Empty)
         };
+    }
+
+    /// <summary>
+    /// 移除本地端口的记录：设置里的安装记录和该仓库的全部已部署构建记录，然后保存。文件不动。
+    /// </summary>
+    internal static void RemovePort(LauncherSettings settings, string repo)
+    {
+        settings.UnmarkInstalled(repo);
+        foreach (var build in LauncherInstalledBuilds.Load()
+                     .Where(item => string.Equals(item.Repo, repo, StringComparison.OrdinalIgnoreCase)))
+        {
+            LauncherInstalledBuilds.Forget(build.Repo, build.Version, build.BuildId);
+        }
+        LauncherSettingsStore.Save(settings);
     }
 
     /// <summary>

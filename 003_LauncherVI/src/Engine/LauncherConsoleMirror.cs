@@ -125,7 +125,7 @@ internal sealed partial class LauncherConsoleMirror : IDisposable
         }
         catch (Exception error) when (error is Win32Exception or InvalidOperationException or IOException or PlatformNotSupportedException or UnauthorizedAccessException)
         {
-            LauncherLog.Write("theme", "用 Windows Terminal 开镜像控制台失败：" + error.Message);
+            LauncherLog.Write("console", "用 Windows Terminal 开镜像控制台失败：" + error.Message);
             return false;
         }
     }
@@ -145,7 +145,7 @@ internal sealed partial class LauncherConsoleMirror : IDisposable
         catch (Exception error) when (error is OperationCanceledException or IOException or ObjectDisposedException)
         {
             // 窗口已经亮着却说不上话就和没窗口一样：把排着的行交还启动器自己的控制台。
-            LauncherLog.Write("theme", $"Windows Terminal {TerminalConnectSeconds} 秒内没连上镜像管道（{error.GetType().Name}），改用启动器自带的控制台");
+            LauncherLog.Write("console", $"Windows Terminal {TerminalConnectSeconds} 秒内没连上镜像管道（{error.GetType().Name}），改用启动器自带的控制台");
             FallbackFromTerminal();
         }
     }
@@ -244,7 +244,7 @@ internal sealed partial class LauncherConsoleMirror : IDisposable
         }
         catch (Exception error) when (error is Win32Exception or InvalidOperationException or PlatformNotSupportedException or UnauthorizedAccessException)
         {
-            LauncherLog.Write("theme", "镜像控制台 " + Path.GetFileName(fileName) + " 起不来：" + error.Message);
+            LauncherLog.Write("console", "镜像控制台 " + Path.GetFileName(fileName) + " 起不来：" + error.Message);
             return false;
         }
     }

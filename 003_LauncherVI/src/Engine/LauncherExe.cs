@@ -147,6 +147,55 @@ internal static partial class LauncherExe
 
     internal static bool IsGuiExecutable(string path) => ReadSubsystem(path) == "gui";
 
+    /// <summary>
+    /// PE 可选头里的 Subsystem 字段，按 <see cref="Subsystems" /> 译成名字；读不到或不是 PE 时为 "unknown"。
+    /// 结果按路径缓存。
+    /// </summary>
+    internal static string ReadSubsystem(string path)
+    {
+        lock (CacheGate)
+        {
+            if (SubsystemCache.TryGetValue(path, out var cached))
+            {
+                return cached;
+            }
+        }
+
+        var name = "unknown";
+        try
+        {
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            using var reader = new BinaryReader(stream);
+            // "MZ", then e_lfanew at 0x3C points to "PE\0\0"; the optional header follows the
+            // 20-byte file header, and Subsystem sits at offset 68 in it for both PE32 and PE32+.
+            if (stream.Length >= 0x40 && reader.ReadUInt16() == 0x5A4D)
+            {
+                stream.Position = 0x3C;
+                var peOffset = reader.ReadInt32();
+                if (peOffset > 0 && peOffset + 24 + 70 <= stream.Length)
+                {
+                    stream.Position = peOffset;
+                    if (reader.ReadUInt32() == 0x00004550)
+                    {
+                        stream.Position = peOffset + 24 + 68;
+                        var subsystem = reader.ReadUInt16();
+                        name = Subsystems.TryGetValue(subsystem, out var known) ? known : "unknown";
+                    }
+                }
+            }
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            name = "unknown";
+        }
+
+        lock (CacheGate)
+        {
+            SubsystemCache[path] = name;
+        }
+        return name;
+    }
+
     internal static bool IsScriptWrapper(string path)
     {
         var extension = Path.GetExtension(path).ToLowerInvariant();
@@ -155,7 +204,7 @@ internal static partial class LauncherExe
 
     internal static Process StartDetached(string fileName, IEnumerable<string> arguments, string workdir, IReadOnlyDictionary<string, string>? environment = null, bool showConsole = false)
     {
-        var startInfo = LauncherProcess.StartInfo(fileName, arguments, workdir, environment, showConsole: showConsole);
+        var startInfo = LauncherProcess.StartInfo(fileName, arguments, workdir, environment, redirect: false, nativeConsole: showConsole);
         var process = new Process { StartInfo = startInfo };
         process.Start();
         return process;
@@ -164,7 +213,7 @@ internal static partial class LauncherExe
     internal static Process StartTracked(string fileName, IEnumerable<string> arguments, string workdir, IReadOnlyDictionary<string, string>? environment, Action<string> sink, bool showConsole = false, Encoding? outputEncoding = null)
     {
         // The console comes from the mirror below, so showConsole is not passed to the start info.
-        var startInfo = LauncherProcess.StartInfo(fileName, arguments, workdir, environment, captureOutput: true, outputEncoding: outputEncoding);
+        var startInfo = LauncherProcess.StartInfo(fileName, arguments, workdir, environment, redirect: true, encoding: outputEncoding);
         // EnableRaisingEvents is needed for Exited to fire, which disposes the mirror.
         var process = new Process { StartInfo = startInfo, EnableRaisingEvents = true };
         var consoleMirror = showConsole ? LauncherConsoleMirror.Start(Path.GetFileName(fileName)) : null;

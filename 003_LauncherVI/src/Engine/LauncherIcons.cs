@@ -155,16 +155,12 @@ internal static class LauncherIcons
             var temp = Path.Combine(Path.GetTempPath(), $"launcherVI-icon-{Guid.NewGuid():N}");
             try
             {
-                var outcome = await UpdateChecker.DownloadAsync(
+                await LauncherNet.DownloadAsync(
                         url,
                         temp,
-                        new Progress<(long, long?)>(_ => { }),
-                        cancellation,
-                        maximumBytes: MaxBytes).ConfigureAwait(false);
-                if (!outcome.Success)
-                {
-                    return cached ?? string.Empty;
-                }
+                        MaxBytes,
+                        null,
+                        cancellation).ConfigureAwait(false);
 
                 var extension = SniffExtension(temp);
                 var destination = Path.Combine(LauncherPaths.IconCacheDir, slug + extension);
@@ -182,7 +178,7 @@ internal static class LauncherIcons
                 try { File.Delete(temp); } catch (IOException) { }
             }
         }
-        catch (Exception exception) when (exception is OperationCanceledException or HttpRequestException or IOException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is OperationCanceledException or HttpRequestException or IOException or UnauthorizedAccessException or InvalidDataException)
         {
             return cached ?? string.Empty;
         }

@@ -170,8 +170,8 @@ internal sealed class LauncherJob
                 EndedAt = _endedAt,
                 Progress = _progress,
                 Error = Error,
-                Logs = _logs.Count > MaxDebugLinesToFile
-                    ? _logs.GetRange(_logs.Count - MaxDebugLinesToFile, MaxDebugLinesToFile).ToArray()
+                Logs = _logs.Count > MaxLogLines
+                    ? _logs.GetRange(_logs.Count - MaxLogLines, MaxLogLines).ToArray()
                     : _logs.ToArray()
             };
         }

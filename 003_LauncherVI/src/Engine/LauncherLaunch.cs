@@ -1029,6 +1029,17 @@ internal static partial class LauncherLaunch
     }
 
     /// <summary>
+    /// args 在第一个 "--" 之前已经带着任一 Series S 参数时为 true。
+    /// </summary>
+    internal static bool HasSeriesS(List<string> args, LauncherAdapter adapter)
+    {
+        var seriesArgs = SeriesArgs(adapter);
+        int separator = args.IndexOf("--");
+        var options = separator >= 0 ? args.Take(separator) : args;
+        return options.Any(arg => seriesArgs.Contains(arg, StringComparer.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
     /// 把 Series S 真实启动参数并到实机参数前面。
     /// 参数值可能被带到 -- 之后；这种情况下必须插到 -- 之前，否则 Series S 会失效。
     /// </summary>

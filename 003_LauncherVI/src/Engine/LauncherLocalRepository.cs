@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Text.Json.Serialization;
-using LauncherVI.PluginApi;
 
 namespace LauncherVI.Engine;
 

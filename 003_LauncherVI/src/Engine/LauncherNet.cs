@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using LauncherVI.PluginApi;
 
 namespace LauncherVI.Engine;
 
@@ -34,13 +33,18 @@ internal static class LauncherNet
         HttpCacheMeta? meta,
         int maxBytes,
         CancellationToken cancellation,
-        TimeSpan? timeout = null)
+        TimeSpan? timeout = null,
+        IReadOnlyDictionary<string, string>? headers = null)
     {
         using var attempt = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         // This deadline also covers reading the body, since ReadCappedAsync uses the same token.
         // The 30-second header limit in SendAsync still applies inside it.
         attempt.CancelAfter(timeout ?? TimeSpan.FromSeconds(20));
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
+        foreach (var (name, value) in headers ?? new Dictionary<string, string>())
+        {
+            request.Headers.TryAddWithoutValidation(name, value);
+        }
         if (meta != null && !string.IsNullOrWhiteSpace(meta.ETag))
         {
             request.Headers.TryAddWithoutValidation("If-None-Match", meta.ETag);

@@ -100,7 +100,7 @@ internal static class LauncherReleaseSource {
             var headers = new Dictionary<string, string> { ["Accept"] = "application/json" };
             string? json = null;
             try {
-                json = (await LauncherHttp.GetTextAsync(url, MaxCatalogBytes, headers, cancellation).ConfigureAwait(false))?.Body;
+                json = (await LauncherNet.GetTextAsync(url, null, MaxCatalogBytes, cancellation, headers: headers).ConfigureAwait(false)).Body;
                 if (json is null) {
                     LauncherLog.Write("store", "拉取仓库目录失败，未收到有效响应（有 " + url + " 就检查网络和端点是否可用）");
                 }
@@ -325,10 +325,16 @@ internal static class LauncherReleaseSource {
                 ["Accept"] = "application/json, application/vnd.github+json",
                 ["X-Github-Api-Version"] = "2022-11-28",
             };
-            var result = await LauncherHttp.GetAsync(source.ReleasesUrl, MaxReleasesBytes, headers, cancellation).ConfigureAwait(false);
-            // No response at all is treated as 502 and reported as the host being temporarily
-            // unavailable.
-            var status = result?.StatusCode ?? System.Net.HttpStatusCode.BadGateway;
+            HttpDocument? result = null;
+            System.Net.HttpStatusCode status;
+            try {
+                result = await LauncherNet.GetTextAsync(source.ReleasesUrl, null, MaxReleasesBytes, cancellation, headers: headers).ConfigureAwait(false);
+                status = result.Value.HasBody ? System.Net.HttpStatusCode.OK : System.Net.HttpStatusCode.NotModified;
+            } catch (HttpRequestException exc) {
+                // No status at all is treated as 502 and reported as the host being temporarily
+                // unavailable.
+                status = exc.StatusCode ?? System.Net.HttpStatusCode.BadGateway;
+            }
             // A 304 returns no releases and Ok = false; the note tells the caller nothing changed.
             if (status == System.Net.HttpStatusCode.NotModified) {
                 return new ReleaseQuery { Ok = false, Note = "没有新版本（" + source.Describe() + "，ETag 没变）" };
@@ -337,7 +343,7 @@ internal static class LauncherReleaseSource {
                 return new ReleaseQuery { Ok = false, Note = DescribeStatus(source, status) };
             }
             // A 200 body that is not a JSON array yields Ok = true with zero releases.
-            var releases = MapReleases(JsonNode.Parse(result!.Body) as JsonArray ?? new JsonArray(), source);
+            var releases = MapReleases(JsonNode.Parse(result!.Value.Body) as JsonArray ?? new JsonArray(), source);
             return new ReleaseQuery { Ok = true, Releases = releases };
         } catch (Exception exc) when (exc is HttpRequestException or IOException or TaskCanceledException or JsonException) {
             return new ReleaseQuery { Ok = false, Note = source.Host + " 上的发布暂时没拿到（网络不通或返回不是预期格式）" };

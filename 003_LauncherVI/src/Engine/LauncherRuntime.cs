@@ -4,7 +4,7 @@ using System.IO;
 namespace LauncherVI.Engine
 {
     /// <summary>控制器、设置、目录的单例。</summary>
-    internal static class LauncherRuntime
+    internal static partial class LauncherRuntime
     {
         // 各单例在首次访问时于同一把锁下建立。
         private static LauncherAdapterRegistry? _adapters;
@@ -100,6 +100,44 @@ namespace LauncherVI.Engine
         /// any settings change.
         /// </summary>
         internal static bool GameReady() => GameExePath().Length > 0;
+
+        /// <summary>
+        /// 启动步骤（App.OnLaunched 调用，只做一次）：读设置，建好各单例，把登录账户的令牌接到
+        /// <see cref="LauncherAuth.TokenProvider" />，并在后台刷新云档案。
+        /// </summary>
+        internal static void Start()
+        {
+            lock (Gate)
+            {
+                if (_started) return;
+                _started = true;
+            }
+            LauncherSettings settings = Settings;
+            _ = Adapters;
+            LauncherCatalog catalog = Catalog;
+            _ = Profiles;
+            _ = Jobs;
+            ConnectAccountToken();
+            LauncherLog.Write("runtime",
+                $"启动器启动：数据目录 {LauncherPaths.DataDir}；游戏目录 {Describe(settings.GameDir)}");
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    CatalogRefresh refresh = await catalog.RefreshAsync(false, CancellationToken.None).ConfigureAwait(false);
+                    if (!refresh.Ok) LauncherLog.Write("catalog", "云档案刷新失败：" + refresh.Error);
+                }
+                catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException)
+                {
+                    LauncherLog.Write("catalog", "云档案刷新失败：" + error.Message);
+                }
+            });
+        }
+
+        /// <summary>
+        /// 把登录账户的令牌接到 <see cref="LauncherAuth.TokenProvider" />（LauncherRuntime.Account.cs）。
+        /// </summary>
+        static partial void ConnectAccountToken();
 
         /// <summary>有没有选中游戏目录。</summary>
         internal static bool HasGameDirectory => Settings.HasGameDirectory;

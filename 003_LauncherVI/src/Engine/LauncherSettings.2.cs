@@ -327,7 +327,7 @@ sealed class LauncherSettings
     // One-shot: the next recorded attempt is not counted.
     internal static bool SkipNextWarmAttemptCredit { get; set; }
 
-    private static bool TryParsePipelineWarmMark(string? raw, out LauncherPipelineWarmup.WarmRecord? mark)
+    private static bool TryParsePipelineWarmMark(string? raw, out LauncherPipelineWarmup.WarmRecord mark)
         => LauncherPipelineWarmup.WarmRecord.TryParse(raw, out mark);
 
     private static string EncodePipelineWarmMark(
@@ -350,7 +350,6 @@ sealed class LauncherSettings
         // is Unknown.
         return Precompile.PipelineWarm.TryGetValue(repo, out var mark) &&
                TryParsePipelineWarmMark(mark, out var parsed) &&
-               parsed != null &&
                string.Equals(parsed.Version, version, StringComparison.OrdinalIgnoreCase)
             ? parsed.Index
             : LauncherPipelineWarmup.IndexStamp.Unknown;
@@ -366,7 +365,6 @@ sealed class LauncherSettings
         if (repo.Length == 0 || version.Length == 0) return false;
         return Precompile.PipelineWarm.TryGetValue(repo, out var mark) &&
                TryParsePipelineWarmMark(mark, out var parsed) &&
-               parsed != null &&
                parsed.IsWarmFor(version, CurrentPipelineIndex(repo));
     }
 
@@ -375,7 +373,6 @@ sealed class LauncherSettings
         if (repo.Length == 0 || version.Length == 0) return 0;
         return Precompile.PipelineWarm.TryGetValue(repo, out var mark) &&
                TryParsePipelineWarmMark(mark, out var parsed) &&
-               parsed != null &&
                string.Equals(parsed.Version, version, StringComparison.OrdinalIgnoreCase)
             ? parsed.Attempts
             : 0;
@@ -396,7 +393,6 @@ sealed class LauncherSettings
         var attempts = 0;
         if (Precompile.PipelineWarm.TryGetValue(repo, out var existing) &&
             TryParsePipelineWarmMark(existing, out var parsed) &&
-            parsed != null &&
             string.Equals(parsed.Version, version, StringComparison.OrdinalIgnoreCase))
         {
             attempts = parsed.Attempts;

@@ -360,11 +360,11 @@ internal static class LauncherUpdates
         var matches = new List<(RepositoryVersion Version, InstalledBuild Build)>();
         foreach (var installed in installedBuilds)
         {
-            var current = repository.Versions.FirstOrDefault(entry =>
+            var matched = repository.Versions.FirstOrDefault(entry =>
                 LauncherRepositoryInstall.Same(entry.Name, installed.Version));
-            if (current is not null)
+            if (matched is not null)
             {
-                matches.Add((current, installed));
+                matches.Add((matched, installed));
             }
         }
 
@@ -506,7 +506,7 @@ internal static class LauncherUpdates
                 downloader,
                 repo,
                 string.IsNullOrWhiteSpace(knownVersion) ? null : knownVersion,
-                LauncherAccountClient.CurrentAccessToken,
+                LauncherAuth.AccessToken,
                 null,
                 cancellation)
             .ConfigureAwait(false);
