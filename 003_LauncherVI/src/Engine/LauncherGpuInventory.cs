@@ -44,7 +44,7 @@ internal static class LauncherGpuInventory {
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            using var root = Registry.LocalMachine.OpenSubKey(DisplayClassKey);
+            using var root = Registry.LocalMachine?.OpenSubKey(DisplayClassKey);
             if (root == null)
             {
                 return Array.Empty<GpuAdapter>();

@@ -16,7 +16,7 @@ internal static class LauncherGpuVendors
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            using var root = Registry.LocalMachine.OpenSubKey(DisplayClassKey);
+            using var root = Registry.LocalMachine?.OpenSubKey(DisplayClassKey);
             if (root is null)
             {
                 return string.Empty;
@@ -106,7 +106,7 @@ internal static class LauncherGpuVendors
     {
         try
         {
-            using var root = Registry.LocalMachine.OpenSubKey(DisplayClassKey);
+            using var root = Registry.LocalMachine?.OpenSubKey(DisplayClassKey);
             if (root is null)
             {
                 return false;
