@@ -100,6 +100,35 @@ public sealed class EngineFoundationTests
     }
 
     [Fact]
+    public void SubsystemIsReadFromThePeOptionalHeader()
+    {
+        var dir = EngineDataDir.Use();
+        var image = new byte[0x40 + 24 + 96];
+        image[0] = (byte)'M';
+        image[1] = (byte)'Z';
+        image[0x3C] = 0x40;
+        "PE\0\0"u8.CopyTo(image.AsSpan(0x40));
+        image[0x40 + 24 + 68] = 2;
+        var gui = Path.Combine(dir, "gui.exe");
+        File.WriteAllBytes(gui, image);
+        var text = Path.Combine(dir, "run.bat");
+        File.WriteAllText(text, "@echo off");
+
+        Assert.Equal("gui", LauncherExe.ReadSubsystem(gui));
+        Assert.Equal("unknown", LauncherExe.ReadSubsystem(text));
+    }
+
+    [Fact]
+    public void SeriesSCountsOnlyBeforeTheSeparator()
+    {
+        var adapter = new LauncherAdapter();
+
+        Assert.True(LauncherLaunch.HasSeriesS(["--series-s", "--", "x"], adapter));
+        Assert.False(LauncherLaunch.HasSeriesS(["-a", "--", "--series-s"], adapter));
+        Assert.Equal(["-a", "--series-s", "--", "--series-s"], LauncherLaunch.WithSeriesS(["-a", "--", "--series-s"], adapter));
+    }
+
+    [Fact]
     public void RuntimeStartRunsAgainstTemporaryDataDirectory()
     {
         var dir = EngineDataDir.Use();
