@@ -1437,7 +1437,7 @@ internal sealed class LauncherPluginHost
         {
             switch (action.Kind)
             {
-                case ModFileActionKind.CopyFile:
+                case ModFileActionKind.Copy:
                     // Only the target is confined to the game directory; SourcePath is used
                     // exactly as given.
                     if (string.IsNullOrWhiteSpace(action.SourcePath) || !File.Exists(action.SourcePath))
@@ -1453,8 +1453,8 @@ internal sealed class LauncherPluginHost
                     File.Copy(action.SourcePath, target, overwrite: action.Overwrite);
                     return string.Empty;
                 case ModFileActionKind.EnsureDirectory:
-                // ClaimPath does exactly what EnsureDirectory does here.
-                case ModFileActionKind.ClaimPath:
+                // TouchDirectory does exactly what EnsureDirectory does here.
+                case ModFileActionKind.TouchDirectory:
                     Directory.CreateDirectory(target);
                     return string.Empty;
                 case ModFileActionKind.Delete:

@@ -72,6 +72,7 @@ internal sealed class PluginOverlayContext : IOverlayContext
     internal Action<bool>? HitTestRequested { get; init; }
     internal Action<bool>? VisibleRequested { get; init; }
     internal Action<string>? SoundRequested { get; init; }
+    internal Action<string>? ToastRequested { get; init; }
 
     public event EventHandler<OverlayGeometryChangedEventArgs>? GeometryChanged;
 
@@ -122,4 +123,5 @@ internal sealed class PluginOverlayContext : IOverlayContext
     public void SetHitTestVisible(bool visible) => HitTestRequested?.Invoke(visible);
     public void SetOverlayVisible(bool visible) => VisibleRequested?.Invoke(visible);
     public void PlaySound(string actionId) => SoundRequested?.Invoke(actionId);
+    public void ShowToast(string text) => ToastRequested?.Invoke(text ?? string.Empty);
 }

@@ -882,7 +882,7 @@ public sealed partial class PluginsPane : UserControl
         }
         // The host's message is shown whether or not the install succeeded. The list is refreshed
         // in both cases.
-        string message = _host.Install(folder.Path).Message;
+        string message = _host.Install(folder.Path).message;
         StatusText.Text = message;
         Refresh();
         PluginsChanged?.Invoke(this, EventArgs.Empty);
