@@ -887,13 +887,13 @@ internal sealed class LauncherPluginHost
             // WidgetRefreshRequested event, carrying the id the facade passes.
             facade.RefreshRequested += (_, id) => WidgetRefreshRequested?.Invoke(this, id);
             loaded.Theme = facade.ThemeService;
-            // Initialize runs before the plugin is added. If it throws, the catch below records
-            // the plugin as failed and disabled.
-            instance.Initialize(facade);
-            // The entry is added before brush choices are restored. Restoring skips brush keys
-            // that another plugin already holds, so between two plugins claiming the same brush,
-            // the one loaded earlier keeps it.
+            // The entry is added before Initialize, so FolderFor (and with it Storage) already
+            // finds the plugin's own folder while it initialises. If Initialize throws, the catch
+            // below records the plugin as failed and disabled. The entry is also added before brush
+            // choices are restored. Restoring skips brush keys that another plugin already holds,
+            // so between two plugins claiming the same brush, the one loaded earlier keeps it.
             _plugins.Add(loaded);
+            instance.Initialize(facade);
 
             // Restore what this plugin painted last time.
             RestoreBrushOverrides(manifest, SettingsFor(manifest.Id));
@@ -909,7 +909,10 @@ internal sealed class LauncherPluginHost
         {
             loaded.Enabled = false;
             loaded.Error = error.Message;
-            _plugins.Add(loaded);
+            if (!_plugins.Contains(loaded))
+            {
+                _plugins.Add(loaded);
+            }
             LauncherLog.Write("plugins", folderName + "：加载失败 —— " + error);
         }
     }
