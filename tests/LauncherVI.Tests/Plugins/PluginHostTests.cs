@@ -107,4 +107,21 @@ public sealed class PluginHostTests
         Assert.Equal(string.Empty, copied);
         Assert.True(File.Exists(Path.Combine(game, "mods", "mod.dll")));
     }
+
+    [Fact]
+    public void StorageStaysInsideThePluginFolderAndWritesOnlyWithTheGrant()
+    {
+        var dir = EngineDataDir.Use();
+        var folder = Directory.CreateDirectory(Path.Combine(dir, "plugins", "notes")).FullName;
+        var granted = new PluginStorageService("test.notes", () => folder, canWrite: true);
+        var readOnly = new PluginStorageService("test.notes", () => folder, canWrite: false);
+
+        Assert.True(granted.TryWriteText("a/b.txt", "x"));
+        Assert.True(readOnly.TryReadText("a/b.txt", out var text));
+        Assert.Equal("x", text);
+        Assert.False(readOnly.TryWriteText("c.txt", "y"));
+        Assert.False(granted.TryWriteText("../escape.txt", "y"));
+        Assert.False(File.Exists(Path.Combine(dir, "plugins", "escape.txt")));
+        Assert.Throws<ArgumentException>(() => granted.Resolve("../escape.txt"));
+    }
 }
