@@ -1286,7 +1286,7 @@ internal sealed partial class DanmakuActions : IDisposable
                       $"（{verb}{(span.Length > 0 ? " · " + span : string.Empty)}）");
             return new DanmakuWordDecisionResult(
                 true, status, muted, permanent, expiresAt, sanctionSpan, note, string.Empty,
-                DanmakuAdminOutcome.Ok);
+                DanmakuAdminOutcome.Ok) { Word = ReadString(reply.Body, "matchedWord") };
         }
         return new DanmakuWordDecisionResult(
             false, string.Empty, false, false, null, string.Empty, string.Empty,

@@ -650,8 +650,7 @@ namespace LauncherV.Danmaku
             if (key is "tool" or "skill")
             {
                 bool isTool = key == "tool";
-                result.Text = At(isTool ? FxTool[0] : FxSkill[0], lang);
-                return result;
+                return result with { Text = At(isTool ? FxTool[0] : FxSkill[0], lang) };
             }
 
             // approval, question, stopping and idle keep an empty Text.
@@ -687,8 +686,7 @@ namespace LauncherV.Danmaku
                 string? reminder = LongTurnReminder(turnAge, lang);
                 if (reminder is not null)
                 {
-                    result.Text = reminder;
-                    return result;
+                    return result with { Text = reminder };
                 }
             }
 
@@ -712,8 +710,7 @@ namespace LauncherV.Danmaku
                 }
             }
 
-            result.Text = ChooseText(plan, slot, seed, lang, avoid);
-            return result;
+            return result with { Text = ChooseText(plan, slot, seed, lang, avoid) };
         }
 
         // "m:ss" below an hour, "h:mm:ss" from an hour on; negative input gives a placeholder.

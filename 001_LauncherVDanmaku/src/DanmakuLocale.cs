@@ -53,6 +53,14 @@ internal static class DanmakuLocale
     /// <summary>点赞角标。</summary>
     internal static string LikeLabel(string? language) => Pick(language, "点赞", "按讚", "Like", "いいね");
 
+    /// <summary>取消赞没成功、已恢复成已赞时的提示。</summary>
+    internal static string LikeRolledBack(string? language) =>
+        Pick(language, "取消点赞失败，已恢复", "取消按讚失敗，已恢復", "Couldn't remove the like; restored", "いいねを取り消せませんでした（元に戻しました）");
+
+    /// <summary>禁言弹窗提交失败时的通用提示。</summary>
+    internal static string ModerationDialogFailed(string? language) =>
+        Pick(language, "禁言没有成功，请稍后重试", "禁言沒有成功，請稍後重試", "The mute didn't go through; try again", "ミュートできませんでした。後でもう一度お試しください");
+
     /// <summary>悬停顶栏时的「引用回复」链接——选中一条弹幕，下一条发送即带上引用。</summary>
     internal static string QuoteReplyLabel(string? language) => Pick(language, "引用回复", "引用回覆", "Quote reply", "引用返信");
 

@@ -109,6 +109,12 @@ internal static class DanmakuModerationClock
 }
 
 internal sealed record DanmakuModerationTarget(
-    DanmakuModerationTargetKind Kind, string MessageId, string Author, string Text, string Rule, bool Guest);
+    DanmakuModerationTargetKind Kind, string MessageId, string Author, string Text, string Rule, bool Guest)
+{
+    /// <summary>The message whose author is muted; for a word review the held message.</summary>
+    internal string SubjectId => MessageId;
+    internal string ReviewId => MessageId;
+    internal string Source => Kind == DanmakuModerationTargetKind.WordReview ? "word.review" : "message";
+}
 
 internal sealed record DanmakuModerationOutcome(bool Ok, string Duration, string Detail);

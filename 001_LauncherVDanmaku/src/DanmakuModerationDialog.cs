@@ -327,7 +327,7 @@ namespace LauncherV.Danmaku
                     finished = true;
                     IsOpen = false;
                     try { flyout.Hide(); } catch (InvalidOperationException) { }
-                    completion.TrySetResult(new DanmakuModerationOutcome(true, message, word));
+                    completion.TrySetResult(new DanmakuModerationOutcome(true, duration, message));
                     return;
                 }
 

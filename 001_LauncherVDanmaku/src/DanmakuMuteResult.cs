@@ -7,7 +7,18 @@ namespace LauncherV.Danmaku;
 /// <summary>
 /// Outcome of a mute request, with the mute record when one was returned.
 /// </summary>
-internal sealed record DanmakuMuteActionResult(bool Ok, DanmakuMuteRecord? Mute, string Detail, DanmakuAdminOutcome Outcome);
+internal sealed record DanmakuMuteActionResult(bool Ok, DanmakuMuteRecord? Mute, string Detail, DanmakuAdminOutcome Outcome)
+{
+    private readonly string _duration = string.Empty;
+
+    /// <summary>A result known only by whether it muted and for how long.</summary>
+    internal DanmakuMuteActionResult(bool muted, string duration)
+        : this(muted, null, string.Empty, muted ? DanmakuAdminOutcome.Ok : DanmakuAdminOutcome.NotHandled)
+        => _duration = duration ?? string.Empty;
+
+    internal bool Muted => Ok;
+    internal string Duration => Mute?.Duration is { Length: > 0 } span ? span : _duration;
+}
 
 /// <summary>
 /// Outcome of a request to lift a mute.

@@ -1,4 +1,3 @@
-using LauncherV.PluginApi;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

@@ -181,7 +181,7 @@ internal sealed partial class DanmakuPreferenceHub
         string color, IReadOnlyList<string>? rankTags, CancellationToken cancel = default)
     {
         // When signed out, nothing is sent and nothing is queued.
-        if (!_actions.IsSignedIn) return new DanmakuPreferencesSaveResult(false, DanmakuLocale.PreferenceSignInRequired());
+        if (!_actions.IsSignedIn) return new DanmakuPreferencesSaveResult(false, DanmakuLocale.PreferenceSignInRequired(null));
         DanmakuPreferencesSaveResult result;
         try
         {
@@ -275,6 +275,20 @@ internal sealed partial class DanmakuPreferenceHub
             _fetchedAtMs = Environment.TickCount64;
         }
         RaiseChanged(new DanmakuPreferenceChangedEventArgs(updated, DanmakuPreferenceChangeOrigin.Local));
+    }
+
+    /// <summary>有一笔没同步上去、等着补发的写入。</summary>
+    internal bool HasPendingWrite { get { lock (_gate) return _pending is not null; } }
+
+    private void ClearPending(string reason)
+    {
+        bool had;
+        lock (_gate)
+        {
+            had = _pending is not null;
+            _pending = null;
+        }
+        if (had) _log.Info("排队的账号外观偏好已清除：" + reason);
     }
 
     private void QueuePending(string color, IReadOnlyList<string>? rankTags, string reason)

@@ -7,10 +7,11 @@ namespace LauncherV.Danmaku
     internal sealed record DanmakuLikeResult(DanmakuLikeOutcome Outcome, int Count = 0, int RetryAfterSeconds = 0, string Detail = "")
     {
         /// <summary>
-        /// AlreadyDirection also counts as Ok, so a like that repeats the current direction is
-        /// treated as a success rather than a failure.
+        /// A like the server took (Liked, or AlreadyLiked for an idempotent repeat) is Ok, as are
+        /// Success and AlreadyDirection.
         /// </summary>
-        internal bool Ok => Outcome is DanmakuLikeOutcome.Success or DanmakuLikeOutcome.AlreadyDirection;
+        internal bool Ok => Outcome is DanmakuLikeOutcome.Success or DanmakuLikeOutcome.AlreadyDirection
+            or DanmakuLikeOutcome.Liked or DanmakuLikeOutcome.AlreadyLiked;
     }
 
     internal sealed record DanmakuSendResult(

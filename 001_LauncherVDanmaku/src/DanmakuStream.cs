@@ -473,6 +473,37 @@ namespace LauncherV.Danmaku
             return true;
         }
 
+        /// <summary>
+        /// `ai-thinking`：{messageId, pending, phase, activity{…}}。带上握手时记下的服务端时钟差，
+        /// 让转圈的计时和服务端对齐。
+        /// </summary>
+        private void RaiseThinking(string payload)
+        {
+            var handler = ThinkingChanged;
+            if (handler == null) return;
+            try
+            {
+                using var document = JsonDocument.Parse(payload);
+                var root = document.RootElement;
+                if (root.ValueKind != JsonValueKind.Object) return;
+                var id = root.TryGetProperty("messageId", out var idElement) && idElement.ValueKind == JsonValueKind.String
+                    ? (idElement.GetString() ?? string.Empty).Trim()
+                    : string.Empty;
+                if (id.Length == 0) return;
+                var pending = root.TryGetProperty("pending", out var pendingElement)
+                    && pendingElement.ValueKind == JsonValueKind.True;
+                var phase = root.TryGetProperty("phase", out var phaseElement) && phaseElement.ValueKind == JsonValueKind.String
+                    ? (phaseElement.GetString() ?? string.Empty).Trim().ToLowerInvariant()
+                    : string.Empty;
+                var activity = ReadActivity(root);
+                if (phase.Length == 0 && activity is not null) phase = activity.Phase;
+                handler(new DanmakuThinkingState(id, pending, phase, activity,
+                    System.Threading.Interlocked.Read(ref _serverClockOffsetMs)));
+            }
+            catch (JsonException) { _log.Warn("思考帧解析失败，已跳过"); }
+            catch (System.Exception error) { _log.Error("思考帧投递失败", error); }
+        }
+
         private void RaiseMute(string payload)
         {
             // The state is parsed and published to the hub even when no listener is attached.

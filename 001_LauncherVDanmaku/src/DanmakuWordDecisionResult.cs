@@ -12,4 +12,8 @@ internal sealed record DanmakuWordDecisionResult(
     string Duration = "",
     string Note = "",
     string? Detail = null,
-    DanmakuAdminOutcome Outcome = DanmakuAdminOutcome.NotHandled);
+    DanmakuAdminOutcome Outcome = DanmakuAdminOutcome.NotHandled)
+{
+    /// <summary>The flagged word the decision was about, when the server names it.</summary>
+    internal string Word { get; init; } = string.Empty;
+}
