@@ -44,6 +44,9 @@ internal sealed record DanmakuMessage(
     /// <summary>Anonymizes the public identity.</summary>
     internal bool Anonymous { get; init; }
 
+    /// <summary>This machine liked the message (kept in the history cache).</summary>
+    internal bool LikedByMe { get; init; }
+
     internal const string RankTagNone = "none";
     internal static readonly string[] RankTagKeys = [
         "owner", "admin", "moderator", "sponsor", "star-scout", "vice-city"];

@@ -98,11 +98,11 @@ internal sealed partial class DanmakuOverlay : IDisposable
         });
         if (record.IsPending)
         {
-            var release = MakeModerationButton(DanmakuLocale.ModerationRelease(language), false, hot: false);
+            var release = MakeModerationButton(DanmakuLocale.ModerationRelease(language), false, danger: false);
             // Release goes straight to the decision with no duration. Ban goes through
             // `ModerateReviewAsync`.
             release.Click += (_, _) => _ = DecideReviewAsync(record, false, null);
-            var ban = MakeModerationButton(DanmakuLocale.ModerationBan(language), true, hot: true);
+            var ban = MakeModerationButton(DanmakuLocale.ModerationBan(language), true, danger: true);
             ban.Click += (_, _) => _ = ModerateReviewAsync(record);
             body.Children.Add(new Microsoft.UI.Xaml.Controls.StackPanel
             {
@@ -237,7 +237,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
         });
         body.Children.Add(meta);
         // 解禁:「解除禁言」点下去才亮第二步内联确认，避免误触把禁言直接放掉
-        var liftButton = MakeModerationButton(DanmakuLocale.ModerationLift(language), false, hot: true);
+        var liftButton = MakeModerationButton(DanmakuLocale.ModerationLift(language), false, danger: true);
         var liftRow = new Microsoft.UI.Xaml.Controls.StackPanel
         {
             Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal,
@@ -254,8 +254,8 @@ internal sealed partial class DanmakuOverlay : IDisposable
             Margin = new Microsoft.UI.Xaml.Thickness(0, 3, 0, 0),
             Visibility = Microsoft.UI.Xaml.Visibility.Collapsed,
         };
-        var liftCancel = MakeModerationButton(DanmakuLocale.ModerationLiftNo(language), false, hot: false);
-        var liftConfirm = MakeModerationButton(DanmakuLocale.ModerationLiftYes(language), true, hot: true);
+        var liftCancel = MakeModerationButton(DanmakuLocale.ModerationLiftNo(language), false, danger: false);
+        var liftConfirm = MakeModerationButton(DanmakuLocale.ModerationLiftYes(language), true, danger: true);
         var liftAskLabel = new Microsoft.UI.Xaml.Controls.TextBlock
         {
             Text = DanmakuLocale.ModerationLiftConfirm(language),

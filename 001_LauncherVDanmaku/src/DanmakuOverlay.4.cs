@@ -51,7 +51,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
 
             if (_replyTarget is not null)
             {
-                ClearReplyTarget(announce: true);
+                ClearReplyTarget(relayout: true);
                 _context.PlaySound("back");
                 args.Handled = true;
                 return;
@@ -75,7 +75,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
 
         if (args.Key == VirtualKey.Up)
         {
-            if (ReferenceEquals(focused, _historyButton)) { args.Handled = true; _context.PlaySound("selected"); ShowHistory(announce: true); }
+            if (ReferenceEquals(focused, _historyButton)) { args.Handled = true; _context.PlaySound("selected"); ShowHistory(reload: true); }
             else if (ReferenceEquals(focused, _styleButton)) { args.Handled = true; _context.PlaySound("selected"); ShowStyleFlyout(); }
             return;
         }
@@ -142,7 +142,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
                 Text = DanmakuLocale.HistoryTitle(lang),
                 Icon = new FontIcon { Glyph = "\uE110", FontFamily = _theme.IconFont },
             };
-            history.Click += (_, _) => { _context.PlaySound("selected"); ShowHistory(announce: true); };
+            history.Click += (_, _) => { _context.PlaySound("selected"); ShowHistory(reload: true); };
             menu.Items.Add(history);
             var style = new MenuFlyoutItem
             {
@@ -339,8 +339,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
             foreach (var (key, session) in _thinking.ToArray())
             {
                 var updated = session;
-                updated.ReceivedAt = Math.Min(session.ReceivedAt, cutoff);
-                _thinking[key] = updated;
+                _thinking[key] = updated with { ReceivedAt = Math.Min(session.ReceivedAt, cutoff) };
             }
         }
         // 宿主重连后身份是宿主侧的状态，插件无通知；断线期间可能已经变过。

@@ -276,7 +276,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
                     }
                     else if (_replyTarget is not null)
                     {
-                        ClearReplyTarget(announce: true);
+                        ClearReplyTarget(relayout: true);
                         _context.PlaySound("back");
                         args.Handled = true;
                     }
@@ -328,7 +328,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
     private void OnClearReply(object _, RoutedEventArgs args)
     {
         _context.PlaySound("back");
-        ClearReplyTarget(announce: true);
+        ClearReplyTarget(relayout: true);
     }
 
     private string Language() => _context.Language;

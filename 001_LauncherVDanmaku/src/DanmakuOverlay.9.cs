@@ -15,7 +15,7 @@ namespace LauncherV.Danmaku;
 /// </summary>
 internal sealed partial class DanmakuOverlay : IDisposable
 {
-    private enum SendLock { None, Muted, RateLimited, Closed }
+    private enum SendLock { None, Muted, RateLimited, Closed, LoadingAccount, Off }
 }
 
 /// <summary>把宿主稳定浮层真正接到弹幕能力上。</summary>

@@ -270,7 +270,7 @@ internal sealed partial class DanmakuOverlay
         if (hub is null) return;
         // ConfigureAwait(true) keeps the continuation on the UI thread because everything after it
         // touches controls.
-        var prefs = await hub.GetAsync(forceRefresh: true, _cancel).ConfigureAwait(true);
+        var prefs = await hub.GetAsync(force: true, _cancel).ConfigureAwait(true);
         if (_disposed || loadGen != _styleLoadGen) return;
         var offline = !prefs.Ok;
         DanmakuPreferencesResult? cached = null;
@@ -440,9 +440,7 @@ internal sealed partial class DanmakuOverlay
                 pair.Box.Checked += async (_, _) =>
                 {
                     if (revertingChecks) return;
-                    var cancelled = new HashSet<string>(_selectedRankTags ?? prefs.RankTags, StringComparer.Ordinal);
-                    cancelled.Remove("sponsor");
-                    _selectedRankTags = prefs.RankTags.Where(cancelled.Contains).ToList();
+                    _selectedRankTags = tagChecks.Where(x => x.Box.IsChecked == true).Select(x => x.Name).ToList();
                     var result = await SaveSelectionAsync(statusText).ConfigureAwait(true);
                     if (_disposed || _paintPreferences is null) return;
                     if (!result.Ok)
@@ -455,9 +453,7 @@ internal sealed partial class DanmakuOverlay
                 pair.Box.Unchecked += async (_, _) =>
                 {
                     if (revertingChecks) return;
-                    var checkedSet = new HashSet<string>(_selectedRankTags ?? prefs.RankTags, StringComparer.Ordinal);
-                    checkedSet.Add("sponsor");
-                    _selectedRankTags = prefs.RankTags.Where(checkedSet.Contains).ToList();
+                    _selectedRankTags = tagChecks.Where(x => x.Box.IsChecked == true).Select(x => x.Name).ToList();
                     var result = await SaveSelectionAsync(statusText).ConfigureAwait(true);
                     if (_disposed || _paintPreferences is null) return;
                     if (!result.Ok)

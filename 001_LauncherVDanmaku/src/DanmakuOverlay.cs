@@ -273,12 +273,12 @@ internal sealed partial class DanmakuOverlay : IDisposable
         ConfigureSubtleIconButton(_historyButton, _historyIcon, "DanmakuHistoryButton",
             Text("pluginsDanmakuHistory", DanmakuLocale.HistoryTitle(language)),
             DanmakuLocale.HistoryTitle(language));
-        _historyButton.Click += (_, _) => ToggleHistoryPanel();
+        _historyButton.Click += OnHistoryClick;
 
         ConfigureSubtleIconButton(_styleButton, _styleIcon, "DanmakuStyleButton",
             Text("pluginsDanmakuStyle", DanmakuLocale.StyleTitle(language)),
             DanmakuLocale.StyleTitle(language));
-        _styleButton.Click += (_, _) => ToggleSettingsPanel();
+        _styleButton.Click += OnStyleClick;
         BuildAdminEntry(language);
         // The localized string wins; the literal is only the fallback.
         _defaultPlaceholder = Text("pluginsDanmakuSendPlaceholder", "发一条弹幕（1–60 字）");
@@ -298,53 +298,14 @@ internal sealed partial class DanmakuOverlay : IDisposable
         AutomationProperties.SetAutomationId(_inlineSend, "DanmakuSendInput");
         AutomationProperties.SetName(_inlineSend, Text("pluginsDanmakuSend", DanmakuLocale.SendLabel(language)));
         // An active IME composition owns Enter.
-        _inlineSend.TextCompositionStarted += (_, _) => _isComposing = true;
-        _inlineSend.TextCompositionEnded += (_, _) => _isComposing = false;
+        _inlineSend.TextCompositionStarted += OnCompositionStarted;
+        _inlineSend.TextCompositionEnded += OnCompositionEnded;
         // Clear the composition flag on focus loss, so a stale flag cannot keep blocking Enter
         // afterwards.
-        _inlineSend.LostFocus += (_, _) => _isComposing = false;
-        _inlineSend.TextChanged += (_, _) => ScheduleMentionRefresh();
-        _inlineSend.KeyDown += (_, e) =>
-        {
-            if (e.Key != VirtualKey.Enter || e.Handled || _isComposing)
-            {
-                return;
-            }
-            // Alt+Enter never sends; it only nudges the tip.
-            if (e.KeyStatus.IsMenuKeyDown)
-            {
-                NudgeSendTip();
-                e.Handled = true;
-                return;
-            }
-            Socket socket = _socket;
-            // Enter sends only when the overlay is live, sending is enabled, no send is pending,
-            // the socket is open, and the text normalizes without error. Otherwise the key is
-            // swallowed and the tip is nudged.
-            bool canSend = !_disposed
-                && _sendEnabled
-                && !_sendPending
-                && socket is not null
-                && socket.State == "open"
-                && DanmakuContract.TryNormalize(_inlineSend.Text, out _, out _) == DanmakuTextError.None;
-            if (!canSend)
-            {
-                NudgeSendTip();
-                e.Handled = true;
-                return;
-            }
-            // Shift+Enter is let through unhandled only after the send checks pass. When sending
-            // is not possible it is swallowed above like plain Enter.
-            if (Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Shift)
-                .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down)) return;
-            // Mark the key handled before submitting, so a failed submit still does not pass Enter
-            // on.
-            e.Handled = true;
-            if (!TrySubmitInline())
-            {
-                NudgeSendTip();
-            }
-        };
+        _inlineSend.LostFocus += (_, _) => _imeComposing = false;
+        _inlineSend.LostFocus += OnMentionLostFocus;
+        _inlineSend.TextChanged += OnInlineTextChanged;
+        _inlineSend.KeyDown += OnInlineKeyDown;
         _sendButton.Content = _sendIcon;
         _sendButton.Width = 34;
         _sendButton.Height = 32;
@@ -358,15 +319,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
         AutomationProperties.SetAutomationId(_sendButton, "DanmakuSendButton");
         AutomationProperties.SetName(_sendButton, Text("pluginsDanmakuSend", DanmakuLocale.SendLabel(language)));
         ToolTipService.SetToolTip(_sendButton, Text("pluginsDanmakuSend", DanmakuLocale.SendLabel(language)));
-        _sendButton.Click += (_, _) =>
-        {
-            // The click path checks only the enabled and pending flags; socket and text problems
-            // surface as a false result from TrySubmitInline.
-            if (_sendEnabled && !_sendPending && !TrySubmitInline())
-            {
-                NudgeSendTip();
-            }
-        };
+        _sendButton.Click += OnSendClick;
 
         _toggleButton.BorderThickness = new Thickness(0);
         _toggleButton.Background = new SolidColorBrush(Colors.Transparent);
@@ -378,7 +331,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
         _toggleButton.VerticalContentAlignment = VerticalAlignment.Center;
         _toggleButton.UseSystemFocusVisuals = true;
         AutomationProperties.SetAutomationId(_toggleButton, "DanmakuBubbleButton");
-        _toggleButton.Click += (_, _) => SetDockExpanded(!_dockExpanded);
+        _toggleButton.Click += OnExpandClick;
         _toggleButton.ContextFlyout = BuildToggleContextMenu();
 
         Grid.SetColumn(_historyButton, 0);
@@ -419,7 +372,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
         _clearQuoteButton.VerticalAlignment = VerticalAlignment.Center;
         AutomationProperties.SetAutomationId(_clearQuoteButton, "DanmakuClearQuoteButton");
         AutomationProperties.SetName(_clearQuoteButton, DanmakuLocale.ClearQuoteLabel(language));
-        _clearQuoteButton.Click += (_, _) => ClearQuote();
+        _clearQuoteButton.Click += OnClearReply;
         Grid.SetColumn(_clearQuoteButton, 1);
         quoteContent.Children.Add(_clearQuoteButton);
         _quoteBar.BorderThickness = new Thickness(2.5, 0, 0, 0);
