@@ -43,8 +43,6 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
     private readonly Dictionary<string, DanmakuThinkingState> _thinking = new(StringComparer.Ordinal);
     private readonly DispatcherQueueTimer? _timer;
     private Rect _region;
-    private double _width;
-    private double _dockWidth;
     private int _laneCount = 1;
     private double _laneHeight = 40;
     private long _lastTick;
@@ -136,7 +134,7 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
     internal void RemoveMessage(string id)
     {
         var bubble = Find(id);
-        if (bubble is not null) Drop(bubble);
+        if (bubble is not null) RemoveBubble(bubble);
         if (_queue.Any(m => m.Id == id))
         {
             var kept = _queue.Where(m => m.Id != id).ToList();
@@ -172,12 +170,11 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
 
     internal void UpdateViewport(double width, double height, Rect region, double dockWidth)
     {
-        _width = width;
         _region = region;
-        _dockWidth = dockWidth;
         Width = Math.Max(0, width);
         Height = Math.Max(0, height);
         Relayout();
+        if (_queue.Count > 0) EnsureRunning();
     }
 
     /// <summary>
@@ -208,7 +205,7 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
         {
             if ((bubble.Message.IsGuest && !_settings.ShowGuests) || _settings.IsBlocked(bubble.Message.Text))
             {
-                Drop(bubble);
+                RemoveBubble(bubble);
                 continue;
             }
             bubble.Visual.ApplyTheme(_theme, _settings.Opacity);
@@ -259,6 +256,12 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
     private void Step()
     {
         if (_disposed || _paused) return;
+        // No stage yet: wait for UpdateViewport instead of ticking over an empty region.
+        if (_region.Width <= 0)
+        {
+            _timer?.Stop();
+            return;
+        }
         long now = Environment.TickCount64;
         double seconds = Math.Clamp((now - _lastTick) / 1000d, 0, 0.1);
         _lastTick = now;
@@ -268,7 +271,7 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
             bubble.X -= travel;
             if (bubble.X + bubble.Width < _region.X)
             {
-                Drop(bubble);
+                RemoveBubble(bubble);
                 continue;
             }
             SetLeft(bubble.Visual.Root, bubble.X);
@@ -378,7 +381,7 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
 
     private Bubble? Find(string id) => _bubbles.FirstOrDefault(b => string.Equals(b.Message.Id, id, StringComparison.Ordinal));
 
-    private void Drop(Bubble bubble)
+    private void RemoveBubble(Bubble bubble)
     {
         _bubbles.Remove(bubble);
         Children.Remove(bubble.Visual.Root);

@@ -146,6 +146,29 @@ public sealed class DanmakuTests
         DanmakuMuteHub.Reset();
     }
 
+    [Fact]
+    public void ManifestIsLoadableNamesTheOverlayEntryAndMatchesTheCodeDefaults()
+    {
+        var folder = new DirectoryInfo(AppContext.BaseDirectory);
+        while (folder is not null && !File.Exists(Path.Combine(folder.FullName, "LauncherVI.sln"))) folder = folder.Parent;
+        var json = File.ReadAllText(Path.Combine(folder!.FullName, "001_LauncherVDanmaku", "plugin.json"));
+        var manifest = System.Text.Json.JsonSerializer.Deserialize<PluginManifest>(json,
+            new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web))!;
+
+        Assert.True(manifest.IsLoadable(out var refusal), refusal);
+        Assert.True(manifest.Overlay);
+        Assert.Empty(manifest.UnknownCapabilities());
+        var assembly = typeof(DanmakuSettings).Assembly;
+        Assert.Equal(assembly.GetName().Name + ".dll", manifest.EntryAssembly);
+        var entry = assembly.GetType(manifest.EntryType)!;
+        Assert.True(typeof(ILauncherPlugin).IsAssignableFrom(entry) && typeof(IOverlaySurfaceProvider).IsAssignableFrom(entry));
+
+        var written = new Settings();
+        new DanmakuSettings(written).EnsureDefaultsWritten();
+        var schema = manifest.Settings!.UsableFields().ToDictionary(f => f.Key, f => f.DefaultText());
+        foreach (var (key, value) in written) Assert.Equal((key, value), (key, schema[key]));
+    }
+
     private static HttpResponseMessage Json(HttpStatusCode status, string body)
         => new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
 
