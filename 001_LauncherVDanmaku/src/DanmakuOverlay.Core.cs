@@ -312,9 +312,10 @@ internal sealed partial class DanmakuOverlay
     {
         if (_disposed || _sending) return;
         RefreshSendAvailability();
+        // The placeholder and tooltip already explain a switched-off send or a lock.
         if (!_actions.SendEnabled || _lock != SendLock.None)
         {
-            FlashNotice(NoticeText(_actions.SendEnabled));
+            _context.PlaySound("deny");
             return;
         }
         var text = (_inlineSend.Text ?? string.Empty).Trim();
