@@ -86,6 +86,26 @@ public sealed class PluginHostTests
         Assert.True(File.Exists(Path.Combine(folder, "shutdown.txt")));
     }
 
+    [Fact]
+    public void TheBuiltDanmakuPluginLoadsAsAnOverlay()
+    {
+        EngineDataDir.Use();
+        File.WriteAllText(Path.Combine(LauncherPaths.DataDir, "plugins-disabled.json"), "[]");
+        var repo = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(repo.FullName, "LauncherVI.sln"))) repo = repo.Parent!;
+        var folder = WritePlugin("danmaku", File.ReadAllText(Path.Combine(repo.FullName, "001_LauncherVDanmaku", "plugin.json")));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "LauncherV.Danmaku.dll"), Path.Combine(folder, "LauncherV.Danmaku.dll"));
+
+        var host = NewHost();
+        host.Start();
+
+        var plugin = Find(host, "com.launcher.danmaku")!;
+        Assert.Equal(string.Empty, plugin.Error);
+        Assert.True(plugin.Enabled);
+        Assert.NotNull(plugin.OverlayProvider);
+        host.Shutdown();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static WeakReference WeakContext(LoadedPlugin plugin) => new(plugin.Context);
 
