@@ -38,6 +38,46 @@ static class ConsoleHostMode
     }
 
     /// <summary>
+    /// The receiving end of LauncherConsoleMirror: "console-host &lt;pipe&gt;" reads the mirror's
+    /// named pipe, "--console-host - &lt;title&gt;" reads standard input. Each line is copied to the
+    /// console until the stream ends (0). A pipe that does not connect, or no source, gives 1.
+    /// </summary>
+    internal static int Run(string[] args)
+    {
+        if (args.Length < 2) return 1;
+        if (OperatingSystem.IsWindows()) EnsureConsole();
+        var fromStandardInput = args[1] == "-";
+        try
+        {
+            using var reader = fromStandardInput
+                ? new StreamReader(Console.OpenStandardInput(), Utf8, false, 4096)
+                : ConnectPipe(args[1]);
+            if (OperatingSystem.IsWindows())
+            {
+                // The console shows the mirrored UTF-8 text as it is.
+                Console.OutputEncoding = Utf8;
+                if (fromStandardInput && args.Length > 2) Console.Title = args[2];
+            }
+            using var output = new StreamWriter(Console.OpenStandardOutput(), Utf8) { AutoFlush = true };
+            string? line;
+            while ((line = reader.ReadLine()) is not null)
+            {
+                output.WriteLine(line);
+            }
+            return 0;
+        }
+        catch (TimeoutException)
+        {
+            return 1;
+        }
+        catch (IOException)
+        {
+            // The launcher closed its end mid-line, or the console went away: nothing more to copy.
+            return 0;
+        }
+    }
+
+    /// <summary>
     /// A console is allocated only when none is attached and standard output is missing or of
     /// unknown type. Output already redirected to a file or pipe keeps its target.
     /// </summary>

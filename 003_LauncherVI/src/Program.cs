@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
+using Microsoft.Windows.ApplicationModel.DynamicDependency;
 using WinRT;
 
 namespace LauncherVI;
@@ -33,6 +34,17 @@ public static class Program
     [MethodImpl(MethodImplOptions.NoInlining)]
     static int RunApp()
     {
+        // This unpackaged app finds the Windows App Runtime 1.8 through the SDK's bootstrapper
+        // before any WinUI type is used; when it is missing, the state is reported to the user.
+        if (!Bootstrap.TryInitialize(
+                Microsoft.WindowsAppSDK.Release.MajorMinor,
+                Microsoft.WindowsAppSDK.Release.VersionTag,
+                new PackageVersion(Microsoft.WindowsAppSDK.Runtime.Version.UInt64),
+                Bootstrap.InitializeOptions.None,
+                out var hresult))
+        {
+            return ReportMissingRuntime($"0x{hresult:X8}");
+        }
         try
         {
             // COM wrappers must be set up before Application.Start creates any WinRT object.
