@@ -5,6 +5,9 @@ using Xunit;
 
 namespace LauncherVI.Tests.InfoHost;
 
+// The launcher's own LauncherVI.Program would otherwise be found first.
+using Program = LauncherVI.InfoHost.Program;
+
 public class InfoHostProtocolTests
 {
     // The line the launcher's LauncherInfoWindowClient writes (its InfoHostMessage, serialised with defaults).
