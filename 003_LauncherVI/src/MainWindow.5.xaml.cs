@@ -366,17 +366,17 @@ public sealed partial class MainWindow
             ConsoleButton,
             UpdateChip
         ]);
-        _mainFocusFrost.Attach(GreetingAvatarButton, plateAdaptive: false);
-        _mainFocusFrost.Attach(RepositoryPicker.FocusTargetButton, plateAdaptive: false);
-        _mainFocusFrost.Attach(SettingsButton, plateAdaptive: false);
-        _mainFocusFrost.Attach(LaunchButton, plateAdaptive: true);
-        _mainFocusFrost.Attach(ForceStopButton, plateAdaptive: false);
-        _mainFocusFrost.Attach(ParamsButton, plateAdaptive: false);
-        _mainFocusFrost.Attach(ConsoleButton, plateAdaptive: false);
-        _mainFocusFrost.Attach(UpdateChip, plateAdaptive: false);
+        _mainFocusFrost.Attach(GreetingAvatarButton, isPrimaryAccent: false);
+        _mainFocusFrost.Attach(RepositoryPicker.FocusTargetButton, isPrimaryAccent: false);
+        _mainFocusFrost.Attach(SettingsButton, isPrimaryAccent: false);
+        _mainFocusFrost.Attach(LaunchButton, isPrimaryAccent: true);
+        _mainFocusFrost.Attach(ForceStopButton, isPrimaryAccent: false);
+        _mainFocusFrost.Attach(ParamsButton, isPrimaryAccent: false);
+        _mainFocusFrost.Attach(ConsoleButton, isPrimaryAccent: false);
+        _mainFocusFrost.Attach(UpdateChip, isPrimaryAccent: false);
         // SettingsRailButton gets the frost effect but is not in _spatialControls, so it never
         // takes part in the geometric search.
-        _mainFocusFrost.Attach(SettingsRailButton, plateAdaptive: false);
+        _mainFocusFrost.Attach(SettingsRailButton, isPrimaryAccent: false);
         Root.PreviewKeyDown += SpatialControl_PreviewKeyDown;
         HookRepositoryKeyboardDiagnostics();
 

@@ -78,29 +78,29 @@ public sealed partial class SettingsPane : UserControl
         // One flag per category, sized from _categories.
         _markerInitialized = new bool[_categories.Length];
         foreach (var button in _categories)
-            _focusFrost.Attach(button, free: false);
+            _focusFrost.Attach(button, isPrimaryAccent: false);
         // Buttons that child controls create and remove are attached and detached as they come and
         // go, so removed buttons are not kept.
-        PluginsControl.FocusButtonCreated += button => _focusFrost.Attach(button, free: false);
+        PluginsControl.FocusButtonCreated += button => _focusFrost.Attach(button, isPrimaryAccent: false);
         PluginsControl.FocusButtonRemoved += button => _focusFrost.Detach(button);
-        WorkshopControl.FocusButtonCreated += button => _focusFrost.Attach(button, free: false);
+        WorkshopControl.FocusButtonCreated += button => _focusFrost.Attach(button, isPrimaryAccent: false);
         WorkshopControl.FocusButtonRemoved += button => _focusFrost.Detach(button);
-        ModsControl.FocusButtonCreated += button => _focusFrost.Attach(button, free: false);
+        ModsControl.FocusButtonCreated += button => _focusFrost.Attach(button, isPrimaryAccent: false);
         ModsControl.FocusButtonRemoved += button => _focusFrost.Detach(button);
-        _focusFrost.Attach(PluginsControl.InstallButtonControl, free: false);
-        _focusFrost.Attach(PluginsControl.OpenFolderButtonControl, free: false);
-        _focusFrost.Attach(BackButton, free: false);
-        _focusFrost.Attach(AccountActionButton, free: false);
-        _focusFrost.Attach(OpenAuthorizationButton, free: true);
-        _focusFrost.Attach(AccountPreferencesSaveButton, free: false);
-        _focusFrost.Attach(PortCheckNowButton, free: false);
-        _focusFrost.Attach(PortUpdateAllButton, free: true);
-        _focusFrost.Attach(WidgetsResetLayoutButton, free: false);
-        _focusFrost.Attach(ThemePackPreviewIntroButton, free: false);
-        _focusFrost.Attach(ThemePackPreviewLoadingButton, free: false);
-        _focusFrost.Attach(ThemePackInstallButton, free: false);
-        _focusFrost.Attach(ThemePackRemoveButton, free: false);
-        _focusFrost.Attach(ThemePackOpenWorkshopButton, free: false);
+        _focusFrost.Attach(PluginsControl.InstallButtonControl, isPrimaryAccent: false);
+        _focusFrost.Attach(PluginsControl.OpenFolderButtonControl, isPrimaryAccent: false);
+        _focusFrost.Attach(BackButton, isPrimaryAccent: false);
+        _focusFrost.Attach(AccountActionButton, isPrimaryAccent: false);
+        _focusFrost.Attach(OpenAuthorizationButton, isPrimaryAccent: true);
+        _focusFrost.Attach(AccountPreferencesSaveButton, isPrimaryAccent: false);
+        _focusFrost.Attach(PortCheckNowButton, isPrimaryAccent: false);
+        _focusFrost.Attach(PortUpdateAllButton, isPrimaryAccent: true);
+        _focusFrost.Attach(WidgetsResetLayoutButton, isPrimaryAccent: false);
+        _focusFrost.Attach(ThemePackPreviewIntroButton, isPrimaryAccent: false);
+        _focusFrost.Attach(ThemePackPreviewLoadingButton, isPrimaryAccent: false);
+        _focusFrost.Attach(ThemePackInstallButton, isPrimaryAccent: false);
+        _focusFrost.Attach(ThemePackRemoveButton, isPrimaryAccent: false);
+        _focusFrost.Attach(ThemePackOpenWorkshopButton, isPrimaryAccent: false);
         _appearanceFields = new Control[]
         {
             ThemeColorComboBox, ThemeComboBox, WindowStyleComboBox, MotionEffectsComboBox, MaterialComboBox, ThemeKeySoundComboBox,
