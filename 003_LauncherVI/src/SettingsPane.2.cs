@@ -406,7 +406,7 @@ namespace LauncherVI
             // reopened first.
             if (_selectedIndex < 0)
             {
-                DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Normal, () => ApplyOpenContent(generation));
+                DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, () => ApplyOpenContent(generation));
             }
         }
         private void ApplyOpenContent(int generation)

@@ -106,7 +106,7 @@ public sealed partial class SettingsPane : UserControl
             ShowAboutPeopleState(_text("aboutPeopleLoading"));
             // Continuations stay on the UI thread because everything after this await touches the
             // visual tree.
-            var (catalog, _) = await LauncherContributors.LoadAsync(LauncherHttpAccess.Client).ConfigureAwait(true);
+            var (catalog, _) = await LauncherContributors.LoadAsync(LauncherHttpAccess.Client, System.Threading.CancellationToken.None).ConfigureAwait(true);
             // Clearing here removes the loading text before the sections are added.
             AboutPeopleHost.Children.Clear();
             if (catalog.Count == 0)
@@ -203,12 +203,12 @@ public sealed partial class SettingsPane : UserControl
 
     private static async Task<PersonPicture> AvatarAsync(LauncherContributor person, double size)
     {
-        // 无图或下载失败时得到空串，留空头像。
+        // 无图或下载失败时得到 null，留空头像。
         var picture = new PersonPicture { Width = size, Height = size, DisplayName = person.DisplayName };
-        var path = await LauncherContributors.AvatarPathAsync(LauncherHttpAccess.Client, person).ConfigureAwait(true);
+        var path = await LauncherContributors.AvatarPathAsync(LauncherHttpAccess.Client, person, System.Threading.CancellationToken.None).ConfigureAwait(true);
         // With an empty path, no picture is set and PersonPicture falls back to what it derives
         // from DisplayName.
-        if (path.Length > 0)
+        if (path?.Length > 0)
         {
             try
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using LauncherVI.NativeMethods;
 using Microsoft.UI;
 using Microsoft.UI.Input;
 using LauncherVI.Plugins;

@@ -11,7 +11,6 @@ using System;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using LauncherVI.Plugins;
-using LauncherVI.Plugins.Hosting;
 using LauncherVI.Updates;
 using SysDebug = System.Diagnostics.Debug;
 using Windows.ApplicationModel.DataTransfer;
@@ -25,7 +24,7 @@ namespace LauncherVI;
 
 public sealed partial class SettingsPane : UserControl
 {
-    private static void TintSelectionButton(string key, Color color, ref ResourceDictionary detail)
+    private static void TintDetailResource(ResourceDictionary detail, string key, Color color)
     {
         // Only a SolidColorBrush entry is recoloured, in place, so every element holding that
         // brush changes. Other values are left alone, and an equal colour skips the write.

@@ -230,7 +230,7 @@ public sealed partial class SettingsPane : UserControl
         }
     }
 
-    private void OpenCategoryPage(int index, bool focusDetail = false)
+    private void OpenCategoryPage(int index, bool focusDetail = false, bool animate = true)
     {
         if (!_isOpen || _isClosing || index < 0 || index >= _categories.Length)
             return;
@@ -257,7 +257,7 @@ public sealed partial class SettingsPane : UserControl
         AutomationProperties.SetName(BackButton, _text("back"));
         // Slides with -1 when moving to an earlier category, otherwise with 1.
         AnimatePageTransition(true, previousDetailVisible,
-            previousCategory >= 0 && index < previousCategory ? -1 : 1);
+            previousCategory >= 0 && index < previousCategory ? -1 : 1, animate);
     }
 
     /// <summary>

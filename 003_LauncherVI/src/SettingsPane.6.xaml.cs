@@ -1,4 +1,3 @@
-using LauncherVI.PluginApi;
 using LauncherVI.Updates;
 using Microsoft.UI;
 using Microsoft.UI.Composition;
@@ -57,7 +56,7 @@ namespace LauncherVI;
 
 public sealed partial class SettingsPane : UserControl
 {
-    private void AnimatePageTransition(bool show, bool switchingTab = false, int direction = 1)
+    private void AnimatePageTransition(bool show, bool switchingTab = false, int direction = 1, bool animate = true)
     {
         // Each call takes a new generation number. The batch completion and CompletePageTransition
         // both compare against it, so an interrupted transition can neither collapse the pane nor
@@ -73,9 +72,9 @@ public sealed partial class SettingsPane : UserControl
 
         Visual detailVisual = ElementCompositionPreview.GetElementVisual(DetailPane);
         Visual contentVisual = ElementCompositionPreview.GetElementVisual(ContentArea);
-        // With reduced motion, the transition completes at once under the same generation, so the
-        // same completion path runs.
-        if (_reduceMotion)
+        // With reduced motion, or when asked not to animate, the transition completes at once under
+        // the same generation, so the same completion path runs.
+        if (_reduceMotion || !animate)
         {
             ResetDetailComposition();
             CompletePageTransition(show, generation);

@@ -15,9 +15,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Windows.System;
 using Windows.UI.Text;
-using PaneBrushes = LauncherVI.LauncherPaneBrushes;
-using PaneBrushResources = LauncherVI.LauncherPaneBrushResources;
-using PaneColors = LauncherVI.LauncherPaneColors;
 namespace LauncherVI
 {
     public sealed partial class SettingsPane : UserControl
@@ -248,6 +245,20 @@ namespace LauncherVI
             storyboard.Begin();
         }
 
+        private static void Animate(Storyboard storyboard, DependencyObject target, string property, double from, double to, int durationMs)
+        {
+            DoubleAnimation animation = new()
+            {
+                From = from,
+                To = to,
+                Duration = new Duration(TimeSpan.FromMilliseconds(durationMs)),
+                EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+            };
+            Storyboard.SetTarget(animation, target);
+            Storyboard.SetTargetProperty(animation, property);
+            storyboard.Children.Add(animation);
+        }
+
         private void CompleteAnimation(bool opening, int generation)
         {
             // Completions from a superseded open or close are dropped.
@@ -265,7 +276,7 @@ namespace LauncherVI
                     return;
                 }
                 // 先完成滑入动画，再加载打开后的内容。
-                DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Normal, () =>
+                DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, () =>
                 {
                     // A close may have started before this deferred work runs.
                     if (generation != _animationGeneration || !_isOpen || _isClosing) return;

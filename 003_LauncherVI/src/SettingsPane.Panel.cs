@@ -1,9 +1,4 @@
-using LauncherVI.PluginApi;
-using LauncherVI.Services;
 using LauncherVI.Updates;
-using LauncherVI.Updates.Packaging;
-using LauncherVI.Updates.AppMetadata;
-using LauncherVI.Updates.Preview;
 using Microsoft.UI;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Composition.SystemBackdrops;
@@ -19,7 +14,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Microsoft.UI.Xaml.Media.Effects;
 using Microsoft.UI.Xaml.Shapes;
 using System;
 using System.Collections.Generic;

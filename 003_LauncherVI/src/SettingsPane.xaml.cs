@@ -1,5 +1,4 @@
 using LauncherVI.Plugins;
-using LauncherVI.PluginApi;
 using LauncherVI.Updates;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Controls;
@@ -100,7 +99,7 @@ public sealed partial class SettingsPane : UserControl
     /// Readonly and non-nullable, so the constructor must create it.
     /// </summary>
     private readonly DispatcherQueueTimer _sliderRepeatTimer;
-    private LauncherDanmakuStyle _accountDanmakuStyle = LauncherDanmakuStyle.Rainbow;
+    private LauncherDanmakuStyle? _accountDanmakuStyle;
     private bool _updatingStarScoutToggle;
     private (LauncherAppearanceSettings Settings, LauncherPalette Palette, LauncherText Text, bool RepaintWindow, bool Repaint, LauncherDanmakuStyle DanmakuStyle)? _pendingAppearance;
     private bool _appearanceFlushQueued;
