@@ -52,7 +52,7 @@ public sealed partial class SettingsPane : UserControl
             "</Border>" +
             "</DataTemplate>");
 
-    private sealed record ThemePackOption(string Id, string Label);
+    public sealed record ThemePackOption(string Id, string Label);
 
-    private sealed record ThemeSoundOption(string Id, string Label);
+    public sealed record ThemeSoundOption(string Id, string Label);
 }

@@ -142,6 +142,10 @@ public sealed partial class SettingsPane : UserControl
         // UI scale input is limited to 75 through 125.
         UiScaleNumberBox.Minimum = 75;
         UiScaleNumberBox.Maximum = 125;
+        // The record-bound combo boxes show each option's Label; SelectedValuePath="Id" in the markup selects by Id.
+        var optionTemplate = CreatePreferenceOptionTemplate();
+        foreach (var combo in new[] { ThemeColorComboBox, AccountLauncherAccentComboBox, AccountColorComboBox, AccountTitleModeComboBox, ActiveThemePackComboBox, ThemeKeySoundComboBox })
+            combo.ItemTemplate = optionTemplate;
         AboutVersionValue.Text = LauncherBuildInfo.DisplayVersion;
     }
 
@@ -268,9 +272,11 @@ public sealed partial class SettingsPane : UserControl
 
     private void ApplyMotionEffects(AppearanceMotionEffects effects, bool highContrast)
     {
-        ApplyPaneTint(Backdrop, BackdropAcrylic, _backdropSpeedTint, full: false, highContrast);
-        ApplyPaneTint(DetailPane, DetailPaneAcrylic, _detailSpeedTint, full: true, opaque: true);
-        ApplyPaneTint(NavigationSurface, PaneAcrylic, _navigationSpeedTint, full: true, opaque: true);
+        // Speed swaps the acrylic for a tint derived from it, as the focus plates do.
+        var full = effects != AppearanceMotionEffects.Speed;
+        ApplyPaneTint(Backdrop, BackdropAcrylic, _backdropSpeedTint, full, opaque: highContrast);
+        ApplyPaneTint(DetailPane, DetailPaneAcrylic, _detailSpeedTint, full, opaque: true);
+        ApplyPaneTint(NavigationSurface, PaneAcrylic, _navigationSpeedTint, full, opaque: true);
     }
 
     /// <summary>
