@@ -175,9 +175,9 @@ public sealed partial class SettingsPane
     {
         if (!_isOpen || _isClosing) return;
         UpdateSelectionVisuals();
-        // With no page open, focus goes back to the last visited category. Otherwise it goes to
-        // the page's first stop, or the back button when the page has none.
-        if (_selectedIndex < 0) { _categories[_lastCategoryIndex].Focus(FocusState.Programmatic); return; }
+        // With no page open, focus goes back to the last visited category (the first one before any
+        // visit). Otherwise it goes to the page's first stop, or the back button when the page has none.
+        if (_selectedIndex < 0) { _categories[Math.Max(0, _lastCategoryIndex)].Focus(FocusState.Programmatic); return; }
         var first = FirstCategoryFocusStop(_selectedIndex);
         if (first is { } control) FocusControl(control);
         else BackButton.Focus(FocusState.Programmatic);

@@ -437,7 +437,7 @@ public sealed partial class SettingsPane : UserControl
         UpdateThemePackControls();
     }
 
-    internal void SetThemePackStatus(string message, bool error = false)
+    internal void SetThemePackStatus(string message, bool isError = false)
     {
         // Stops any fade still running from an earlier message before this one starts its own.
         _themePackStatusStoryboard?.Stop();
@@ -446,7 +446,7 @@ public sealed partial class SettingsPane : UserControl
         ThemePackStatus.Text = message;
         // The error red is used only outside high contrast and only if the colour parses.
         // Otherwise the accent brush is used.
-        if (error && !_highContrast && LauncherPalette.TryParseColor("#B42318", out var color))
+        if (isError && !_highContrast && LauncherPalette.TryParseColor("#B42318", out var color))
         {
             ThemePackStatus.Foreground = Brush(color);
         }

@@ -46,10 +46,6 @@ public sealed partial class SettingsPane : UserControl
     private readonly Control[] _generalAppearanceFields;
     private readonly Border[] _generalAppearanceCards;
     private Control? _returnFocus;
-    /// <summary>
-    /// The XAML binds to this field by name through x:Bind on the danmaku style label, so renaming
-    /// or hiding it breaks the generated markup code.
-    /// </summary>
     private LauncherText _launcherText = LauncherLanguageProvider.Current;
     private bool _reduceMotion;
     private bool _highContrast;
@@ -64,7 +60,7 @@ public sealed partial class SettingsPane : UserControl
     private int _animationGeneration;
     private Func<string, string>? _categoryTextSource;
     /// <summary>
-    /// -1 lies outside every category button Tag (0 to 13), so it never matches a real category.
+    /// -1 lies outside every index of _categories, so it never matches a real category.
     /// </summary>
     private int _lastCategoryIndex = -1;
     private readonly bool[] _markerInitialized;
