@@ -1,9 +1,4 @@
-using LauncherVI.PluginApi;
-using LauncherVI.Services;
 using LauncherVI.Updates;
-using LauncherVI.Updates.Packaging;
-using LauncherVI.Updates.AppMetadata;
-using LauncherVI.Updates.Preview;
 using Microsoft.UI;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Composition.SystemBackdrops;
@@ -19,7 +14,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Microsoft.UI.Xaml.Media.Effects;
 using Microsoft.UI.Xaml.Shapes;
 using System;
 using System.Collections.Generic;
@@ -181,9 +175,9 @@ public sealed partial class SettingsPane
     {
         if (!_isOpen || _isClosing) return;
         UpdateSelectionVisuals();
-        // With no page open, focus goes back to the last visited category. Otherwise it goes to
-        // the page's first stop, or the back button when the page has none.
-        if (_selectedIndex < 0) { _categories[_lastCategoryIndex].Focus(FocusState.Programmatic); return; }
+        // With no page open, focus goes back to the last visited category (the first one before any
+        // visit). Otherwise it goes to the page's first stop, or the back button when the page has none.
+        if (_selectedIndex < 0) { _categories[Math.Max(0, _lastCategoryIndex)].Focus(FocusState.Programmatic); return; }
         var first = FirstCategoryFocusStop(_selectedIndex);
         if (first is { } control) FocusControl(control);
         else BackButton.Focus(FocusState.Programmatic);
