@@ -8,7 +8,7 @@ using Windows.Storage.Pickers;
 
 namespace LauncherVI;
 
-public sealed partial class GameDirectoryPane
+public sealed partial class GameDirectoryPane : UserControl
 {
     private Func<string, string> _loc = key => key;
     private Storyboard? _entranceStoryboard;

@@ -10,6 +10,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Windows.System;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 using Windows.UI.Core;
 using LauncherVI.Engine;
 
@@ -520,7 +521,7 @@ public sealed partial class LaunchParamsFlyoutPane : UserControl
     private void UpdateAdvisoryHints()
     {
         var dlssTag = (DlssSelector.SelectedItem as ComboBoxItem)?.Tag as string;
-        string? dlssKey = LauncherGpuInventory.DlssAdvisoryKey(dlssTag, inventory: null);
+        string? dlssKey = LauncherGpuInventory.DlssAdvisoryKey(dlssTag, adapters: null);
         // DLSS counts as selected unless the tag is empty or "off", compared ignoring case.
         var dlssSelected = !string.IsNullOrEmpty(dlssTag)
             && !string.Equals(dlssTag, "off", StringComparison.OrdinalIgnoreCase);
@@ -535,7 +536,7 @@ public sealed partial class LaunchParamsFlyoutPane : UserControl
         DlssHint.Visibility = dlssText.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
 
         var fgTag = (FgTypeSelector.SelectedItem as ComboBoxItem)?.Tag as string;
-        string? fgKey = LauncherGpuInventory.FgTypeAdvisoryKey(fgTag, inventory: null);
+        string? fgKey = LauncherGpuInventory.FgTypeAdvisoryKey(fgTag, adapters: null);
         // When the type has no extra id, an empty id is passed and it is marked as not selected.
         var extra = LauncherLaunch.ExtraIdForFramegenType(fgTag);
 

@@ -16,10 +16,10 @@ using Windows.ApplicationModel.DataTransfer;
 using Microsoft.UI.Text;
 using Windows.Foundation;
 using Windows.System;
-using Com = LauncherVI.Engine.LauncherRuntime;
 using LauncherVI.Engine;
 using Launcher = LauncherVI.Engine.LauncherRuntime;
 using WUI = Windows.UI;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace LauncherVI;
 
@@ -657,7 +657,7 @@ public sealed partial class LauncherConsolePane : UserControl
     }
 
     private void UpdateCancelState() =>
-        CancelAllButton.Visibility = Com.Jobs.Active().Count > 1 ? Visibility.Visible : Visibility.Collapsed;
+        CancelAllButton.Visibility = Launcher.Jobs.Active().Count > 1 ? Visibility.Visible : Visibility.Collapsed;
 
     /// <summary>尾随追加（PCL2 <c>LaunchLogFrame._PumpLog</c> + <c>FileEncoding.ReadTailLines</c>）：只续读新字节，
     /// 按换行切行，残行留给下一拍；文件被替换／缩小则整体刷新。</summary>
@@ -783,7 +783,7 @@ public sealed partial class LauncherConsolePane : UserControl
 
     private void CancelAllButton_Click(object sender, RoutedEventArgs args)
     {
-        Com.Jobs.CancelAll();
+        Launcher.Jobs.CancelAll();
         UpdateCancelState();
     }
 
@@ -870,9 +870,9 @@ public sealed partial class LauncherConsolePane : UserControl
     {
         // Returning early when nothing changed avoids a settings save on repeated or echoed check
         // events.
-        if (Com.Settings.Ui.LogMode == enabled) return;
-        Com.Settings.Ui.LogMode = enabled;
-        Com.Save();
+        if (Launcher.Settings.Ui.LogMode == enabled) return;
+        Launcher.Settings.Ui.LogMode = enabled;
+        Launcher.Save();
     }
 
     private enum HintState

@@ -433,7 +433,7 @@ public sealed partial class LauncherRepositoryPane : UserControl
             ShowSavesNotice("savesImportWorking");
             // ConfigureAwait(true) keeps the continuation on the UI thread, which the notice and
             // RefreshSaves below require.
-            SaveOperationResult result = await LauncherSaves.ImportArchiveAsync(LauncherRuntime.Settings, archive, SavesDirNow()).ConfigureAwait(true);
+            SaveOperationResult result = await LauncherSaves.ImportArchiveAsync(LauncherRuntime.Settings, archive, SavesDirNow(), ReportSavesProgress, CancellationToken.None).ConfigureAwait(true);
             if (result.Ok && result.Slots.Count > 0)
             {
                 // 导入成功后记下导入到的目录和槽位。
@@ -505,7 +505,7 @@ public sealed partial class LauncherRepositoryPane : UserControl
             _savesBusy = true;
             // Falls back to the current repo's folder when the selection carries no root.
             string sourceDir = _selectedSaveRoot.Length > 0 ? _selectedSaveRoot : SavesDirNow();
-            SaveOperationResult result = LauncherSaves.Export(LauncherRuntime.Settings, sourceDir, file.Path, _selectedSaveId);
+            SaveOperationResult result = LauncherSaves.Export(LauncherRuntime.Settings, sourceDir, file.Path, [_selectedSaveId]);
             ShowSavesNoticeText(result.Ok ? string.Format(Get("savesExportDone"), result.Imported) : result.Error ?? string.Empty);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or System.Runtime.InteropServices.COMException)
@@ -515,6 +515,9 @@ public sealed partial class LauncherRepositoryPane : UserControl
         }
         finally { _savesBusy = false; }
     }
+
+    /// <summary>Progress messages can come from a worker thread once extraction has started, so they are queued to the UI.</summary>
+    private void ReportSavesProgress(string message) => DispatcherQueue.TryEnqueue(() => ShowSavesNoticeText(message));
 
     private async Task RestoreSavesAsync()
     {
@@ -527,7 +530,7 @@ public sealed partial class LauncherRepositoryPane : UserControl
             if (archive is null) return;
             _savesBusy = true;
             ShowSavesNotice("savesRestoreWorking");
-            SaveOperationResult result = await LauncherSaves.RestoreBackupAsync(settings, archive, SavesDirNow()).ConfigureAwait(true);
+            SaveOperationResult result = await LauncherSaves.RestoreBackupAsync(settings, archive, SavesDirNow(), ReportSavesProgress, CancellationToken.None).ConfigureAwait(true);
             ShowSavesNoticeText(result.Ok ? string.Format(Get("savesRestoreDone"), result.Imported) : result.Error ?? string.Empty);
             RefreshSaves();
         }

@@ -11,6 +11,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 using System;
 using System.Text;
 using Windows.System;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 
 namespace LauncherVI
 {

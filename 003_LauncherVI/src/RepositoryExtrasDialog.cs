@@ -167,7 +167,7 @@ internal static class RepositoryExtrasDialog
         LauncherCornerStyle.Sweep(host, theme.Rounded);
 
         ContentDialog dialog = LauncherDialog.Create(root, theme, text.Get("extraBatchTitle"), host,
-            FormatDownloadButton(text, items.Count), primaryEnabled: null,
+            FormatDownloadButton(text, items.Count),
             closeButtonText: text.Get("extraDownloadSkip"),
             defaultButton: ContentDialogButton.Primary);
         // Raises the dialog's width cap to 620 so the cards and size column have room.

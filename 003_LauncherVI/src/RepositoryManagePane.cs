@@ -17,6 +17,8 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Windows.System;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
+using DispatcherQueueHandler = Microsoft.UI.Dispatching.DispatcherQueueHandler;
 using Windows.UI;
 using Button = Microsoft.UI.Xaml.Controls.Button;
 using CheckBox = Microsoft.UI.Xaml.Controls.CheckBox;
@@ -899,23 +901,27 @@ public sealed partial class RepositoryManagePane : UserControl
         // Shader caches are deleted only when some were found and the box is ticked. With no cache
         // folders, the checkbox state is ignored.
         bool deleteFiles = repository.ShaderDirectories.Count > 0 && DeleteShadersCheckBox.IsChecked == true;
-        var dialog = LauncherDialogs.Confirm(
-            this,
+        var dialog = LauncherDialog.Create(
+            XamlRoot,
+            DialogTheme(),
             _loc("repoManageConfirmTitle"),
-            DescribeRemoval(repository, deleteFiles),
+            LauncherDialog.Scroll(LauncherDialog.Text(DescribeRemoval(repository, deleteFiles), DialogTheme())),
             _loc("repoManageUninstall"),
-            defaultToPrimary: false,
-            theme: DialogTheme());
+            closeButtonText: _loc("cancel"),
+            defaultButton: ContentDialogButton.Close);
         // The confirmation runs before _busy is set. Dismissing it leaves every setting and
         // control as it was.
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
 
         LauncherSettings settings = LauncherRuntime.Settings;
         RepositoryRemovalPlan plan = LauncherRepositoryRemoval.Plan(
-            settings,
             repository.Repo,
-            repository.Versions.Select(version => version.Version),
-            deleteFiles);
+            repository.Versions.SelectMany(version => version.Directories).Append(repository.PrimaryDirectory),
+            repository.ShaderDirectories,
+            deleteFiles,
+            deleteFiles,
+            LauncherPaths.DataDir,
+            settings.GameDir);
         _busy = true;
         SetRemovalBusyUi(true, repository.Title, deleteFiles);
         // Progress is reported on the worker thread. Each report is queued onto the UI thread, and
@@ -943,11 +949,13 @@ public sealed partial class RepositoryManagePane : UserControl
         {
             _busy = false;
             SetRemovalBusyUi(false);
-            Notice(string.Format(CultureInfo.CurrentCulture, _loc("repoManageUninstallFailed"), outcome.Reason));
+            Notice(string.Format(CultureInfo.CurrentCulture, _loc("repoManageUninstallFailed"), outcome.Error));
             Reload(false);
             return;
         }
 
+        // Unregistered before the versions are cleared below, which ForgetRepository walks.
+        ForgetRepository(repository);
         // Reload(false) does not rescan, and it seeds the new entry from this object. Clearing
         // versions and sizes here is therefore what makes the row show zero afterwards.
         repository.Versions.Clear();
