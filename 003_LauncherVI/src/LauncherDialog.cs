@@ -59,6 +59,9 @@ internal static class LauncherDialog
         return dialog;
     }
 
+    /// <summary>Enables the primary button only while the dialog's input is valid.</summary>
+    internal static void SetValidation(ContentDialog dialog, bool valid) => dialog.IsPrimaryButtonEnabled = valid;
+
     /// <summary>
     /// With horizontal scrolling disabled, the content is measured at the dialog width, so wrapped
     /// text wraps instead of running sideways.

@@ -449,6 +449,8 @@ public sealed partial class LauncherRepositoryPane : UserControl
         _focusStops.Add(row.VersionBox);
         _focusStops.Add(row.BuildBox);
         _focusStops.Add(row.InstallButton);
+        // A repo deployed on this machine also gets the remove button for its local port.
+        if (LauncherRuntime.Catalog.Find(repository.Repo) is { Installed: true } project) AddUninstallButton(row, project);
         LauncherCornerStyle.Sweep(row.Card);
         return row;
     }
