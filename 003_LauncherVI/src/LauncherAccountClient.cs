@@ -268,6 +268,26 @@ internal static class LauncherAccountClient
         }
     }
 
+    /// <summary>
+    /// Opens the personal centre in the browser: with a one-time browser ticket while signed in,
+    /// else the plain profile page of the descriptor's site.
+    /// </summary>
+    internal static async Task<bool> OpenAccountPageAsync(AccountPersonalCenterDescriptor descriptor)
+    {
+        ArgumentNullException.ThrowIfNull(descriptor);
+        // Resumes on the caller's (UI) thread, where the browser launch is made.
+        var uri = await GetPersonalCenterUriAsync(LauncherLanguageProvider.Current.Language, CancellationToken.None);
+        return await OpenAuthorizationPageAsync(uri);
+    }
+
+    /// <summary>Sign-out: revokes the token on the server, then forgets it and the stored session.</summary>
+    internal static async Task SignOutAsync()
+    {
+        await RevokeAsync().ConfigureAwait(false);
+        SetToken(null, null);
+        LauncherAccountSession.Clear();
+    }
+
     private static HttpRequestMessage AuthorizedRequest(HttpMethod method, string path)
     {
         var token = Volatile.Read(ref _accessToken) ?? throw new LauncherAuthorizationUnavailableException();
@@ -488,7 +508,7 @@ $"""<div class="status" aria-hidden="true">{icon}</div><h1>{message}</h1>{action
     private static string Base64Url(byte[] bytes) =>
         Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    internal static LauncherStoredSession LoadStoredSession() => LauncherAccountSession.Load();
+    internal static LauncherStoredSession? LoadStoredSession() => LauncherAccountSession.Load();
 
     internal static void ResumeStoredToken(LauncherStoredSession stored) =>
         SetToken(stored.Token, stored.ExpiresAt);
@@ -497,7 +517,7 @@ $"""<div class="status" aria-hidden="true">{icon}</div><h1>{message}</h1>{action
         LauncherAccount profile, CancellationToken cancellation)
     {
         var outcome = await RenewWithOutcomeAsync(profile, cancellation).ConfigureAwait(false);
-        return outcome == LauncherRenewalOutcome.Renewed;
+        return outcome == LauncherRenewalOutcome.Success;
     }
 
     internal static async Task<LauncherRenewalOutcome> RenewWithOutcomeAsync(
@@ -533,7 +553,13 @@ $"""<div class="status" aria-hidden="true">{icon}</div><h1>{message}</h1>{action
             SetToken(result.AccessToken, nextExpiry);
             LauncherAccountSession.Save(
                 result.AccessToken, profile, nextExpiry);
-            return LauncherRenewalOutcome.Renewed;
+            return LauncherRenewalOutcome.Success;
+        }
+        catch (HttpRequestException rejected) when (rejected.StatusCode == HttpStatusCode.Unauthorized)
+        {
+            // The server no longer accepts this token, so only a new sign-in helps.
+            LauncherLog.Write("account", "快速续期被拒绝 status=401");
+            return LauncherRenewalOutcome.Rejected;
         }
         catch (Exception exception) when (
             exception is HttpRequestException or IOException or OperationCanceledException or
@@ -548,7 +574,7 @@ $"""<div class="status" aria-hidden="true">{icon}</div><h1>{message}</h1>{action
     }
 
     internal static void ForgetToken(
-        LauncherAccount profile, bool writeSession = true, string? reason = null)
+        LauncherAccount profile, bool preserveProfile = true, string? reason = null)
     {
         string? held;
         // Reading and clearing under one lock keeps a concurrent SetToken from landing in between.
@@ -560,7 +586,7 @@ $"""<div class="status" aria-hidden="true">{icon}</div><h1>{message}</h1>{action
         }
         // The profile is kept on disk with a null token, so the account still shows while signed
         // out.
-        if (writeSession) LauncherAccountSession.Save(null, profile, null, reason);
+        if (preserveProfile) LauncherAccountSession.Save(null, profile, null, reason);
         // This catch-all log must never carry a token or the signed-in identity.
         var message = reason is "rejected" or "expired"
             ? "上次登录令牌已失效，已保留账号资料，请重新授权登录"

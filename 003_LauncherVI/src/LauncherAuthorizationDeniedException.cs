@@ -5,7 +5,7 @@ namespace LauncherVI;
 /// <summary>
 /// Carries no message; the exception type alone signals this failure.
 /// </summary>
-internal sealed class LauncherAuthorizationDeniedException : Exception
+internal sealed class LauncherAuthorizationDeniedException : LauncherAuthorizationException
 {
     public LauncherAuthorizationDeniedException() : base()
     {

@@ -5,7 +5,7 @@ namespace LauncherVI;
 /// <summary>
 /// Carries no message; the exception type alone signals this failure.
 /// </summary>
-internal sealed class LauncherAuthorizationFailedException : Exception
+internal sealed class LauncherAuthorizationFailedException : LauncherAuthorizationException
 {
     public LauncherAuthorizationFailedException() : base()
     {
