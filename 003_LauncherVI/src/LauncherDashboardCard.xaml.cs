@@ -9,7 +9,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 
 namespace LauncherVI;
 
-public sealed partial class LauncherDashboardCard
+public sealed partial class LauncherDashboardCard : Microsoft.UI.Xaml.Controls.UserControl
 {
     private readonly TranslateTransform _translation = new();
     private Storyboard? _activeStoryboard;
@@ -133,7 +133,8 @@ public sealed partial class LauncherDashboardCard
         // A negative count is stored as 0, which disables wheel paging.
         _archiveItemCount = Math.Max(0, archiveItemCount);
         _openUrl = string.IsNullOrWhiteSpace(openUrl) ? null : openUrl;
-        CardSurface.Tag = _openUrl;
+        // The card itself carries the address too, which is what its OpenRequested handler reads.
+        CardSurface.Tag = Tag = _openUrl;
         var clickable = _openUrl is not null;
         // Handlers are attached once and never removed. If _openUrl later becomes null, they stay
         // wired and return early.

@@ -11,12 +11,17 @@ namespace LauncherVI;
 /// <summary>无账号发行版的本机匿名遥测上报客户端（GIT-05）。</summary>
 internal static class LauncherTelemetryClient
 {
-    private const string InstallEndpoint = "https://telemetry.example/api/launcher/telemetry/install";
-    private const string RepoDeployEndpoint = "https://telemetry.example/api/launcher/telemetry/repo-deploy";
-    private const string HardwareEndpoint = "https://telemetry.example/api/launcher/telemetry/hardware";
-    private const string BenchmarkEndpoint = "https://telemetry.example/api/launcher/telemetry/benchmark";
-    private const string ConsentEndpoint = "https://telemetry.example/api/launcher/telemetry/consent";
-    private const string StatsSummaryEndpoint = "https://telemetry.example/api/stats/summary";
+    // LAUNCHER_TELEMETRY_ORIGIN may point these at a loopback development server, like the other
+    // launcher services.
+    private static string InstallEndpoint => Endpoint("/api/launcher/telemetry/install");
+    private static string RepoDeployEndpoint => Endpoint("/api/launcher/telemetry/repo-deploy");
+    private static string HardwareEndpoint => Endpoint("/api/launcher/telemetry/hardware");
+    private static string BenchmarkEndpoint => Endpoint("/api/launcher/telemetry/benchmark");
+    private static string ConsentEndpoint => Endpoint("/api/launcher/telemetry/consent");
+    private static string StatsSummaryEndpoint => Endpoint("/api/stats/summary");
+
+    private static string Endpoint(string path) =>
+        new Uri(LauncherData.ServiceOrigin("LAUNCHER_TELEMETRY_ORIGIN", "https://telemetry.example"), path).AbsoluteUri;
     /// <summary>
     /// Every machine hash is derived from this prefix, so changing it gives every machine a new
     /// hash.

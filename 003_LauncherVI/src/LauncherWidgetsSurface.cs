@@ -510,7 +510,7 @@ internal sealed class LauncherWidgetsSurface : Grid
     }
 
     /// <summary>绘制一个迷你皇冠图形。</summary>
-    private Path CreateCrownIcon()
+    private Microsoft.UI.Xaml.Shapes.Path CreateCrownIcon()
     {
         var figure = new PathFigure
         {
@@ -528,7 +528,7 @@ internal sealed class LauncherWidgetsSurface : Grid
         var geom = new PathGeometry();
         geom.Figures.Add(figure);
 
-        return new Path
+        return new Microsoft.UI.Xaml.Shapes.Path
         {
             Width = 14,
             Height = 12,

@@ -601,15 +601,15 @@ internal static partial class PortWatchParser
         result.MatchedGpu = samples.Gpus[gpuIdx];
 
         // Points whose index matches no GPU are never selected here.
-        var row = sampleBuild.Points.Where(p => p.GpuIdx == gpuIdx).ToList();
+        var row = sampleBuild.Points.Where(p => p.Gpu == gpuIdx).ToList();
         if (row.Count == 0)
         {
             return result;
         }
 
-        result.MedianFps = Math.Round(Median(row.Select(p => p.AvgFps)), 1);
+        result.MedianFps = Math.Round(Median(row.Select(p => p.Fps)), 1);
         // Only positive 1% lows count, so this median may rest on fewer points than SampleCount.
-        var low1 = row.Where(p => p.Low1Fps is > 0).Select(p => p.Low1Fps!.Value).ToList();
+        var low1 = row.Where(p => p.Low1 is > 0).Select(p => p.Low1!.Value).ToList();
         if (low1.Count > 0)
         {
             result.MedianLow1 = Math.Round(Median(low1), 1);
