@@ -165,7 +165,7 @@ internal sealed class LauncherBenchmarkCollector : IDisposable
     {
         try
         {
-            using var key = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", writable: false);
+            using var key = Registry.LocalMachine?.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", writable: false);
             return key?.GetValue("ProcessorNameString") as string;
         }
         catch (Exception error) when (error is System.Security.SecurityException or UnauthorizedAccessException or IOException or PlatformNotSupportedException)
