@@ -22,6 +22,8 @@ using Windows.Media.Core;
 using Windows.Media.Playback;
 using Windows.System;
 using Windows.UI;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 public sealed partial class LauncherThemePlayback : UserControl
 {
@@ -395,6 +397,98 @@ public sealed partial class LauncherThemePlayback : UserControl
 		_renderClock.Tick -= RenderClock_Tick;
 		_renderClock.Dispose();
 		_windowRoot = null;
+	}
+
+	/// <summary>
+	/// Plays the pack's launcher intro (layered scene, video or frames) and returns when it ends,
+	/// is skipped, fails, or the intro watchdog expires. The surface is closed before returning.
+	/// </summary>
+	internal async Task PlayLauncherIntroAsync(
+		LauncherThemePack pack,
+		Func<string, string> text,
+		bool reduceMotion)
+	{
+		if (BeginPlayback(pack, text, isIntro: true, reduceMotion) is not { } run) return;
+		try
+		{
+			if (!await StartRunAsync(run, pack)) return;
+			await run.Finished.Task.WaitAsync(IntroWatchdog, run.Token);
+		}
+		catch (Exception error) when (IsPlaybackError(error) || error is OperationCanceledException)
+		{
+			if (error is not OperationCanceledException)
+				ThemeLog($"开场播放结束于异常：{error.GetType().Name}: {error.Message}");
+		}
+		finally
+		{
+			await ClosePlaybackAsync(run);
+		}
+	}
+
+	/// <summary>
+	/// Opens the full-screen game-loading screen and returns once its first frame is up (true). It
+	/// stays open until <see cref="HideAsync"/> or a return request. False when nothing could be
+	/// shown; the surface is then closed again.
+	/// </summary>
+	internal async Task<bool> ShowGameLaunchAsync(
+		LauncherThemePack theme,
+		Func<string, string> text,
+		bool reduceMotion,
+		int statusBarScalePercent)
+	{
+		SetLoadingScale(statusBarScalePercent);
+		if (BeginPlayback(theme, text, isIntro: false, reduceMotion) is not { } run) return false;
+		try
+		{
+			if (!await StartRunAsync(run, theme)) return false;
+			await run.FirstFrame.Task.WaitAsync(WebStartupTimeout, run.Token);
+			return true;
+		}
+		catch (OperationCanceledException)
+		{
+			// Closed by a return request after it was shown.
+			return run.IsPresented;
+		}
+		catch (Exception error) when (IsPlaybackError(error))
+		{
+			ThemeLog($"加载画面启动失败：{error.GetType().Name}: {error.Message}");
+			await ClosePlaybackAsync(run);
+			return false;
+		}
+	}
+
+	/// <summary>
+	/// Picks the render mode (layered scene, intro video, else frames), prepares the soundtrack and
+	/// opens the surface. False, with the run closed, when the pack has nothing playable.
+	/// </summary>
+	private async Task<bool> StartRunAsync(PlaybackRun run, LauncherThemePack theme)
+	{
+		PrepareSoundtrack(run, theme);
+		if (theme.SupportsLayeredScenePlayback)
+		{
+			await OpenSurfaceAsync(run);
+			if (!IsActive(run)) return false;
+			await StartWebRendererAsync(run, theme);
+			return true;
+		}
+
+		if (run.IsIntro && theme.LauncherIntroVideo is { } video)
+		{
+			StartVideo(run, ResolvePath(theme, video));
+			MarkFirstFrame(run);
+		}
+		else if (!TryStartFrames(
+			run,
+			theme.FrameDurationMilliseconds,
+			ResolveFrames(theme, run.IsIntro ? theme.LauncherIntroFrames : theme.GameLaunchIntroFrames),
+			run.IsIntro ? [] : ResolveFrames(theme, theme.GameLaunchLoopFrames)))
+		{
+			await ClosePlaybackAsync(run);
+			return false;
+		}
+
+		await OpenSurfaceAsync(run);
+		return IsActive(run);
 	}
 
 	private PlaybackRun? BeginPlayback(

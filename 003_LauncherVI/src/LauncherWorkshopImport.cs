@@ -119,7 +119,7 @@ internal static class LauncherWorkshopImport
         CancellationToken cancellation)
     {
         // The summary lacks most catalog fields, so the store receives fixed values instead. These
-        // are MinLauncherVersion 0.2.4, a size of 0, Verified false and no tags or assets. Title
+        // are MinLauncherVersion 0.2.4, a size of 0, and no categories, tags or source URL. Title
         // and description sit under zh-CN whatever language the summary was fetched in.
         var item = new WorkshopItem(
             Id: ext.Id,
@@ -128,20 +128,20 @@ internal static class LauncherWorkshopImport
             Version: ext.Version,
             MinLauncherVersion: "0.2.4",
             Author: ext.Author,
-            Title: new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["zh-CN"] = ext.Title },
-            Description: new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["zh-CN"] = ext.Description },
-            Tags: Array.Empty<string>(),
+            Titles: new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["zh-CN"] = ext.Title },
+            Descriptions: new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["zh-CN"] = ext.Description },
+            Categories: Array.Empty<string>(),
             TargetRepos: ext.TargetRepos,
             Capabilities: ext.Capabilities,
-            Assets: Array.Empty<string>(),
-            ReleaseUrl: null,
+            Tags: Array.Empty<string>(),
+            SourceUrl: string.Empty,
             PackageUrl: ext.PackageUrl,
             PackageSha256: ext.PackageSha256,
-            PackageSize: 0,
+            SizeBytes: 0,
             Downloads: 0,
-            Verified: false,
-            Cover320: string.Empty,
-            Cover640: string.Empty,
+            Featured: false,
+            PublishedAt: string.Empty,
+            Changelog: string.Empty,
             ThemeEntry: null);
 
         // Capability, repo and SHA-256 checks happen inside the store. A failed check arrives as

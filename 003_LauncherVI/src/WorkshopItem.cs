@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
-using LauncherVI.PluginApi;
 using LauncherVI.Updates;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;

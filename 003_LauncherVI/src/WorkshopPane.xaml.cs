@@ -1197,7 +1197,7 @@ public sealed partial class WorkshopPane : UserControl
 
                     if (_pluginHost is not null)
                     {
-                        _pluginHost.ScanForNew(save: false);
+                        _pluginHost.ScanForNew(initiallyDisabled: false);
                         PluginsChanged?.Invoke(this, EventArgs.Empty);
                     }
 
@@ -1737,7 +1737,7 @@ public sealed partial class WorkshopPane : UserControl
                     if (string.Equals(item.Kind, "plugin", StringComparison.OrdinalIgnoreCase)
                         && _pluginHost is not null)
                     {
-                        _pluginHost.ScanForNew(save: false);
+                        _pluginHost.ScanForNew(initiallyDisabled: false);
                         PluginsChanged?.Invoke(this, EventArgs.Empty);
                     }
 
