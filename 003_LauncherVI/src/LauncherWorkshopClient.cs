@@ -34,7 +34,7 @@ internal static class LauncherWorkshopClient
         {
             using var client = CreateWebsiteClient(TimeSpan.FromSeconds(12));
             using var response = await client.GetAsync(
-                    "https://workshop.example/api/launcher/extensions",
+                    LauncherWorkshopCatalogParser.ExtensionsCatalogUrl,
                     cancellation)
                 .ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
@@ -121,7 +121,7 @@ internal static class LauncherWorkshopClient
             });
             using var content = new StringContent(payload, System.Text.Encoding.UTF8, "application/json");
             using var response = await client.PostAsync(
-                    "https://workshop.example/api/launcher/extensions/download",
+                    LauncherWorkshopCatalogParser.ExtensionsDownloadReportUrl,
                     content,
                     cancellation)
                 .ConfigureAwait(false);

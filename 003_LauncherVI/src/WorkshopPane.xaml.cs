@@ -358,13 +358,13 @@ public sealed partial class WorkshopPane : UserControl
     private void SubmitWebButton_Click(object sender, RoutedEventArgs e)
     {
         SoundRequested?.Invoke(this, "selected");
-        LauncherPaths.OpenExternal("https://launcher.example/workshop/#submit");
+        LauncherPaths.OpenExternal(LauncherWorkshopCatalogParser.WebWorkshopSubmitUrl);
     }
 
     private void DocsWebButton_Click(object sender, RoutedEventArgs e)
     {
         SoundRequested?.Invoke(this, "selected");
-        LauncherPaths.OpenExternal("https://launcher.example/workshop/docs/");
+        LauncherPaths.OpenExternal(LauncherWorkshopCatalogParser.WebWorkshopDocsUrl);
     }
 
     private void SearchBox_TextChanged(object sender, Microsoft.UI.Xaml.Controls.TextChangedEventArgs e)
