@@ -70,13 +70,15 @@
     context.drawImage(img, (canvas.width - width) / 2, (canvas.height - height) / 2, width, height);
   }
 
-  // The scene at a timeline position: the "once" scenes in order, then the loop scenes repeating
-  // (loading screen only). Null when an intro has played through.
+  // The scene at a timeline position. The intro plays its "once" scenes (or, without any, the
+  // loop scenes) a single time and then ends (null); the loading screen plays the "once" scenes
+  // and then repeats the loop scenes.
   function sceneAt(elapsed) {
     let position = elapsed;
-    for (let i = 0; i < plan.once.length; i++) {
-      const scene = plan.scenes[plan.once[i]];
-      if (position < scene.duration) return { index: plan.once[i], offset: position };
+    const opening = mode === "launcher" && plan.once.length === 0 ? plan.loop : plan.once;
+    for (let i = 0; i < opening.length; i++) {
+      const scene = plan.scenes[opening[i]];
+      if (position < scene.duration) return { index: opening[i], offset: position };
       position -= scene.duration;
     }
     if (mode === "launcher" || plan.loop.length === 0) return null;
@@ -162,7 +164,8 @@
     return { id: entry.id !== undefined ? entry.id : index, duration: Math.max(0.05, duration), layers: layers };
   }
 
-  // A timeline is either an array of scenes or { scenes: [...], intro?: [ids], loop?: [ids] }.
+  // A timeline is either an array of scenes or { scenes: [...], intro?: [ids], loop?: [ids] };
+  // without intro/loop lists every scene loops.
   function plainPlan(document, prefix) {
     const list = Array.isArray(document) ? document : (document.scenes || []);
     const scenes = list.map(function (entry, index) { return plainScene(entry, index, prefix); })
@@ -174,12 +177,7 @@
     };
     let once = indexesOf(document.intro);
     let loop = indexesOf(document.loop);
-    if (!once.length && !loop.length) {
-      once = scenes.map(function (_, i) { return i; });
-      loop = once.slice();
-      once = once.slice(0, 1);
-      loop = loop.length > 1 ? loop.slice(1) : loop;
-    }
+    if (!once.length && !loop.length) loop = scenes.map(function (_, i) { return i; });
     return { scenes: scenes, once: once, loop: loop };
   }
 
@@ -196,7 +194,7 @@
   if (window.chrome && window.chrome.webview) {
     window.chrome.webview.addEventListener("message", function (event) {
       const data = event.data || {};
-      if (data.type === "nudge" && !stopped) requestAnimationFrame(draw);
+      if (data.type === "nudge") resize();
       else if (data.type === "loadingStatus" && window.LoadingIndicator) window.LoadingIndicator.update(data);
     });
   }
