@@ -358,13 +358,13 @@ public sealed partial class WorkshopPane : UserControl
     private void SubmitWebButton_Click(object sender, RoutedEventArgs e)
     {
         SoundRequested?.Invoke(this, "selected");
-        LauncherPaths.OpenExternal("https://launcher.example/workshop/#submit");
+        LauncherPaths.OpenExternal(LauncherWorkshopCatalogParser.WebWorkshopSubmitUrl);
     }
 
     private void DocsWebButton_Click(object sender, RoutedEventArgs e)
     {
         SoundRequested?.Invoke(this, "selected");
-        LauncherPaths.OpenExternal("https://launcher.example/workshop/docs/");
+        LauncherPaths.OpenExternal(LauncherWorkshopCatalogParser.WebWorkshopDocsUrl);
     }
 
     private void SearchBox_TextChanged(object sender, Microsoft.UI.Xaml.Controls.TextChangedEventArgs e)
@@ -1197,7 +1197,7 @@ public sealed partial class WorkshopPane : UserControl
 
                     if (_pluginHost is not null)
                     {
-                        _pluginHost.ScanForNew();
+                        _pluginHost.ScanForNew(initiallyDisabled: false);
                         PluginsChanged?.Invoke(this, EventArgs.Empty);
                     }
 
@@ -1737,7 +1737,7 @@ public sealed partial class WorkshopPane : UserControl
                     if (string.Equals(item.Kind, "plugin", StringComparison.OrdinalIgnoreCase)
                         && _pluginHost is not null)
                     {
-                        _pluginHost.ScanForNew();
+                        _pluginHost.ScanForNew(initiallyDisabled: false);
                         PluginsChanged?.Invoke(this, EventArgs.Empty);
                     }
 
