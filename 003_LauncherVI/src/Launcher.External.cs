@@ -1,5 +1,4 @@
 using LauncherVI.Engine;
-using LauncherVI.PluginApi;
 using Microsoft.UI;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Composition.SystemBackdrops;
@@ -549,7 +548,7 @@ private async Task RestoreAccountAsync()
             // Only an explicit rejection is logged as "rejected"; every other outcome that drops
             // the session counts as "expired".
             var reason = outcome == LauncherRenewalOutcome.Rejected ? "rejected" : "expired";
-            LauncherAccountClient.ForgetToken(profile, preserveProfile: true, reason);
+            LauncherAccountClient.ForgetToken(profile, writeSession: true, reason);
             _rememberedAccount = profile;
             _accountStatus = "accountNeedsSignIn";
             UpdateAccountDisplay();
@@ -616,7 +615,7 @@ private async Task<LauncherRenewalOutcome> TrySilentRenewWithOutcomeAsync(Launch
 /// </summary>
 private void ExpireAccountSession(LauncherAccount account)
 {
-    LauncherAccountClient.ForgetToken(account, preserveProfile: true, "rejected");
+    LauncherAccountClient.ForgetToken(account, writeSession: true, "rejected");
     _rememberedAccount = account;
     if (_account?.Uid == account.Uid)
     {

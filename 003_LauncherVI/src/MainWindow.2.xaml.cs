@@ -429,7 +429,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
     private void RefreshPortUpdatePanel()
     {
         var updates = LauncherRuntime.Settings.Updates;
-        PreferencesPane.SetPortUpdateState(updates.LastResult, updates, _portUpdateRunning);
+        PreferencesPane.SetPortUpdateState(updates.LastResult, updates, _portUpdateRunning, null, null);
         UpdatePortUpdateChip(updates.LastResult);
     }
 
@@ -455,7 +455,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
             {
                 // Only a manual check shows the "checking" state at once; automatic checks stay
                 // quiet.
-                PreferencesPane.SetPortUpdateState(LauncherRuntime.Settings.Updates.LastResult, LauncherRuntime.Settings.Updates, true, _text.Get("portUpdateChecking"));
+                PreferencesPane.SetPortUpdateState(LauncherRuntime.Settings.Updates.LastResult, LauncherRuntime.Settings.Updates, true, _text.Get("portUpdateChecking"), null);
             }
 
             // A manual check always performs cleanup. An automatic one does so only when

@@ -1,12 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Runtime.Loader;
 using System.Windows.Input;
-using LauncherVI.Cdp;
-using LauncherVI.Cdp.Unity;
-using LauncherVI.Cdp.Unity.Dom;
 using LauncherVI.Engine;
-using LauncherVI.Protocol;
-using LauncherVI.Projection;
 using LauncherVI.Updates;
 using Microsoft.UI;
 using Microsoft.UI.Composition;
@@ -270,7 +265,7 @@ public sealed partial class MainWindow : IPluginHostBridge
         if (_inlineLaunchLoading)
         {
             _inlineLaunchLoading = false;
-            SetLaunchButtonState(isRunning: false);
+            SetLaunchButtonState(starting: false);
             // The launch button is focused only when the preferences pane is closed, so focus is
             // not moved behind it.
             if (!PreferencesPane.IsOpen) LaunchButton.Focus(FocusState.Programmatic);
@@ -310,7 +305,7 @@ public sealed partial class MainWindow : IPluginHostBridge
 
         ApplySettingsRail(true);
         if (_closed) return;
-        SetLaunchButtonState(isRunning: false);
+        SetLaunchButtonState(starting: false);
         if (!PreferencesPane.IsOpen)
         {
             SetMainInteractive(true);
@@ -458,7 +453,7 @@ public sealed partial class MainWindow : IPluginHostBridge
         // Calling this again does nothing. If creation fails, _tray stays null and the closing
         // handlers below are never attached, so the window closes normally.
         if (_tray is not null) return;
-        var iconPath = Path.Combine(AppContext.BaseDirectory, "assets", "launcher-vi.ico");
+        var iconPath = System.IO.Path.Combine(AppContext.BaseDirectory, "assets", "launcher-vi.ico");
         try
         {
             _tray = new LauncherTrayIcon(iconPath, "Launcher VI",
@@ -483,9 +478,12 @@ public sealed partial class MainWindow : IPluginHostBridge
         if (_exitRequested || _tray is null || Environment.HasShutdownStarted) return;
         args.Cancel = true;
         if (_closePromptOpen) return;
-        _ = PromptCloseAsync();
+        _ = AskCloseActionAsync();
     }
 
+#if LAUNCHERVI_SUPERSEDED
+    // Superseded by AskCloseActionAsync (MainWindow.Tray.cs); CloseTrigger, CloseAttemptResult and
+    // the resolver exist nowhere.
     private async Task PromptCloseAsync()
     {
         _closePromptOpen = true;
@@ -517,6 +515,7 @@ public sealed partial class MainWindow : IPluginHostBridge
             _closePromptOpen = false;
         }
     }
+#endif
 
     private void Window_TrayClosed(object sender, WindowEventArgs args)
     {
@@ -697,7 +696,7 @@ public sealed partial class MainWindow : IPluginHostBridge
         {
             // The timer is created lazily on the current thread's dispatcher. Without one, memory
             // is never released.
-            var dispatcher = DispatcherQueue.GetForCurrentThread();
+            var dispatcher = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
             if (dispatcher is null) return;
             _trayMemoryTimer = dispatcher.CreateTimer();
             _trayMemoryTimer.IsRepeating = false;
@@ -804,7 +803,7 @@ public sealed partial class MainWindow : IPluginHostBridge
             // an update action already exists.
             await Task.Delay(TimeSpan.FromSeconds(8), _lifetime.Token).ConfigureAwait(true);
             if (_closed || _updateAction is not null) return;
-            await CheckForUpdatesAsync(manual: false).ConfigureAwait(true);
+            await CheckForUpdatesAsync(interactive: false).ConfigureAwait(true);
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
     }

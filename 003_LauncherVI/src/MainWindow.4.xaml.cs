@@ -142,8 +142,8 @@ public sealed partial class MainWindow
                         StringComparison.OrdinalIgnoreCase);
                 if (!skipped)
                     await ShowUpdateDialogAsync(
-                            release.Version,
                             action,
+                            release.Version,
                             _availableUpdateNotes,
                             _availableUpdateNotesFailed)
                         .ConfigureAwait(true);

@@ -4,7 +4,6 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using LauncherVI.Engine;
-using LauncherVI.PluginApi;
 using LauncherVI.Updates;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -150,7 +149,7 @@ public sealed partial class MainWindow
         }
 
         LauncherLog.Write("ui", "UI 探针：打开崩溃弹窗（截图诱饵=" + (decoys ? "开" : "关") + "）");
-        await ShowGameCrashDialogAsync("UI 探针模拟的崩溃原因", -1073741819, "UI 探针模拟的错误报告正文", decoys);
+        await ShowGameCrashDialogAsync("UI 探针模拟的崩溃原因", -1073741819, decoys, "UI 探针模拟的错误报告正文");
         LauncherLog.Write("ui", "UI 探针：崩溃弹窗已关闭");
     }
 
@@ -366,17 +365,17 @@ public sealed partial class MainWindow
             ConsoleButton,
             UpdateChip
         ]);
-        _mainFocusFrost.Attach(GreetingAvatarButton, plateAdaptive: false);
-        _mainFocusFrost.Attach(RepositoryPicker.FocusTargetButton, plateAdaptive: false);
-        _mainFocusFrost.Attach(SettingsButton, plateAdaptive: false);
-        _mainFocusFrost.Attach(LaunchButton, plateAdaptive: true);
-        _mainFocusFrost.Attach(ForceStopButton, plateAdaptive: false);
-        _mainFocusFrost.Attach(ParamsButton, plateAdaptive: false);
-        _mainFocusFrost.Attach(ConsoleButton, plateAdaptive: false);
-        _mainFocusFrost.Attach(UpdateChip, plateAdaptive: false);
+        _mainFocusFrost.Attach(GreetingAvatarButton, isPrimaryAccent: false);
+        _mainFocusFrost.Attach(RepositoryPicker.FocusTargetButton, isPrimaryAccent: false);
+        _mainFocusFrost.Attach(SettingsButton, isPrimaryAccent: false);
+        _mainFocusFrost.Attach(LaunchButton, isPrimaryAccent: true);
+        _mainFocusFrost.Attach(ForceStopButton, isPrimaryAccent: false);
+        _mainFocusFrost.Attach(ParamsButton, isPrimaryAccent: false);
+        _mainFocusFrost.Attach(ConsoleButton, isPrimaryAccent: false);
+        _mainFocusFrost.Attach(UpdateChip, isPrimaryAccent: false);
         // SettingsRailButton gets the frost effect but is not in _spatialControls, so it never
         // takes part in the geometric search.
-        _mainFocusFrost.Attach(SettingsRailButton, plateAdaptive: false);
+        _mainFocusFrost.Attach(SettingsRailButton, isPrimaryAccent: false);
         Root.PreviewKeyDown += SpatialControl_PreviewKeyDown;
         HookRepositoryKeyboardDiagnostics();
 

@@ -1,11 +1,8 @@
 using System.Globalization;
 using System.Runtime.InteropServices.WindowsRuntime;
 using LauncherVI.Engine;
-using LauncherVI.EngineControl;
-using LauncherVI.HelperIpc;
 using LauncherVI.Plugins;
 using LauncherVI.Updates;
-using LauncherVI.PluginApi;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.UI;
 using Microsoft.UI.Input;

@@ -93,7 +93,7 @@ public sealed partial class MainWindow : IPluginHostBridge
         rewardGrid.Children.Add(rewardText);
         rewardCard.Child = rewardGrid;
         panel.Children.Add(rewardCard);
-        ContentDialog dialog = LauncherDialog.Create(xamlRoot, theme, "加入星探众测计划（隐私授权）", LauncherDialog.Scroll(panel, 380.0), primaryText: "同意并加入星探", secondaryText: null, closeText: "暂不开启", defaultButton: ContentDialogButton.Primary);
+        ContentDialog dialog = LauncherDialog.Create(xamlRoot, theme, "加入星探众测计划（隐私授权）", LauncherDialog.Scroll(panel, 380.0), primaryButtonText: "同意并加入星探", secondaryButtonText: null, closeButtonText: "暂不开启", defaultButton: ContentDialogButton.Primary);
         AttachDialogBackSound(dialog);
         // Set just before the await so that a re-entrant call returns at the guard. The finally
         // block clears it on every exit.
@@ -237,9 +237,9 @@ public sealed partial class MainWindow : IPluginHostBridge
         state.dialog = LauncherDialog.Create(
             xamlRoot, theme,
             _text.Get("updateDialogHeading"), panel,
-            primaryText: _text.Get("updateDialogInstall"),
-            secondaryText: _text.Get("updateDialogLater"),
-            closeText: _text.Get("updateDialogIgnore"),
+            primaryButtonText: _text.Get("updateDialogInstall"),
+            secondaryButtonText: _text.Get("updateDialogLater"),
+            closeButtonText: _text.Get("updateDialogIgnore"),
             defaultButton: ContentDialogButton.Primary);
         AttachDialogBackSound(state.dialog);
         // Reset before the handlers are attached, so a handler never sees a download left over

@@ -158,7 +158,7 @@ public sealed partial class MainWindow
             // The fade runs only when motion is allowed and the layer is actually shown.
             if (!_reduceMotion && BackdropLayer.Visibility == Visibility.Visible)
             {
-                AnimateEntrance(BackdropLayer, TimeSpan.Zero, distance: 0);
+                AnimateEntrance(BackdropLayer, TimeSpan.Zero, fadeFrom: 0);
             }
         }
         catch (Exception error) when (error is HttpRequestException or IOException
@@ -194,7 +194,7 @@ public sealed partial class MainWindow
             GreetingText.Text = greeting;
             if (transition)
             {
-                AnimateEntrance(GreetingText, TimeSpan.Zero, distance: 0);
+                AnimateEntrance(GreetingText, TimeSpan.Zero, fadeFrom: 0);
             }
         }
     }

@@ -11,7 +11,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
-using LauncherVI.Runtime.IO;
 using Microsoft.UI;
 using Microsoft.UI.Composition.SystemBackdrops;
 using Microsoft.UI.Dispatching;
@@ -35,10 +34,7 @@ using Windows.System;
 using Windows.UI;
 using WinRT.Interop;
 using LauncherVI.Engine;
-using LauncherVI.HostServices;
-using LauncherVI.LauncherInfrastructure;
 using LauncherVI.Plugins;
-using LauncherVI.ThirdPartySourceIntegration;
 using LauncherVI.Updates;
 
 namespace LauncherVI;
@@ -219,7 +215,7 @@ public sealed partial class MainWindow
         RepositoryPickerPanel.Dismiss();
         SetMainInteractive(false);
         SetSettingsRailVisible(false, animate: false);
-        PreferencesPane.Open((FrameworkElement)sender, _reduceMotion, _text.Get, section);
+        PreferencesPane.Open((Control)sender, _reduceMotion, _text.Get, section);
     }
 
     private void SetSettingsRailVisible(bool visible, bool animate)

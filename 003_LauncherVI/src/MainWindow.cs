@@ -24,7 +24,6 @@ using Windows.Media.Core;
 using Windows.Media.Playback;
 using WinRT.Interop;
 using LauncherVI.Engine;
-using LauncherVI.Experience;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -518,6 +517,10 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
         UpdateLaunchAvailability();
     }
 
+#if LAUNCHERVI_SUPERSEDED
+    // Superseded by the self-contained FolderPicker in MainWindow.7.xaml.cs (FilePickerBridge,
+    // NativeFileDialogs and GetWindowHandle exist nowhere). AvatarSampling_Loaded below names
+    // elements of another program and nothing subscribes it.
     async Task<string?> PickGameDirectoryAsync()
     {
         try
@@ -579,4 +582,5 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
         };
         RequestAccountAvatarResample();
     }
+#endif
 }

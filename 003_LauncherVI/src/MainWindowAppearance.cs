@@ -278,13 +278,13 @@ public sealed partial class MainWindow
         ApplyMotionEffects();
         ApplyConsolePalette();
         ApplyParamsFlyoutPalette();
-        ApplySettingsRail(initial: true);
+        ApplySettingsRail(reconcileDismissFocus: true);
         _mainFocusFrost.UpdateTheme(_palette, _highContrast, _reduceMotion);
         ApplyDashboardCardsPalette(_palette, _highContrast);
         ApplyRepositoryPickerPalette(_palette, _highContrast);
         RefreshNicknameRankBadges();
         _pluginHost?.RaiseThemeChanged();
-        _widgetsSurface?.RefreshContent(asyncRefresh: true, force: true);
+        _widgetsSurface?.RefreshContent(forceRebuild: true);
     }
 
     private void SetBrush(ResourceDictionary resources, string key, Windows.UI.Color color)
@@ -684,6 +684,6 @@ public sealed partial class MainWindow
 
     private void GreetingSignInItem_Click(object sender, RoutedEventArgs args)
     {
-        OpenAccountAfterAvatarMenu(resetToLogin: true);
+        OpenAccountAfterAvatarMenu(startSignIn: true);
     }
 }
