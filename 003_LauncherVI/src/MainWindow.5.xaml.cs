@@ -4,7 +4,6 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using LauncherVI.Engine;
-using LauncherVI.PluginApi;
 using LauncherVI.Updates;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -150,7 +149,7 @@ public sealed partial class MainWindow
         }
 
         LauncherLog.Write("ui", "UI 探针：打开崩溃弹窗（截图诱饵=" + (decoys ? "开" : "关") + "）");
-        await ShowGameCrashDialogAsync("UI 探针模拟的崩溃原因", -1073741819, "UI 探针模拟的错误报告正文", decoys);
+        await ShowGameCrashDialogAsync("UI 探针模拟的崩溃原因", -1073741819, decoys, "UI 探针模拟的错误报告正文");
         LauncherLog.Write("ui", "UI 探针：崩溃弹窗已关闭");
     }
 
