@@ -548,7 +548,7 @@ private async Task RestoreAccountAsync()
             // Only an explicit rejection is logged as "rejected"; every other outcome that drops
             // the session counts as "expired".
             var reason = outcome == LauncherRenewalOutcome.Rejected ? "rejected" : "expired";
-            LauncherAccountClient.ForgetToken(profile, writeSession: true, reason);
+            LauncherAccountClient.ForgetToken(profile, preserveProfile: true, reason);
             _rememberedAccount = profile;
             _accountStatus = "accountNeedsSignIn";
             UpdateAccountDisplay();
@@ -615,7 +615,7 @@ private async Task<LauncherRenewalOutcome> TrySilentRenewWithOutcomeAsync(Launch
 /// </summary>
 private void ExpireAccountSession(LauncherAccount account)
 {
-    LauncherAccountClient.ForgetToken(account, writeSession: true, "rejected");
+    LauncherAccountClient.ForgetToken(account, preserveProfile: true, "rejected");
     _rememberedAccount = account;
     if (_account?.Uid == account.Uid)
     {

@@ -770,7 +770,7 @@ public sealed partial class MainWindow : IPluginHostBridge
             {
                 LauncherLog.Write("update", "内置更新信任材料为空（IsConfigured=false），更新页按「未配置」处理");
                 PublishUpdateState(new LauncherVI.Updates.UpdateUiSnapshot(
-                    LauncherVI.Updates.UpdateUiActivity.Unconfigured, null, null,
+                    LauncherVI.Updates.UpdateUiActivity.NotConfigured, null, null,
                     false, false, false, null, false, null));
                 return;
             }
@@ -780,7 +780,7 @@ public sealed partial class MainWindow : IPluginHostBridge
                 $"更新信任材料已载入：channel={trusted.Channel} feeds={trusted.FeedUris.Count} [{string.Join(", ", trusted.FeedUris.Select(uri => uri.Host))}]");
             _updateFeed = new LauncherVI.Updates.UpdateFeedClient();
             PublishUpdateState(new LauncherVI.Updates.UpdateUiSnapshot(
-                LauncherVI.Updates.UpdateUiActivity.Ready, null, null, false,
+                LauncherVI.Updates.UpdateUiActivity.Idle, null, null, false,
                 false,
                 true, null, false, null));
             if (LauncherRuntime.Settings.Updates.AutoCheck)

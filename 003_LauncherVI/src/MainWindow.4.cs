@@ -340,7 +340,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
         PreferencesPane.SetThemePacks(_installedThemePacks);
         if (_themeStoreUnavailable)
         {
-            PreferencesPane.SetThemePackStatus(_text.Get("themePackInvalidInstalled"), error: true);
+            PreferencesPane.SetThemePackStatus(_text.Get("themePackInvalidInstalled"), isError: true);
         }
 
         PreferencesPane.ThemePackInstallRequested += ThemePackInstallRequested;
@@ -609,7 +609,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
         {
             _installedThemePacks = Array.Empty<LauncherThemePack>();
             _themeStoreUnavailable = true;
-            PreferencesPane.SetThemePackStatus(_text.Get("themePackInvalidInstalled"), error: true);
+            PreferencesPane.SetThemePackStatus(_text.Get("themePackInvalidInstalled"), isError: true);
         }
 
         _activeThemePack = _installedThemePacks.FirstOrDefault(

@@ -68,7 +68,7 @@ public sealed partial class MainWindow
         {
             if (interactive)
                 PublishUpdateState(new UpdateUiSnapshot(
-                    UpdateUiActivity.Disabled,
+                    UpdateUiActivity.NotConfigured,
                     null,
                     null,
                     false,
@@ -93,7 +93,7 @@ public sealed partial class MainWindow
             _availableUpdateNotesFailed = false;
             _verifiedUpdatePackage = null;
             // This is the default for outcomes that set nothing else, such as cancellation.
-            var resultActivity = UpdateUiActivity.Current;
+            var resultActivity = UpdateUiActivity.UpToDate;
             PublishUpdateState(new UpdateUiSnapshot(
                 UpdateUiActivity.Checking,
                 null,
@@ -114,7 +114,7 @@ public sealed partial class MainWindow
                 _availableUpdate = release;
                 if (release is null)
                 {
-                    resultActivity = UpdateUiActivity.Current;
+                    resultActivity = UpdateUiActivity.UpToDate;
                     LauncherLog.Write(
                         "update",
                         $"检查更新：签名清单验签通过，本机 {LauncherBuildInfo.Version} 已是最新");
@@ -240,6 +240,7 @@ public sealed partial class MainWindow
     /// </summary>
     private void PublishUpdateState(UpdateUiSnapshot snapshot)
     {
+        _updateActivity = snapshot.Activity;
         var notes = _availableUpdateNotes;
         var skip = LauncherRuntime.Settings.Updates.SkippedTag;
         PreferencesPane.SetUpdateSnapshot(

@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
         RepositoryPickerPanel.SelectionAdjusted += (_, _) =>
             RefreshSelectionAfterCatalog();
         RepositoryPickerPanel.CustomRepositoryRequested += async (_, _) =>
-            await ConfigureCustomRepositoryAsync();
+            await EditCustomRepositoryAsync();
         RepositoryPicker.SelectionChanged += RepositoryPicker_SelectionChanged;
         RepositoryPicker.ReduceMotion = _reduceMotion;
         RepositoryPickerPanel.ReduceMotion = _reduceMotion;

@@ -32,106 +32,12 @@ namespace LauncherVI;
 public sealed partial class MainWindow : Window, IPluginHostBridge
 {
 
-    private async Task<bool> ConfirmSkippedUpdateDependencyAsync(PluginRuntimeStatus status)
+    private async Task InstallReleaseAsync(UpdateRelease release)
     {
-        // Continuations run asynchronously, so code awaiting closedTcs never runs inline inside
-        // the dialog's Closed handler.
-        TaskCompletionSource closedTcs =
-            new(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        void OnDialogClosed(ContentDialog sender, ContentDialogClosedEventArgs args)
-        {
-            // Unsubscribe first, so a reused dialog does not complete this call again when it
-            // closes later.
-            sender.Closed -= OnDialogClosed;
-            closedTcs.TrySetResult();
-        }
-
-        ResettingContentDialog dialog = CreateResettingContentDialog(
-            _text.Get("updatePluginCheckFailedTitle"),
-            string.Format(
-                CultureInfo.CurrentCulture,
-                _text.Get("updatePluginCheckFailedBody"),
-                status.ErrorSummary),
-            _text.Get("updateDialogInstall"),
-            _text.Get("updateDialogLater"));
-        dialog.Closed += OnDialogClosed;
-        bool proceed = await PerformDialogActionAsync(dialog) == ContentDialogResult.Primary;
-        // The dialog result can arrive before Closed fires. Waiting here ensures the dialog is
-        // fully gone before the caller continues or opens another one.
-        await closedTcs.Task;
-        return proceed;
-    }
-
-    private async Task TryInstallAvailableUpdateAsync()
-    {
-        // Read once so later changes to _availableUpdate do not affect this run.
-        UpdateRelease? release = _availableUpdate;
-        if (release is null)
-        {
-            return;
-        }
 
         bool isBackground = _updateActivity == UpdateUiActivity.BackgroundCheck;
-        PluginCompatibilityProbeResult probe =
-            await _meteor.ProbeUpdateCompatibilityAsync(release.Version);
-        // Incompatible plugins block the install: the offer stays visible but without an install
-        // action.
-        if (probe.State == PluginCompatibilityState.Incompatible)
-        {
-            string detail = string.Join(
-                "、",
-                probe.AffectedPlugins.Select(plugin => plugin.DisplayName));
-            PublishUpdateState(UpdateUiSnapshot.Available(release) with
-            {
-                Status = string.Format(
-                    CultureInfo.CurrentCulture,
-                    _text.Get("updatePluginIncompatibleInline"),
-                    release.Version,
-                    detail),
-                HasInstallAction = false,
-            });
-            return;
-        }
-
-        if (probe.State == PluginCompatibilityState.Unknown)
-        {
-            // Background runs never prompt. They log the undetermined plugins and leave the update
-            // offered.
-            if (isBackground)
-            {
-                LauncherLog.Write(
-                    "updates",
-                    "后台更新暂不可用的插件：" +
-                    string.Join(
-                        "、",
-                        probe.Statuses
-                            .Where(
-                                status => status.State ==
-                                    PluginCompatibilityState.Unknown)
-                            .Select(status => status.Manifest.Name)));
-                PublishUpdateState(UpdateUiSnapshot.Available(release) with
-                {
-                    Status = string.Format(
-                        CultureInfo.CurrentCulture,
-                        _text.Get("updateAvailableFormat"),
-                        release.Version),
-                });
-                return;
-            }
-
-            // Only the first undetermined plugin is described in the confirmation dialog.
-            PluginRuntimeStatus unknownStatus = probe.Statuses.First(
-                status => status.State == PluginCompatibilityState.Unknown);
-            if (!await ConfirmSkippedUpdateDependencyAsync(unknownStatus))
-            {
-                PublishUpdateState(UpdateUiSnapshot.Available(release));
-                return;
-            }
-        }
-
         using CancellationTokenSource action =
-            CancellationTokenSource.CreateLinkedTokenSource(_closing.Token);
+            CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
         using CancellationTokenSource? linkedBackgroundCancellation =
             isBackground
                 ? CancellationTokenSource.CreateLinkedTokenSource(
@@ -189,7 +95,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
             // Recorded before the closing check, so a verified package is kept even when the
             // window is shutting down.
             _verifiedUpdatePackage = package;
-            if (_closing.IsCancellationRequested)
+            if (_lifetime.IsCancellationRequested)
             {
                 return;
             }
@@ -201,8 +107,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
                 UpdatePackageState(package),
                 release.Version,
                 IsIndeterminate: true,
-                CanCancel: !_closing.IsCancellationRequested));
-            await _meteor.PrepareForUpdateAsync();
+                CanCancel: !_lifetime.IsCancellationRequested));
             EnsureUpdateDataOutsideInstallation();
             await UpdateHelperLauncher.LaunchAsync(
                 release,
@@ -256,9 +161,8 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
                 // restored unless a download is in progress.
                 if (_updateActivity == UpdateUiActivity.BackgroundCheck &&
                     _availableUpdate is null &&
-                    !_closing.IsCancellationRequested)
+                    !_lifetime.IsCancellationRequested)
                 {
-                    await ClearRetainedPluginCompatibilitySnapshotsAsync();
                     PublishUpdateState(UpdateUiSnapshot.Idle(release.Version));
                 }
                 else if (_updateActivity != UpdateUiActivity.Downloading)

@@ -136,7 +136,7 @@ public sealed partial class MainWindow : IPluginHostBridge
     {
         // The state object carries the dialog, overlay, progress controls and download to the
         // button handlers attached below.
-        es state = new es
+        UpdateDialogState state = new UpdateDialogState
         {
             boj = this,
             action = action,

@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
    }
    finally { browse.IsEnabled = true; }
   };
-  gamePathOpen.Click += (_, _) => LauncherPageActions.RevealPath(gameDir);
+  gamePathOpen.Click += (_, _) => LauncherPaths.RevealInExplorer(gameDir);
   dialog.Closing += (_, args) =>
   {
    // 启动在途：不关闭对话框

@@ -148,7 +148,7 @@ public sealed partial class MainWindow
             {
                 return;
             }
-            var image = await DecodeImageAsync(bytes, 1440);
+            var image = await DecodeImageSourceAsync(bytes, 1440);
             if (_closed || image is null)
             {
                 return;
@@ -261,7 +261,7 @@ public sealed partial class MainWindow
     }
 
     private void ApplyDesignCornerRadius(
-        DependencyObject element,
+        FrameworkElement element,
         DependencyProperty property,
         double design,
         bool rounded)

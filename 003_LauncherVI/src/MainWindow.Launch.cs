@@ -41,7 +41,7 @@ public sealed partial class MainWindow
         var custom = repo == CustomRepositoryId;
         if (custom && !IsCustomExecutable(settings.Ui.CustomRepositoryExecutable))
         {
-            await ConfigureCustomRepositoryAsync();
+            await EditCustomRepositoryAsync();
             return;
         }
 
