@@ -61,6 +61,7 @@ private async void AccountActionRequested(object? sender, EventArgs args)
     }
     else if (_account is not null)
     {
+        _ = LauncherAccountClient.SignOutAsync();
         _account = null;
         _rememberedAccount = null;
         _wornRankTags = null;
@@ -875,7 +876,7 @@ private async void AccountPreferencesSaveRequested(
 
 private void AccountPreferencesSignedOut()
 {
-    _ = LauncherAccountClient.RevokeAsync();
+    _ = LauncherAccountClient.SignOutAsync();
 }
 
 /// <summary>

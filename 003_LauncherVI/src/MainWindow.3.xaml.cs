@@ -399,6 +399,7 @@ public sealed partial class MainWindow : IPluginHostBridge
         }
         LauncherLog.Write("theme", $"主题包切换：{previous} → {next}，换掉 launcher 渲染器但不重播开场");
         _launcherRendererDeferred = false;
+        await PlayLauncherRendererAsync();
     }
 
     private async Task PlayLauncherRendererAsync()

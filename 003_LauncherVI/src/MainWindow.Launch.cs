@@ -56,7 +56,7 @@ public sealed partial class MainWindow
         Process? process = null;
         LaunchPlan? plan = null;
         InstalledPort? installed = null;
-        PlayerActivityGate? activity = null;
+        LauncherBenchmarkCollector? benchmark = null;
         var sessionName = repo;
         var sessionVersion = string.Empty;
         try
@@ -135,6 +135,7 @@ public sealed partial class MainWindow
             {
                 job.Log(line, "info");
                 larpOutput.Observe(line);
+                benchmark?.ObserveOutput(line);
                 ApplyGameStartupLine(line);
             }
             var startedUtc = DateTime.UtcNow;
@@ -162,7 +163,8 @@ public sealed partial class MainWindow
                 GameExecutable = session.GameExecutable,
                 ProcessId = process.Id
             });
-            activity = PlayerActivityGate.Start(process.Id);
+            // The collector gates its FPS sampling on player input (PlayerActivityGate) itself.
+            benchmark = LauncherBenchmarkCollector.Start(process.Id, repo, sessionVersion);
 
             await WaitForGameReadyAsync(process, token).ConfigureAwait(true);
             StopStage();
@@ -186,6 +188,10 @@ public sealed partial class MainWindow
                 ExitCode = exitCode,
                 Duration = DateTime.UtcNow - startedUtc
             });
+            if (benchmark is not null)
+            {
+                await benchmark.ReportAsync(LauncherAccountClient.CurrentAccessToken, _lifetime.Token).ConfigureAwait(true);
+            }
             job.Log($"游戏进程退出码 {exitCode.ToString(CultureInfo.InvariantCulture)}", exitCode == 0 ? "info" : "warn");
             if (exitCode == 0 || _forceStoppedByUser || _forceStoppedProcesses.Contains(process))
             {
@@ -204,7 +210,7 @@ public sealed partial class MainWindow
         }
         finally
         {
-            activity?.Dispose();
+            benchmark?.Dispose();
             StopStage();
             _launchInFlight = false;
             if (ReferenceEquals(_launchCancellation, cancellation))

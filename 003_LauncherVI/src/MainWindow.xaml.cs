@@ -495,6 +495,7 @@ public sealed partial class MainWindow
                         PlayThemeSound(actionId);
                     }
                 },
+                ToastRequested = text => ShowLauncherNotice(plugin.Manifest.Name, text),
             };
             mount.Context = context;
 
