@@ -559,7 +559,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
 
         try
         {
-            await Task.Delay(TimeSpan.FromSeconds(RepositoryPickerDesignCornerRadius), cancellation);
+            await Task.Delay(TimeSpan.FromSeconds(12), cancellation);
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
         {

@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
         RepositoryPickerPanel.Dismissed += (_, _) => ApplySettingsRail(false);
         ParamsFlyout.ParamsChanged += (_, _) => UpdateLaunchHint();
         _greetingTimer = DispatcherQueue.CreateTimer();
-        _greetingTimer.Interval = TimeSpan.FromSeconds(VerifyBandEnd);
+        _greetingTimer.Interval = TimeSpan.FromSeconds(30);
         _greetingTimer.Tick += (_, _) =>
         {
             UpdateGreeting();

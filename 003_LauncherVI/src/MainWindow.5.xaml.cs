@@ -38,7 +38,7 @@ public sealed partial class MainWindow
         {
             AnimateEntrance(TitleBarContent, TimeSpan.Zero, fadeFrom: 1);
             AnimateEntrance(GreetingPanel, TimeSpan.Zero, fadeFrom: 1);
-            AnimateEntrance(ControlPanel, TimeSpan.FromMilliseconds(DeployBandEnd), fadeFrom: 1);
+            AnimateEntrance(ControlPanel, TimeSpan.FromMilliseconds(25), fadeFrom: 1);
         }
         UpdateFocusTargets();
         UpdateCaptionInset();

@@ -243,7 +243,7 @@ public sealed partial class MainWindow
                 if (latest?.Find(repo) is null)
                 {
                     // Expiry of the timeout surfaces as OperationCanceledException, handled below.
-                    using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(RepositoryPickerDesignCornerRadius));
+                    using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(12));
                     var downloader = new RepositoryDownloader(
                         LauncherHttpAccess.Client,
                         "https://console.launcher.example",

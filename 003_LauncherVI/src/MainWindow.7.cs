@@ -34,18 +34,18 @@ public sealed partial class MainWindow : IPluginHostBridge
         }
 
         LauncherDialogTheme theme = LauncherDialogTheme.FromPalette(_palette, _appearance.WindowStyle == AppearanceWindowStyle.Windows11);
-        StackPanel panel = new StackPanel { Spacing = RepositoryPickerDesignCornerRadius };
+        StackPanel panel = new StackPanel { Spacing = 12 };
         panel.Children.Add(new TextBlock
         {
             Text = "为帮助社区建立更准确的硬件兼容与帧率数据库，Launcher VI 希望在您运行游戏时匿名采集以下非个人隐私数据：",
             FontSize = 13,
             Foreground = new SolidColorBrush(theme.Muted),
             TextWrapping = TextWrapping.Wrap,
-            LineHeight = DeployBandEnd,
+            LineHeight = 20,
         });
         // The fill is translucent white on dark palettes and translucent black on light ones.
-        Border dataCard = new Border { CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), BorderBrush = new SolidColorBrush(theme.Line), Background = new SolidColorBrush(_palette.IsDark ? Microsoft.UI.ColorHelper.FromArgb(18, 255, 255, 255) : Microsoft.UI.ColorHelper.FromArgb((byte)AccountPreferencesOpenTtlSeconds, 0, 0, 0)), Padding = new Thickness(13, ParamsButtonDesignCornerRadius, 13, ParamsButtonDesignCornerRadius) };
-        StackPanel dataList = new StackPanel { Spacing = OverlayDesignCornerRadius };
+        Border dataCard = new Border { CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), BorderBrush = new SolidColorBrush(theme.Line), Background = new SolidColorBrush(_palette.IsDark ? Microsoft.UI.ColorHelper.FromArgb(18, 255, 255, 255) : Microsoft.UI.ColorHelper.FromArgb((byte)60, 0, 0, 0)), Padding = new Thickness(13, 10, 13, 10) };
+        StackPanel dataList = new StackPanel { Spacing = 8 };
         dataList.Children.Add(ShowingHardwareTelemH("\uE950", "硬件配置", "显卡（GPU、显存与驱动）、处理器（CPU）、内存（容量/代数/频率）与系统版本", theme.Accent, theme.Text, theme.Muted));
         dataList.Children.Add(ShowingHardwareTelemH("\uE9D9", "运行性能与画质", "所选仓库/构建版本、渲染与输出分辨率、超分/光追/插帧状态、平均帧率与 1% Low 帧、显存与 GPU 负载、脱敏报错信息等", theme.Accent, theme.Text, theme.Muted));
         dataList.Children.Add(new Border { Height = 1, Background = new SolidColorBrush(theme.Line), Margin = new Thickness(0, 1, 0, 1) });
@@ -58,7 +58,7 @@ public sealed partial class MainWindow : IPluginHostBridge
         noticeIcon.Margin = new Thickness(0, 2, 0, 0);
         Grid.SetColumn(noticeIcon, 0);
         noticeGrid.Children.Add(noticeIcon);
-        TextBlock noticeText = new TextBlock { Text = "不采集任何个人文件、账号密码或隐私信息；仅在进入游戏并开始实际操作后才采样（自动跳过菜单与管线编译期），退出后静默上报，不影响游戏性能，随时可在「设置 → 账号」一键关闭。", FontSize = RepositoryPickerDesignCornerRadius, Foreground = new SolidColorBrush(theme.Muted), TextWrapping = TextWrapping.Wrap, LineHeight = 18 };
+        TextBlock noticeText = new TextBlock { Text = "不采集任何个人文件、账号密码或隐私信息；仅在进入游戏并开始实际操作后才采样（自动跳过菜单与管线编译期），退出后静默上报，不影响游戏性能，随时可在「设置 → 账号」一键关闭。", FontSize = 12, Foreground = new SolidColorBrush(theme.Muted), TextWrapping = TextWrapping.Wrap, LineHeight = 18 };
         Grid.SetColumn(noticeText, 1);
         noticeGrid.Children.Add(noticeText);
         dataList.Children.Add(noticeGrid);
@@ -66,8 +66,8 @@ public sealed partial class MainWindow : IPluginHostBridge
         panel.Children.Add(dataCard);
         // The border and fill reuse the accent RGB at alpha 68 and 24, so the card tints with the
         // accent.
-        Border rewardCard = new Border { CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), BorderBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(68, theme.Accent.R, theme.Accent.G, theme.Accent.B)), Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(24, theme.Accent.R, theme.Accent.G, theme.Accent.B)), Padding = new Thickness(13, OverlayDesignCornerRadius, 13, OverlayDesignCornerRadius) };
-        Grid rewardGrid = new Grid { ColumnSpacing = RepositoryPickerDesignCornerRadius };
+        Border rewardCard = new Border { CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), BorderBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(68, theme.Accent.R, theme.Accent.G, theme.Accent.B)), Background = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(24, theme.Accent.R, theme.Accent.G, theme.Accent.B)), Padding = new Thickness(13, 8, 13, 8) };
+        Grid rewardGrid = new Grid { ColumnSpacing = 12 };
         rewardGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         rewardGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         // The badge may be null. The auto-width first column then collapses to zero width.
@@ -88,7 +88,7 @@ public sealed partial class MainWindow : IPluginHostBridge
             rewardHeader.Children.Add(new TextBlock { Text = string.Concat("· 已有 ", _starScoutCount.ToString("N0"), " 人加入"), FontSize = 11.5, Foreground = new SolidColorBrush(theme.Muted), VerticalAlignment = VerticalAlignment.Center });
         }
         rewardText.Children.Add(rewardHeader);
-        rewardText.Children.Add(new TextBlock { Text = "同意并绑定网站账号后，将自动点亮官网与弹幕的「星探」专属徽章。", FontSize = RepositoryPickerDesignCornerRadius, Foreground = new SolidColorBrush(theme.Muted), TextWrapping = TextWrapping.Wrap, LineHeight = 17 });
+        rewardText.Children.Add(new TextBlock { Text = "同意并绑定网站账号后，将自动点亮官网与弹幕的「星探」专属徽章。", FontSize = 12, Foreground = new SolidColorBrush(theme.Muted), TextWrapping = TextWrapping.Wrap, LineHeight = 17 });
         Grid.SetColumn(rewardText, 1);
         rewardGrid.Children.Add(rewardText);
         rewardCard.Child = rewardGrid;
@@ -213,7 +213,7 @@ public sealed partial class MainWindow : IPluginHostBridge
         };
         StackPanel foregroundPanel = new StackPanel
         {
-            Spacing = OverlayDesignCornerRadius,
+            Spacing = 8,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };

@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
   // 本地参数面板：游戏目录 + 说明/打开按钮 + 选择器 + 本地选项 + 环境变量只读展示
   StackPanel localControls = new() { Spacing = 8, Children = { gamePath, gamePathHint, gamePathOpen, file, browse, local, environmentBox } };
   TextBlock info = LauncherDialog.Text(string.Empty, cdt, false, 13);
-  StackPanel panel = new() { Spacing = RepositoryPickerDesignCornerRadius };
+  StackPanel panel = new() { Spacing = 12 };
   panel.Children.Add(modes);
   panel.Children.Add(info);
   panel.Children.Add(address);

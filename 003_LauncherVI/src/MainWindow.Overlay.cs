@@ -122,7 +122,7 @@ public sealed partial class MainWindow
                     content.Children.Add(new TextBlock
                     {
                         Text = label,
-                        FontSize = OverlayDesignCornerRadius,
+                        FontSize = 10,
                         FontWeight = FontWeights.SemiBold,
                         HorizontalAlignment = HorizontalAlignment.Center,
                         TextAlignment = TextAlignment.Center,

@@ -50,30 +50,30 @@ public sealed partial class MainWindow
             var remember = new CheckBox
             {
                 Content = _text.Get("trayCloseRemember"),
-                Margin = new Thickness(0, RepositoryPickerDesignCornerRadius, 0, 0),
+                Margin = new Thickness(0, 12, 0, 0),
             };
             var content = new StackPanel { Spacing = 8 };
             content.Children.Add(new TextBlock
             {
                 Text = _text.Get("trayCloseBody"),
                 TextWrapping = TextWrapping.Wrap,
-                LineHeight = DeployBandEnd,
+                LineHeight = 20,
             });
             content.Children.Add(new TextBlock
             {
                 Text = _text.Get("trayCloseHint"),
                 TextWrapping = TextWrapping.Wrap,
-                LineHeight = DeployBandEnd,
+                LineHeight = 20,
                 Opacity = 0.72,
-                FontSize = RepositoryPickerDesignCornerRadius,
+                FontSize = 12,
             });
             content.Children.Add(new TextBlock
             {
                 Text = _text.Get("trayCloseSettingsHint"),
                 TextWrapping = TextWrapping.Wrap,
-                LineHeight = DeployBandEnd,
+                LineHeight = 20,
                 Opacity = 0.56,
-                FontSize = RepositoryPickerDesignCornerRadius,
+                FontSize = 12,
             });
             content.Children.Add(remember);
 

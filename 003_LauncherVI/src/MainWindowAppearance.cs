@@ -231,7 +231,7 @@ public sealed partial class MainWindow
         SetBrush(Root.Resources, "RepositoryDeployableBrush", _palette.DeployableStatus);
         SetBrush(Root.Resources, "RepositoryInstalledBrush", _palette.InstalledStatus);
         SetBrush(Root.Resources, "RepositoryNewBadgeBrush", _palette.NewBadge);
-        bool bgDark = _palette.AccentText.R > AccountAvatarSourcePixels;
+        bool bgDark = _palette.AccentText.R > 128;
         Windows.UI.Color launchHover = _highContrast
             ? _palette.Accent
             : bgDark
