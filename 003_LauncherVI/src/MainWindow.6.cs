@@ -14,9 +14,9 @@ public sealed partial class MainWindow
 {
     /// <summary>
     /// Handlers below assign busy, path and environment; the closures capture these parameters, so
-    /// every handler sees the latest values.
+    /// every handler sees the latest values, and the returned getter hands them to the caller.
     /// </summary>
-    private void ConfigureCustomRepositoryDialog(
+    private Func<(string Path, Dictionary<string, string> Environment, string? VerifiedRepo)> ConfigureCustomRepositoryDialog(
         bool busy,
         string path,
         TextBox arguments,
@@ -276,5 +276,9 @@ public sealed partial class MainWindow
                 deferral.Complete();
             }
         };
+        updateMode();
+        // The closures above update path, environment and verifiedRepo; the caller reads them
+        // once the dialog has closed.
+        return () => (path, environment, verifiedRepo);
     }
 }

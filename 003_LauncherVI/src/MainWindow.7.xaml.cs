@@ -104,58 +104,17 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
   panel.Children.Add(status);
   ContentDialog dialog = LauncherDialog.Create(root, cdt, _text.Get("customRepository"), LauncherDialog.Scroll(panel, 340),
    _text.Get("customRepositoryUse"), path.Length > 0 ? _text.Get("customRepositoryRemove") : null, _text.Get("cancel"), ContentDialogButton.None);
-  void refresh()
-  {
-   bool localMode = modes.SelectedIndex == 1;
-   address.Visibility = localMode ? Visibility.Collapsed : Visibility.Visible;
-   localControls.Visibility = localMode ? Visibility.Visible : Visibility.Collapsed;
-   info.Text = _text.Get(localMode ? "customRepositoryCardDescriptionLocal" : "customRepositoryCardDescriptionAddress");
-   // In local mode, an empty path counts as valid (nothing chosen yet) as well as an accepted
-   // executable. In address mode, only non-blank text counts.
-   LauncherDialog.SetValidation(dialog, localMode ? path.Length == 0 || IsCustomExecutable(path) : !string.IsNullOrWhiteSpace(address.Text));
-  }
+  // The handlers (mode switch, executable and script pickers, argument detection, catalog check
+  // of an address) live in ConfigureCustomRepositoryDialog; its results are read after the dialog.
+  var results = ConfigureCustomRepositoryDialog(busy, path, arguments, status, modes, address, localControls, gamePath, gameDir,
+   info, passLaunchParams, detect, environmentBox, environment, dialog, browse, detectScript, file);
   bool localInputValid() => modes.SelectedIndex == 1 && IsCustomExecutable(path);
-  modes.SelectionChanged += (_, _) => refresh();
-  // Any edit drops the recorded address, so only text present at the last Use click can be
-  // adopted.
-  address.TextChanged += (_, _) => { verifiedRepo = null; refresh(); };
-  detectScript.Click += (_, _) =>
-  {
-   status.Severity = InfoBarSeverity.Informational;
-   status.Message = _text.Get("customRepositoryDetectScriptHint");
-  };
-  browse.Click += async (_, _) =>
-  {
-   browse.IsEnabled = false;
-   try
-   {
-    string? value = await BrowseExecutableAsync();
-    if (value is null) return;
-    path = value;
-    file.Text = value;
-    refresh();
-   }
-   finally { browse.IsEnabled = true; }
-  };
   gamePathOpen.Click += (_, _) => LauncherPaths.RevealInExplorer(gameDir);
   dialog.Closing += (_, args) =>
   {
    // 启动在途：不关闭对话框
    if (args.Result == ContentDialogResult.Primary && _launchInFlight) args.Cancel = true;
   };
-  dialog.PrimaryButtonClick += (_, args) =>
-  {
-   // Local mode with a usable executable closes the dialog as is. Address mode with a non-blank
-   // trimmed address records it as the candidate to adopt. Every other case shows an error and
-   // keeps the dialog open.
-   if (localInputValid()) return;
-   string candidate = address.Text.Trim();
-   if (modes.SelectedIndex == 0 && candidate.Length > 0) { verifiedRepo = candidate; return; }
-   status.Severity = InfoBarSeverity.Error;
-   status.Message = _text.Get("customRepositoryAddressInvalid");
-   args.Cancel = true;
-  };
-  refresh();
   // Mark the dialog open and lock the main window before showing, so no second dialog or launch
   // can start meanwhile.
   _customRepositoryDialogOpen = true;
@@ -163,6 +122,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
   try
   {
    ContentDialogResult result = await dialog.ShowAsync();
+   (path, environment, verifiedRepo) = results();
    // The executable is checked again after the dialog closes, so a path that fails the check at
    // this point is never saved.
    if (result == ContentDialogResult.Primary && localInputValid() && IsCustomExecutable(path))
