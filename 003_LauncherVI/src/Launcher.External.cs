@@ -61,6 +61,7 @@ private async void AccountActionRequested(object? sender, EventArgs args)
     }
     else if (_account is not null)
     {
+        _ = LauncherAccountClient.SignOutAsync();
         _account = null;
         _rememberedAccount = null;
         _wornRankTags = null;
@@ -548,7 +549,7 @@ private async Task RestoreAccountAsync()
             // Only an explicit rejection is logged as "rejected"; every other outcome that drops
             // the session counts as "expired".
             var reason = outcome == LauncherRenewalOutcome.Rejected ? "rejected" : "expired";
-            LauncherAccountClient.ForgetToken(profile, writeSession: true, reason);
+            LauncherAccountClient.ForgetToken(profile, preserveProfile: true, reason);
             _rememberedAccount = profile;
             _accountStatus = "accountNeedsSignIn";
             UpdateAccountDisplay();
@@ -615,7 +616,7 @@ private async Task<LauncherRenewalOutcome> TrySilentRenewWithOutcomeAsync(Launch
 /// </summary>
 private void ExpireAccountSession(LauncherAccount account)
 {
-    LauncherAccountClient.ForgetToken(account, writeSession: true, "rejected");
+    LauncherAccountClient.ForgetToken(account, preserveProfile: true, "rejected");
     _rememberedAccount = account;
     if (_account?.Uid == account.Uid)
     {
@@ -875,7 +876,7 @@ private async void AccountPreferencesSaveRequested(
 
 private void AccountPreferencesSignedOut()
 {
-    _ = LauncherAccountClient.RevokeAsync();
+    _ = LauncherAccountClient.SignOutAsync();
 }
 
 /// <summary>

@@ -340,7 +340,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
         PreferencesPane.SetThemePacks(_installedThemePacks);
         if (_themeStoreUnavailable)
         {
-            PreferencesPane.SetThemePackStatus(_text.Get("themePackInvalidInstalled"), error: true);
+            PreferencesPane.SetThemePackStatus(_text.Get("themePackInvalidInstalled"), isError: true);
         }
 
         PreferencesPane.ThemePackInstallRequested += ThemePackInstallRequested;
@@ -559,7 +559,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
 
         try
         {
-            await Task.Delay(TimeSpan.FromSeconds(RepositoryPickerDesignCornerRadius), cancellation);
+            await Task.Delay(TimeSpan.FromSeconds(12), cancellation);
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
         {
@@ -609,7 +609,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
         {
             _installedThemePacks = Array.Empty<LauncherThemePack>();
             _themeStoreUnavailable = true;
-            PreferencesPane.SetThemePackStatus(_text.Get("themePackInvalidInstalled"), error: true);
+            PreferencesPane.SetThemePackStatus(_text.Get("themePackInvalidInstalled"), isError: true);
         }
 
         _activeThemePack = _installedThemePacks.FirstOrDefault(

@@ -57,10 +57,12 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
         RepositoryPickerPanel.SelectionAdjusted += (_, _) =>
             RefreshSelectionAfterCatalog();
         RepositoryPickerPanel.CustomRepositoryRequested += async (_, _) =>
-            await ConfigureCustomRepositoryAsync();
+            await EditCustomRepositoryAsync();
         RepositoryPicker.SelectionChanged += RepositoryPicker_SelectionChanged;
         RepositoryPicker.ReduceMotion = _reduceMotion;
         RepositoryPickerPanel.ReduceMotion = _reduceMotion;
+        // Deploy and plugin calls read the token through LauncherAuth; the account client holds it.
+        LauncherAuth.TokenProvider = () => LauncherAccountClient.CurrentAccessToken;
         InitializeAvatarMenu();
         ShowGreetingPresence(null, true);
         InitializeAppearance();
@@ -122,7 +124,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
         RepositoryPickerPanel.Dismissed += (_, _) => ApplySettingsRail(false);
         ParamsFlyout.ParamsChanged += (_, _) => UpdateLaunchHint();
         _greetingTimer = DispatcherQueue.CreateTimer();
-        _greetingTimer.Interval = TimeSpan.FromSeconds(VerifyBandEnd);
+        _greetingTimer.Interval = TimeSpan.FromSeconds(30);
         _greetingTimer.Tick += (_, _) =>
         {
             UpdateGreeting();

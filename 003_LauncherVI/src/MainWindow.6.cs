@@ -14,9 +14,9 @@ public sealed partial class MainWindow
 {
     /// <summary>
     /// Handlers below assign busy, path and environment; the closures capture these parameters, so
-    /// every handler sees the latest values.
+    /// every handler sees the latest values, and the returned getter hands them to the caller.
     /// </summary>
-    private void ConfigureCustomRepositoryDialog(
+    private Func<(string Path, Dictionary<string, string> Environment, string? VerifiedRepo)> ConfigureCustomRepositoryDialog(
         bool busy,
         string path,
         TextBox arguments,
@@ -243,7 +243,7 @@ public sealed partial class MainWindow
                 if (latest?.Find(repo) is null)
                 {
                     // Expiry of the timeout surfaces as OperationCanceledException, handled below.
-                    using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(RepositoryPickerDesignCornerRadius));
+                    using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(12));
                     var downloader = new RepositoryDownloader(
                         LauncherHttpAccess.Client,
                         "https://console.launcher.example",
@@ -276,5 +276,9 @@ public sealed partial class MainWindow
                 deferral.Complete();
             }
         };
+        updateMode();
+        // The closures above update path, environment and verifiedRepo; the caller reads them
+        // once the dialog has closed.
+        return () => (path, environment, verifiedRepo);
     }
 }
