@@ -67,6 +67,7 @@ namespace LauncherVI
             RepositorySettingsControl.ApplyPalette((Brush)Resources["CardBrush"], (Brush)Resources["LineBrush"], (Brush)Resources["TitleBrush"], (Brush)Resources["TextBrush"], (Brush)Resources["MutedBrush"], (Brush)Resources["AccentStrongBrush"], (Brush)Resources["AccentSoftBrush"], (Brush)Resources["OnAccentSoftBrush"]);
             RepositoryManageControl.ApplyPalette((Brush)Resources["CardBrush"], (Brush)Resources["LineBrush"], (Brush)Resources["TextBrush"], (Brush)Resources["MutedBrush"], (Brush)Resources["AccentStrongBrush"], (Brush)Resources["AccentSoftBrush"]);
             ModsControl.ApplyPalette((Brush)Resources["CardBrush"], (Brush)Resources["LineBrush"], (Brush)Resources["TextBrush"], (Brush)Resources["MutedBrush"], (Brush)Resources["AccentStrongBrush"], (Brush)Resources["AccentSoftBrush"]);
+            DashboardCardsSettingsControl.ApplyPalette((Brush)Resources["CardBrush"], (Brush)Resources["LineBrush"], (Brush)Resources["TitleBrush"], (Brush)Resources["TextBrush"], (Brush)Resources["MutedBrush"], (Brush)Resources["AccentStrongBrush"], (Brush)Resources["AccentSoftBrush"]);
             ApplyRoundedSettings();
             RepositoryManageControl.ApplyCornerStyle(LauncherDialogTheme.RoundedFromResources());
 

@@ -302,6 +302,8 @@ public sealed partial class SettingsPane : UserControl
 
     internal event EventHandler? WidgetsResetRequested;
 
+    internal event EventHandler<LauncherDashboardCardsChangedEventArgs>? DashboardCardsChanged;
+
     /// <summary>
     /// A result equal to the key means no translation exists, and the built-in fallback is used.
     /// </summary>
@@ -328,6 +330,7 @@ public sealed partial class SettingsPane : UserControl
         WidgetGpuOverrideBox.PlaceholderText = WidgetText("widgetGpuOverridePlaceholder", "如 RTX 4070 / RX 7800 XT");
         PluginWidgetsHeading.Text = WidgetText("widgetsPluginHeading", "插件小组件");
         PluginWidgetsEmptyText.Text = WidgetText("widgetsPluginEmpty", "当前没有插件注册的小组件，启用提供小组件的插件后会自动显示在这里");
+        DashboardCardsSettingsControl.ApplyLocalization(_text);
         // Automation names are set after the texts so screen readers get the localized strings.
         AutomationProperties.SetName(WidgetsLockLayoutToggle, WidgetsLockLayoutLabel.Text);
         AutomationProperties.SetName(WidgetsResetLayoutButton, WidgetsResetLayoutButton.Content?.ToString() ?? string.Empty);
@@ -477,6 +480,7 @@ public sealed partial class SettingsPane : UserControl
             WidgetGpuOverrideBox,
         ];
         controls.AddRange(_pluginWidgetToggles);
+        controls.AddRange(DashboardCardsSettingsControl.FocusStops());
         // Only enabled, visible controls become focus stops.
         return controls
             .Where(control => control.IsEnabled

@@ -47,6 +47,7 @@ public sealed partial class SettingsPane : UserControl
         ModsControl.OpenWorkshopRequested += (_, _) => OpenWorkshopCategoryFiltered("mod");
         ModsControl.OpenRepositoryPickerRequested += repo => WorkshopRepositoryPickerRequested?.Invoke(repo);
         ModsControl.ModsChanged += (_, _) => WorkshopControl.RefreshLocalStateIfLoaded();
+        DashboardCardsSettingsControl.OptionsChanged += (_, args) => DashboardCardsChanged?.Invoke(this, args);
 
         // The five category arrays are parallel: one index refers to the same category in each,
         // and _selectedIndex uses that index. Keep them in the same order and length.

@@ -349,6 +349,7 @@ public sealed partial class SettingsPane : UserControl
         {
             WidgetsScrollViewer.ChangeView(null, 0, null, disableAnimation: true);
             RefreshWidgetsPage();
+            DashboardCardsSettingsControl.AnimateEntrance(reduceChildMotion);
         }
         if (showConnection)
         {
