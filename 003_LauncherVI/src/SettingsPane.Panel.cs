@@ -403,6 +403,12 @@ public sealed partial class SettingsPane
                 }
             }
             args.Handled = true;
+            if (DashboardCardsSettingsControl.FindOption(focused) is { } dashboardOption)
+            {
+                var adjacent = DashboardCardsSettingsControl.FindAdjacentOption(dashboardOption, delta);
+                if (adjacent is not null) FocusControl(adjacent);
+                return;
+            }
             if (_selectedIndex == Array.IndexOf(_categories, AccountButton)
                 && accountPreferenceField is not null)
             {
