@@ -80,6 +80,7 @@ public sealed partial class LauncherRepositoryPane
                 LauncherLog.Write("repository", "自动迁移 Mod 时发生异常（不影响仓库部署）：" + ex.Message);
             }
             installed = true;
+            _ = LauncherTelemetryClient.ReportRepoDeployAsync(repository.Repo, CancellationToken.None);
             job.SetProgress(100, "完成", result.File);
             row.DemoStatus.Text = string.Format(Get("repositoryDownloadDoneFormat"), version.DisplayName);
             row.InstallIcon.Glyph = "\uE73C";
