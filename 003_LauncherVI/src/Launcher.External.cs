@@ -876,7 +876,9 @@ private async void AccountPreferencesSaveRequested(
 
 private void AccountPreferencesSignedOut()
 {
-    _ = LauncherAccountClient.SignOutAsync();
+    // Raised whenever the pane loses its nickname, also on expiry where ForgetToken kept the
+    // profile on disk; the explicit sign-out already cleared the session through SignOutAsync.
+    _ = LauncherAccountClient.RevokeAsync();
 }
 
 /// <summary>
