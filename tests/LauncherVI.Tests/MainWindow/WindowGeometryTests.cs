@@ -20,3 +20,21 @@ public sealed class WindowGeometryTests
         }
     }
 }
+
+[Collection("Engine data dir")]
+public sealed class WindowBoundsStoreTests
+{
+    [Fact]
+    public void SavedBoundsComeBackAndANonPositiveSizeIsIgnored()
+    {
+        LauncherVI.Tests.Engine.EngineDataDir.Use();
+        Assert.Null(LauncherWindowBoundsStore.Load());
+
+        var bounds = new LauncherWindowBounds(-1900, 40, 1600, 900, true);
+        LauncherWindowBoundsStore.Save(bounds);
+        Assert.Equal(bounds, LauncherWindowBoundsStore.Load());
+
+        LauncherWindowBoundsStore.Save(bounds with { Width = 0 });
+        Assert.Null(LauncherWindowBoundsStore.Load());
+    }
+}
