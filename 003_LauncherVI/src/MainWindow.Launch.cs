@@ -126,7 +126,9 @@ public sealed partial class MainWindow
                 GameExecutable = LauncherRuntime.GameExePath()
             };
             _pluginHost?.NotifyLaunching(session);
+            var recoveryTried = false;
 
+        relaunch:
             StartStage(_text.Get("launchStarting"));
             job.SetProgress(ShaderBandEnd, "启动游戏", plan.Exe);
             job.Log($"启动：{plan.Exe} {string.Join(' ', plan.Args)}（工作目录 {plan.Workdir}）", "info");
@@ -197,6 +199,23 @@ public sealed partial class MainWindow
             {
                 job.Finish(LauncherJobState.Done);
                 return;
+            }
+            // Once per launch a larp package that lost its device or ran out of VRAM is started again
+            // with frame generation off and a smaller stream budget (LauncherLarpLaunch.RecoveryPlan).
+            if (!custom && LauncherLarpLaunch.RecoveryPlan(plan, LauncherLarpLaunch.SelectGpu(LauncherGpuInventory.Detect(false)),
+                    exitCode, larpOutput.Failures, recoveryTried) is { } recovery)
+            {
+                recoveryTried = true;
+                job.Log($"larp 运行失败（{larpOutput.Failures}，退出码 {exitCode}），按恢复方案重新启动一次", "warn");
+                plan = recovery;
+                benchmark?.Dispose();
+                benchmark = null;
+                _gameProcess = _watchedGameProcess = null;
+                process.Dispose();
+                process = null;
+                _launchInFlight = true;
+                await BeginGameLaunchLoadingAsync().ConfigureAwait(true);
+                goto relaunch;
             }
             var summary = DescribeGameExit(plan, exitCode, startedUtc, larpOutput.Failures);
             job.Finish(LauncherJobState.Failed, null, summary);
