@@ -233,6 +233,7 @@ public sealed partial class MainWindow
         _dashboardCardsInitialized = true;
         ScaledContent.Loaded -= DashboardCards_Loaded;
         PreferencesPane.AppearanceChanged += DashboardCardsAppearanceChanged;
+        PreferencesPane.DashboardCardsChanged += DashboardCardsChanged;
         Closed += DashboardCardsWindow_Closed;
         ApplyDashboardCardsPaletteFromRoot();
         UpdateDashboardCards(LauncherDashboardCardsPreferences.Load());
@@ -253,6 +254,7 @@ public sealed partial class MainWindow
     private void DashboardCardsWindow_Closed(object sender, WindowEventArgs args)
     {
         PreferencesPane.AppearanceChanged -= DashboardCardsAppearanceChanged;
+        PreferencesPane.DashboardCardsChanged -= DashboardCardsChanged;
         CancelDashboardCardsRequest();
     }
 
