@@ -92,7 +92,7 @@ public sealed partial class LauncherRepositoryPane
             DemoProgressStep.Text = row.DemoStatus.Text;
         }
         catch (OperationCanceledException) { row.DemoStatus.Text = Get("repositoryDemoStepStopped"); }
-        catch (Exception ex) when (ex is IOException or HttpRequestException or InvalidDataException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or HttpRequestException or InvalidDataException or UnauthorizedAccessException or RepositoryAuthorizationException)
         {
             row.DemoStatus.Text = string.Format(Get("repositoryDownloadFailedFormat"), ex.Message);
             DemoProgressStep.Text = row.DemoStatus.Text;

@@ -27,16 +27,12 @@ internal sealed class RepositoryDownloader
         _catalogUrl = catalogUrl;
     }
 
-    /// <summary>取仓库目录并解析。401/403 抛 RepositoryAuthorizationException，其它非 2xx 抛 HttpRequestException。</summary>
+    /// <summary>取仓库目录并解析。非 2xx（含 401/403）抛 HttpRequestException，各处调用方都接这一种。</summary>
     internal async Task<RepositoryCatalog> FetchCatalogAsync(CancellationToken cancellation)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, _catalogUrl);
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellation).ConfigureAwait(false);
-        if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
-        {
-            throw new RepositoryAuthorizationException($"仓库目录拒绝访问（HTTP {(int)response.StatusCode}）");
-        }
         if (!response.IsSuccessStatusCode)
         {
             throw new HttpRequestException($"仓库目录请求失败 HTTP {(int)response.StatusCode}", null, response.StatusCode);
