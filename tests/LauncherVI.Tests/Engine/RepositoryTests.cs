@@ -52,6 +52,9 @@ public sealed class RepositoryTests
         var record = Assert.Single(catalog.Repositories);
         Assert.Equal("owner/port", record.Repo);
         Assert.Equal(2, record.Versions.Count);
+        // A refused catalog fails the way every caller catches it.
+        var refused = new StubServer(_ => new HttpResponseMessage(HttpStatusCode.Unauthorized));
+        await Assert.ThrowsAsync<HttpRequestException>(() => Downloader(refused).FetchCatalogAsync(CancellationToken.None));
     }
 
     [Fact]
