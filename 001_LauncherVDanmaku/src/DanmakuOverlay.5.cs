@@ -538,7 +538,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
 
     private string Origin()
     {
-        string url = _context.Settings.Get("streamUrl", "https://danmaku.example/api/danmaku/events").Trim();
+        string url = _actions.BaseUrl;
         return Uri.TryCreate(url, UriKind.Absolute, out var parsed)
             ? parsed.GetLeftPart(UriPartial.Authority) + "/"
             : string.Empty;
