@@ -184,6 +184,7 @@ internal sealed partial class DanmakuOverlay
         _root.Children.Add(_reviewPeek);
         _root.Children.Add(_thinkingDock);
         _root.Children.Add(_dock);
+        _theme.Attach(_root);
         ApplyDockVisualState(false);
         ApplyTheme();
 
