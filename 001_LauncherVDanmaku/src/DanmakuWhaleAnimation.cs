@@ -72,14 +72,9 @@ internal static class DanmakuWhaleAnimation
             _spout.Stroke = brush;
         }
 
-        /// <summary>Level 0–4 sets the pace; a measured token or character rate nudges it further.</summary>
+        /// <summary>The pace is the tail rate of <see cref="DanmakuActivity.TargetTailRate"/> for the level and measured rate.</summary>
         internal void SetSpeed(int level, double? tps, double? cps)
-        {
-            var ratio = 0.6 + 0.35 * Math.Clamp(level, 0, 4);
-            var rate = tps ?? cps;
-            if (rate is > 0) ratio += Math.Min(1.0, rate.Value / 100d);
-            _swim.SpeedRatio = ratio;
-        }
+            => _swim.SpeedRatio = DanmakuActivity.TargetTailRate(level, tps, cps);
 
         internal void Start()
         {
