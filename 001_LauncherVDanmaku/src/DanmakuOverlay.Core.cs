@@ -238,7 +238,9 @@ internal sealed partial class DanmakuOverlay
             CloseMentionPopup();
             HideNoticePopup();
         }
-        if (expanded || immediate || !EffectsOn())
+        // Every collapse caller (toggle, Esc, context menu) passes immediate: true, so the collapse
+        // animation is governed by the effects setting alone.
+        if (expanded || !EffectsOn())
         {
             CancelDockAnimation();
             ApplyDockVisualState(expanded);
