@@ -124,6 +124,32 @@ public sealed class DanmakuTests
     }
 
     [Fact]
+    public async Task StatusGrantsModerationAndTheDialogMuteTakesAnAdminNonceThenPostsTheMute()
+    {
+        var seen = new List<string>();
+        string? posted = null;
+        var handler = new Handler(request =>
+        {
+            var path = request.RequestUri!.PathAndQuery;
+            seen.Add(request.Method + " " + path);
+            if (path == "/api/launcher/danmaku/status") return Json(HttpStatusCode.OK, "{\"canModerate\":true}");
+            if (path == "/api/launcher/danmaku/admin/nonce?action=mute") return Json(HttpStatusCode.OK, $"{{\"nonce\":\"{Nonce}\"}}");
+            posted = request.Content!.ReadAsStringAsync().Result;
+            return Json(HttpStatusCode.Created, "{}");
+        });
+        using var actions = new DanmakuActions(new Log(), new Http(handler), new Settings(), () => StreamUrl, new Account(handler));
+        var granted = 0;
+        actions.ModerationCapabilityChanged += (_, _) => granted++;
+
+        await actions.RefreshStatusAsync();
+        var muted = await actions.SubmitMuteUserAsync(new DanmakuMuteUserRequest(MessageId, "message", "7d", ""), default);
+
+        Assert.Equal((1, true, true), (granted, actions.CanModerate, muted.Ok));
+        Assert.Equal(new[] { "GET /api/launcher/danmaku/status", "GET /api/launcher/danmaku/admin/nonce?action=mute", "POST /api/launcher/danmaku/admin/mutes" }, seen);
+        Assert.Equal($"{{\"nonce\":\"{Nonce}\",\"messageId\":\"{MessageId}\",\"duration\":\"7d\"}}", posted);
+    }
+
+    [Fact]
     public async Task MuteStateReadsTheSnapshotAndLiftsItselfWhenTheCountdownEnds()
     {
         Assert.True(DanmakuMuteState.TryParse("{\"muted\":true,\"expiresAt\":\"2999-01-01T00:00:00Z\",\"source\":\"community\"}", out var timed));
