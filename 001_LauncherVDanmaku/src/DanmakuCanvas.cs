@@ -41,6 +41,7 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
     private readonly HashSet<string> _seen = new(StringComparer.Ordinal);
     private readonly Dictionary<string, (string Author, string Text)> _archive = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DanmakuThinkingState> _thinking = new(StringComparer.Ordinal);
+    private readonly DispatcherQueue? _dispatcher;
     private readonly DispatcherQueueTimer? _timer;
     private Rect _region;
     private int _laneCount = 1;
@@ -58,10 +59,10 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
         _theme = theme;
         _badges = badges;
         IsHitTestVisible = true;
-        var dispatcher = DispatcherQueue.GetForCurrentThread();
-        if (dispatcher is not null)
+        _dispatcher = DispatcherQueue.GetForCurrentThread();
+        if (_dispatcher is not null)
         {
-            _timer = dispatcher.CreateTimer();
+            _timer = _dispatcher.CreateTimer();
             _timer.Interval = TimeSpan.FromMilliseconds(16);
             _timer.Tick += (_, _) => Step();
         }
@@ -88,6 +89,7 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
 
     internal void Submit(DanmakuMessage message)
     {
+        if (Repost(() => Submit(message))) return;
         if (_disposed || !Accepts(message)) return;
         Remember(message.Id);
         _archive[message.Id] = (DanmakuChip.DisplayName(message, _context.Language), message.Text);
@@ -124,6 +126,7 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
 
     internal void ApplyLike(string id, int count, bool animated)
     {
+        if (Repost(() => ApplyLike(id, count, animated))) return;
         var bubble = Find(id);
         if (bubble is null || !bubble.Visual.HasLikePanel) return;
         // A stream update keeps the own-like state; a like of this client marks the bubble liked.
@@ -133,6 +136,7 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
 
     internal void RemoveMessage(string id)
     {
+        if (Repost(() => RemoveMessage(id))) return;
         var bubble = Find(id);
         if (bubble is not null) RemoveBubble(bubble);
         if (_queue.Any(m => m.Id == id))
@@ -146,6 +150,7 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
 
     internal void SetThinking(DanmakuThinkingState state)
     {
+        if (Repost(() => SetThinking(state))) return;
         if (state.Pending) _thinking[state.MessageId] = state;
         else _thinking.Remove(state.MessageId);
         var bubble = Find(state.MessageId);
@@ -154,6 +159,7 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
 
     internal void ClearAllThinking()
     {
+        if (Repost(ClearAllThinking)) return;
         foreach (var bubble in _bubbles)
         {
             if (_thinking.ContainsKey(bubble.Message.Id)) bubble.Visual.SetThinking(false, null);
@@ -377,6 +383,14 @@ internal sealed class DanmakuCanvas : Canvas, IDisposable
         if (!visual.HasThinking) return;
         var activity = state.Activity;
         visual.SetThinking(state.Pending, DanmakuChip.ThinkingText, activity?.Level ?? 1, activity?.Tps, activity?.Cps);
+    }
+
+    /// <summary>Stream events arrive on a worker thread; they are re-posted so the stage is touched on the UI thread only.</summary>
+    private bool Repost(Action action)
+    {
+        if (_dispatcher is null || _dispatcher.HasThreadAccess) return false;
+        _dispatcher.TryEnqueue(() => action());
+        return true;
     }
 
     private Bubble? Find(string id) => _bubbles.FirstOrDefault(b => string.Equals(b.Message.Id, id, StringComparison.Ordinal));
