@@ -150,6 +150,27 @@ public sealed class DanmakuTests
     }
 
     [Fact]
+    public async Task MentionSearchReadsEntriesDropsNamelessOnesAndAnswersARepeatFromCache()
+    {
+        var seen = new List<string>();
+        var handler = new Handler(request =>
+        {
+            seen.Add(request.RequestUri!.PathAndQuery);
+            return Json(HttpStatusCode.OK, "{\"entries\":[{\"uid\":0,\"nickname\":\"哦鲸鲸\",\"online\":true},"
+                + "{\"uid\":7,\"nickname\":\"阿鲸\",\"online\":true,\"unavailableReason\":\"muted\"},{\"uid\":8,\"nickname\":\"\"}]}");
+        });
+        using var actions = new DanmakuActions(new Log(), new Http(handler), new Settings(), () => StreamUrl);
+
+        var first = await actions.SearchMentionsAsync(" 鲸 ");
+        var again = await actions.SearchMentionsAsync("鲸");
+
+        Assert.Equal(DanmakuMentionsOutcome.Ok, first.Outcome);
+        Assert.Equal(new[] { (0, true, true), (7, false, false) }, first.Entries.Select(e => (e.Uid, e.IsBot, e.Available)));
+        Assert.Same(first, again);
+        Assert.Equal(new[] { "/api/danmaku/mentions?q=%E9%B2%B8" }, seen);
+    }
+
+    [Fact]
     public async Task MuteStateReadsTheSnapshotAndLiftsItselfWhenTheCountdownEnds()
     {
         Assert.True(DanmakuMuteState.TryParse("{\"muted\":true,\"expiresAt\":\"2999-01-01T00:00:00Z\",\"source\":\"community\"}", out var timed));
