@@ -171,6 +171,34 @@ public sealed class DanmakuTests
     }
 
     [Fact]
+    public async Task APreferenceSaveTheServerCouldNotTakeIsQueuedAndSentBeforeTheNextDanmaku()
+    {
+        var puts = new List<string>();
+        var handler = new Handler(request =>
+        {
+            puts.Add(request.Content!.ReadAsStringAsync().Result);
+            return puts.Count == 1
+                ? Json(HttpStatusCode.ServiceUnavailable, "{}")
+                : Json(HttpStatusCode.OK, "{\"preferences\":{\"color\":\"mint\",\"rankTags\":[\"sponsor\"]}}");
+        });
+        using var actions = new DanmakuActions(new Log(), new Http(handler), new Settings(), () => StreamUrl, new Account(handler));
+        var hub = new DanmakuPreferenceHub(actions, new Log());
+        var changes = new List<DanmakuPreferenceChangeOrigin>();
+        hub.Changed += (_, args) => changes.Add(args.Origin);
+
+        var saved = await hub.SaveAsync("mint", new[] { "sponsor" });
+        Assert.Equal((false, true, true), (saved.Ok, saved.Queued, hub.HasPendingWrite));
+
+        await hub.RefreshBeforeSendAsync();
+
+        Assert.False(hub.HasPendingWrite);
+        Assert.Equal(("mint", "sponsor"), (hub.Snapshot!.SelectedColor, Assert.Single(hub.Snapshot.SelectedRankTags!)));
+        Assert.Equal(new[] { DanmakuPreferenceChangeOrigin.Local }, changes);
+        Assert.Equal(2, puts.Count);
+        Assert.Equal(puts[0], puts[1]);
+    }
+
+    [Fact]
     public async Task MuteStateReadsTheSnapshotAndLiftsItselfWhenTheCountdownEnds()
     {
         Assert.True(DanmakuMuteState.TryParse("{\"muted\":true,\"expiresAt\":\"2999-01-01T00:00:00Z\",\"source\":\"community\"}", out var timed));
