@@ -199,6 +199,24 @@ public sealed class DanmakuTests
     }
 
     [Fact]
+    public async Task TheWordReviewQueueListsHeldMessagesAndTellsABanWithoutMuteFromAPermanentOne()
+    {
+        var handler = new Handler(request => request.RequestUri!.AbsolutePath.EndsWith("/status", StringComparison.Ordinal)
+            ? Json(HttpStatusCode.OK, "{\"canModerate\":true}")
+            : Json(HttpStatusCode.OK, $"{{\"records\":[{{\"id\":\"{MessageId}\",\"matchedWord\":\"广告\",\"status\":\"banned\",\"sanction\":{{\"muted\":true}}}},"
+                + "{\"messageId\":\"m2\",\"word\":\"剧透\",\"status\":\"banned\"},{\"text\":\"no id\"}],\"nextCursor\":\"c2\",\"hasMore\":true}"));
+        using var actions = new DanmakuActions(new Log(), new Http(handler), new Settings(), () => StreamUrl, new Account(handler));
+        await actions.RefreshStatusAsync();
+
+        var page = await actions.ListWordReviewsAsync("all");
+
+        Assert.Equal((true, "c2", true), (page.Ok, page.NextCursor, page.HasMore));
+        Assert.Equal(new[] { (MessageId, "广告", true, false), ("m2", "剧透", false, true) },
+            page.Records.Select(r => (r.Id, r.MatchedWord, r.Permanent, r.BanWithoutMute)));
+        Assert.Equal(DanmakuAdminOutcome.Rejected, (await actions.ListWordReviewsAsync("odd")).Outcome);
+    }
+
+    [Fact]
     public async Task MuteStateReadsTheSnapshotAndLiftsItselfWhenTheCountdownEnds()
     {
         Assert.True(DanmakuMuteState.TryParse("{\"muted\":true,\"expiresAt\":\"2999-01-01T00:00:00Z\",\"source\":\"community\"}", out var timed));
