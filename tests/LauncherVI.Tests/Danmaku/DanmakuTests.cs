@@ -217,6 +217,21 @@ public sealed class DanmakuTests
     }
 
     [Fact]
+    public async Task RecentKeepsTheServerOrderUpToTheLimitThenTurnsItNewestFirstWhileHistoryStaysAsSent()
+    {
+        static string Item(int n) => $"{{\"id\":\"0f8fad5b-d9cb-469f-a165-70867728950{n}\",\"text\":\"t{n}\"}}";
+        var body = "{\"messages\":[" + Item(1) + "," + Item(2) + "," + Item(3) + "],\"partial\":true}";
+        using var actions = new DanmakuActions(new Log(), new Http(_ => Json(HttpStatusCode.OK, body)), new Settings(), () => StreamUrl);
+
+        var recent = await actions.GetRecentAsync(2);
+        var history = await actions.GetHistoryAsync(2);
+
+        Assert.Equal((true, true), (recent.Ok, recent.Partial));
+        Assert.Equal(new[] { "t2", "t1" }, recent.Messages.Select(m => m.Text));
+        Assert.Equal(new[] { "t1", "t2" }, history.Messages.Select(m => m.Text));
+    }
+
+    [Fact]
     public async Task MuteStateReadsTheSnapshotAndLiftsItselfWhenTheCountdownEnds()
     {
         Assert.True(DanmakuMuteState.TryParse("{\"muted\":true,\"expiresAt\":\"2999-01-01T00:00:00Z\",\"source\":\"community\"}", out var timed));
