@@ -124,6 +124,114 @@ public sealed class DanmakuTests
     }
 
     [Fact]
+    public async Task StatusGrantsModerationAndTheDialogMuteTakesAnAdminNonceThenPostsTheMute()
+    {
+        var seen = new List<string>();
+        string? posted = null;
+        var handler = new Handler(request =>
+        {
+            var path = request.RequestUri!.PathAndQuery;
+            seen.Add(request.Method + " " + path);
+            if (path == "/api/launcher/danmaku/status") return Json(HttpStatusCode.OK, "{\"canModerate\":true}");
+            if (path == "/api/launcher/danmaku/admin/nonce?action=mute") return Json(HttpStatusCode.OK, $"{{\"nonce\":\"{Nonce}\"}}");
+            posted = request.Content!.ReadAsStringAsync().Result;
+            return Json(HttpStatusCode.Created, "{}");
+        });
+        using var actions = new DanmakuActions(new Log(), new Http(handler), new Settings(), () => StreamUrl, new Account(handler));
+        var granted = 0;
+        actions.ModerationCapabilityChanged += (_, _) => granted++;
+
+        await actions.RefreshStatusAsync();
+        var muted = await actions.SubmitMuteUserAsync(new DanmakuMuteUserRequest(MessageId, "message", "7d", ""), default);
+
+        Assert.Equal((1, true, true), (granted, actions.CanModerate, muted.Ok));
+        Assert.Equal(new[] { "GET /api/launcher/danmaku/status", "GET /api/launcher/danmaku/admin/nonce?action=mute", "POST /api/launcher/danmaku/admin/mutes" }, seen);
+        Assert.Equal($"{{\"nonce\":\"{Nonce}\",\"messageId\":\"{MessageId}\",\"duration\":\"7d\"}}", posted);
+    }
+
+    [Fact]
+    public async Task MentionSearchReadsEntriesDropsNamelessOnesAndAnswersARepeatFromCache()
+    {
+        var seen = new List<string>();
+        var handler = new Handler(request =>
+        {
+            seen.Add(request.RequestUri!.PathAndQuery);
+            return Json(HttpStatusCode.OK, "{\"entries\":[{\"uid\":0,\"nickname\":\"哦鲸鲸\",\"online\":true},"
+                + "{\"uid\":7,\"nickname\":\"阿鲸\",\"online\":true,\"unavailableReason\":\"muted\"},{\"uid\":8,\"nickname\":\"\"}]}");
+        });
+        using var actions = new DanmakuActions(new Log(), new Http(handler), new Settings(), () => StreamUrl);
+
+        var first = await actions.SearchMentionsAsync(" 鲸 ");
+        var again = await actions.SearchMentionsAsync("鲸");
+
+        Assert.Equal(DanmakuMentionsOutcome.Ok, first.Outcome);
+        Assert.Equal(new[] { (0, true, true), (7, false, false) }, first.Entries.Select(e => (e.Uid, e.IsBot, e.Available)));
+        Assert.Same(first, again);
+        Assert.Equal(new[] { "/api/danmaku/mentions?q=%E9%B2%B8" }, seen);
+    }
+
+    [Fact]
+    public async Task APreferenceSaveTheServerCouldNotTakeIsQueuedAndSentBeforeTheNextDanmaku()
+    {
+        var puts = new List<string>();
+        var handler = new Handler(request =>
+        {
+            puts.Add(request.Content!.ReadAsStringAsync().Result);
+            return puts.Count == 1
+                ? Json(HttpStatusCode.ServiceUnavailable, "{}")
+                : Json(HttpStatusCode.OK, "{\"preferences\":{\"color\":\"mint\",\"rankTags\":[\"sponsor\"]}}");
+        });
+        using var actions = new DanmakuActions(new Log(), new Http(handler), new Settings(), () => StreamUrl, new Account(handler));
+        var hub = new DanmakuPreferenceHub(actions, new Log());
+        var changes = new List<DanmakuPreferenceChangeOrigin>();
+        hub.Changed += (_, args) => changes.Add(args.Origin);
+
+        var saved = await hub.SaveAsync("mint", new[] { "sponsor" });
+        Assert.Equal((false, true, true), (saved.Ok, saved.Queued, hub.HasPendingWrite));
+
+        await hub.RefreshBeforeSendAsync();
+
+        Assert.False(hub.HasPendingWrite);
+        Assert.Equal(("mint", "sponsor"), (hub.Snapshot!.SelectedColor, Assert.Single(hub.Snapshot.SelectedRankTags!)));
+        Assert.Equal(new[] { DanmakuPreferenceChangeOrigin.Local }, changes);
+        Assert.Equal(2, puts.Count);
+        Assert.Equal(puts[0], puts[1]);
+    }
+
+    [Fact]
+    public async Task TheWordReviewQueueListsHeldMessagesAndTellsABanWithoutMuteFromAPermanentOne()
+    {
+        var handler = new Handler(request => request.RequestUri!.AbsolutePath.EndsWith("/status", StringComparison.Ordinal)
+            ? Json(HttpStatusCode.OK, "{\"canModerate\":true}")
+            : Json(HttpStatusCode.OK, $"{{\"records\":[{{\"id\":\"{MessageId}\",\"matchedWord\":\"广告\",\"status\":\"banned\",\"sanction\":{{\"muted\":true}}}},"
+                + "{\"messageId\":\"m2\",\"word\":\"剧透\",\"status\":\"banned\"},{\"text\":\"no id\"}],\"nextCursor\":\"c2\",\"hasMore\":true}"));
+        using var actions = new DanmakuActions(new Log(), new Http(handler), new Settings(), () => StreamUrl, new Account(handler));
+        await actions.RefreshStatusAsync();
+
+        var page = await actions.ListWordReviewsAsync("all");
+
+        Assert.Equal((true, "c2", true), (page.Ok, page.NextCursor, page.HasMore));
+        Assert.Equal(new[] { (MessageId, "广告", true, false), ("m2", "剧透", false, true) },
+            page.Records.Select(r => (r.Id, r.MatchedWord, r.Permanent, r.BanWithoutMute)));
+        Assert.Equal(DanmakuAdminOutcome.Rejected, (await actions.ListWordReviewsAsync("odd")).Outcome);
+    }
+
+    [Fact]
+    public async Task RecentKeepsTheServerOrderUpToTheLimitThenTurnsItNewestFirstWhileHistoryStaysAsSent()
+    {
+        static string Item(int n) => $"{{\"id\":\"0f8fad5b-d9cb-469f-a165-70867728950{n}\",\"text\":\"t{n}\"}}";
+        var body = "{\"messages\":[" + Item(1) + "," + Item(2) + "," + Item(3) + "],\"partial\":true}";
+        using var actions = new DanmakuActions(new Log(), new Http(_ => Json(HttpStatusCode.OK, body)), new Settings(), () => StreamUrl);
+
+        var recent = await actions.GetRecentAsync(2);
+        var history = await actions.GetHistoryAsync(2);
+
+        Assert.Equal((true, true), (recent.Ok, recent.Partial));
+        Assert.Equal(new[] { "t2", "t1" }, recent.Messages.Select(m => m.Text));
+        Assert.Equal(new[] { "t1", "t2" }, history.Messages.Select(m => m.Text));
+    }
+
+    [Fact]
     public async Task MuteStateReadsTheSnapshotAndLiftsItselfWhenTheCountdownEnds()
     {
         Assert.True(DanmakuMuteState.TryParse("{\"muted\":true,\"expiresAt\":\"2999-01-01T00:00:00Z\",\"source\":\"community\"}", out var timed));
