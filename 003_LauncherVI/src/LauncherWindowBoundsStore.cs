@@ -31,10 +31,7 @@ internal static class LauncherWindowBoundsStore
     {
         try
         {
-            Directory.CreateDirectory(LauncherPaths.DataDir);
-            var temp = FilePath + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(bounds));
-            File.Move(temp, FilePath, true);
+            LauncherPaths.WriteAllTextAtomic(FilePath, JsonSerializer.Serialize(bounds));
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
