@@ -792,8 +792,8 @@ internal sealed class LauncherPluginHost
         if (manifest.EntryAssembly.Length == 0)
         {
             // Declarative plugins get no Instance, so commands, mods, observers and Shutdown never
-            // reach them. Their widgets go to DeclarativeWidgets, which AllWidgets does not
-            // return.
+            // reach them. Their widgets go to DeclarativeWidgets, which AllWidgets returns beside
+            // the code widgets.
             loaded.DeclarativeWidgets.AddRange(manifest.Widgets);
             loaded.Enabled = true;
             _plugins.Add(loaded);
@@ -1012,6 +1012,19 @@ internal sealed class LauncherPluginHost
             foreach (var widget in plugin.CodeWidgets)
             {
                 yield return (plugin, widget);
+            }
+            foreach (var widget in plugin.DeclarativeWidgets)
+            {
+                yield return (plugin, new WidgetDescriptor
+                {
+                    Id = widget.Id,
+                    Title = widget.Title,
+                    Titles = widget.Titles,
+                    Glyph = widget.Glyph,
+                    Body = widget.Body,
+                    PreferredWidth = widget.PreferredWidth,
+                    PreferredHeight = widget.PreferredHeight,
+                });
             }
         }
     }

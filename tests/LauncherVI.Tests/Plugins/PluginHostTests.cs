@@ -24,20 +24,28 @@ public sealed class PluginHostTests
         => host.Plugins.FirstOrDefault(p => p.Manifest.Id == id);
 
     [Fact]
-    public void DeclarativePluginStartsDisabledOnFirstRunAndKeepsTheEnabledChoice()
+    public void DeclarativePluginStartsDisabledOnFirstRunKeepsTheEnabledChoiceAndShowsItsWidgetsOnlyWhenEnabled()
     {
         EngineDataDir.Use();
-        WritePlugin("clock", """{ "id": "test.clock", "contractVersion": 6, "widgets": [ { "id": "now", "title": "Clock" } ] }""");
+        WritePlugin("clock", """
+            { "id": "test.clock", "contractVersion": 6, "widgets": [
+              { "id": "now", "title": "Clock", "preferredWidth": 2, "body": { "kind": "text", "text": "12:00" } },
+              { "id": "date", "title": "Date" } ] }
+            """);
         WritePlugin("old", """{ "id": "test.old", "contractVersion": 5 }""");
 
         var host = NewHost();
         host.Start();
 
         Assert.False(Find(host, "test.clock")!.Enabled);
+        Assert.Empty(host.AllWidgets());
         Assert.Null(Find(host, "test.old"));
         Assert.Contains("插件接口版本 5 与宿主 6 不符", File.ReadAllText(LauncherPaths.LogFile));
         Assert.True(host.SetEnabled("test.clock", true));
-        Assert.Single(Find(host, "test.clock")!.DeclarativeWidgets);
+        // What MainWindow.PluginWidgets and the settings widget list read.
+        var widgets = host.AllWidgets().Select(entry => entry.Widget).ToList();
+        Assert.Equal(["now", "date"], widgets.Select(widget => widget.Id));
+        Assert.Equal(("Clock", 2.0, "12:00"), (widgets[0].Title, widgets[0].PreferredWidth, widgets[0].Body?.Text));
 
         var restarted = NewHost();
         restarted.Start();
