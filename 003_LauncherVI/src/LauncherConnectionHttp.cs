@@ -49,9 +49,11 @@ internal static class LauncherConnectionHttp
             return false;
         var website = uri.Scheme == Uri.UriSchemeHttps && uri.IsDefaultPort
             && uri.Host is "vi.portal.example" or "launcher.vi.portal.example";
-        // Loopback counts only on a non-default port, so plain port 80 is rejected.
+        // Loopback counts only on a non-default port, so plain port 80 is rejected. It stands in for
+        // either site host, so it passes for the same paths.
         var loopback = uri.Scheme == Uri.UriSchemeHttp && uri.Host == "127.0.0.1" && !uri.IsDefaultPort;
         if (!website && !loopback) return false;
+        bool Site(string host) => loopback || uri.Host == host;
         var path = uri.AbsolutePath;
         // These prefixes match case-insensitively and also exclude longer paths such as "/adminx".
         if (path.StartsWith("/api/launcher/auth", StringComparison.OrdinalIgnoreCase)
@@ -64,12 +66,12 @@ internal static class LauncherConnectionHttp
         // Any body disqualifies the request, including a POST to the traffic endpoint.
         if (request.Content is not null) return false;
         if (request.Method == HttpMethod.Post)
-            return uri.Host == "vi.portal.example" && path == "/api/traffic" && string.IsNullOrEmpty(uri.Query);
+            return Site("vi.portal.example") && path == "/api/traffic" && string.IsNullOrEmpty(uri.Query);
         if (request.Method != HttpMethod.Get) return false;
         // The query length includes the leading "?", so "?a=1" counts as 4; an empty query passes.
-        return (uri.Host == "vi.portal.example" && path == "/api/content" && uri.Query.Length <= 64)
-            || (uri.Host == "vi.portal.example" && path == "/api/traffic" && uri.Query == "?scope=combined")
-            || (uri.Host == "launcher.vi.portal.example" && path == "/api/launcher/config" && string.IsNullOrEmpty(uri.Query));
+        return (Site("vi.portal.example") && path == "/api/content" && uri.Query.Length <= 64)
+            || (Site("vi.portal.example") && path == "/api/traffic" && uri.Query == "?scope=combined")
+            || (Site("launcher.vi.portal.example") && path == "/api/launcher/config" && string.IsNullOrEmpty(uri.Query));
     }
 
     private sealed class AnonymousProxy(IWebProxy inner) : IWebProxy

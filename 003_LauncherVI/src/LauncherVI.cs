@@ -291,7 +291,7 @@ sealed record LauncherConfiguration(
 
     internal static async Task<LauncherConfiguration?> FetchAsync(CancellationToken cancellation)
     {
-        var origin = LauncherData.ServiceOrigin("LAUNCHER_CONFIG_ORIGIN", "https://launcher-config.example");
+        var origin = LauncherData.ServiceOrigin("LAUNCHER_CONFIG_ORIGIN", "https://launcher.vi.portal.example");
         using var attempt = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         // The linked source keeps the caller's cancellation and adds a 6-second cap on this
         // attempt.

@@ -61,8 +61,6 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
         RepositoryPicker.SelectionChanged += RepositoryPicker_SelectionChanged;
         RepositoryPicker.ReduceMotion = _reduceMotion;
         RepositoryPickerPanel.ReduceMotion = _reduceMotion;
-        // Deploy and plugin calls read the token through LauncherAuth; the account client holds it.
-        LauncherAuth.TokenProvider = () => LauncherAccountClient.CurrentAccessToken;
         InitializeAvatarMenu();
         ShowGreetingPresence(null, true);
         InitializeAppearance();

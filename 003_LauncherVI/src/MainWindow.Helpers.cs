@@ -182,7 +182,9 @@ public sealed partial class MainWindow
             >= 5 and < 11 => "greetingMorning",
             _ => "greetingLateNight",
         };
-        var greeting = _text.Get(key);
+        // An enabled remote greeting whose window covers now takes the place of the time-of-day text.
+        var remote = _configuration.Greetings.FirstOrDefault(entry => entry.Matches(DateTime.Now));
+        var greeting = remote is null ? _text.Get(key) : _text.Greeting(remote);
         // An unchanged greeting is skipped, so repeated calls do not retrigger the animation.
         if (GreetingText.Text != greeting)
         {

@@ -1,9 +1,12 @@
 using System.Net;
 using System.Security.Cryptography;
+using LauncherVI.Tests.Account;
+using LauncherVI.Tests.Engine;
 using Xunit;
 
 namespace LauncherVI.Tests.Settings;
 
+[Collection("Engine data dir")]
 public sealed class ConnectionRouteTests
 {
     private static readonly byte[] Probe = "{\"name\":\"probe\"}"u8.ToArray();
@@ -33,6 +36,24 @@ public sealed class ConnectionRouteTests
         Assert.Equal(LauncherProbeState.Unavailable, results[LauncherConnectionSource.GhProxyCom].State);
         Assert.Equal(LauncherProbeState.Unavailable, results[LauncherConnectionSource.JsDelivr].State);
         Assert.True(LauncherConnectionRoutes.Resolve(new LauncherConnectionSettings(), results).Measured);
+    }
+
+    [Fact]
+    public async Task RemoteConfigurationIsFetchedFromALoopbackOrigin()
+    {
+        EngineDataDir.Use();
+        using var server = new LoopbackServer((request, _) => request.Url!.PathAndQuery == "/api/launcher/config"
+            ? (200, "application/json", """
+                { "version": 1, "repositories": [],
+                  "greetings": [ { "id": "all-day", "text": "欢迎回来", "days": [], "start": "", "end": "", "enabled": true } ],
+                  "background": { "color": "#102030", "imageUrl": "" } }
+                """)
+            : (404, "application/json", "{}"), "LAUNCHER_CONFIG_ORIGIN");
+
+        var configuration = await LauncherConfiguration.FetchAsync(CancellationToken.None);
+
+        Assert.Equal("#102030", configuration!.Background.Color);
+        Assert.True(Assert.Single(configuration.Greetings).Matches(DateTime.Now));
     }
 
     [Fact]

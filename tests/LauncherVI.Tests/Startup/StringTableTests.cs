@@ -13,7 +13,8 @@ public sealed class StringTableTests
 
     private static readonly Regex KeyLiteral = new("\"([a-z][A-Za-z0-9]*)\"");
 
-    // Keys chosen in one place and looked up in another (option sets, label switches, status keys).
+    // Keys chosen in one place and looked up in another (option sets, label switches, status keys, the
+    // greeting switch, and the settings categories and rail pages, whose Tag is their label key).
     private static readonly (string File, string Pattern)[] KeySources =
     [
         ("003_LauncherVI/src/Engine/LauncherOptionSets.cs", "\\(\"([a-z][A-Za-z0-9]*)\","),
@@ -26,6 +27,8 @@ public sealed class StringTableTests
         ("003_LauncherVI/src/PluginsPane.xaml.cs", "\"(plugins[A-Za-z]*PermissionChanged)\""),
         ("003_LauncherVI/src/LauncherThemePlayback.cs", "ShowStatusPanel\\(\"([a-z][A-Za-z0-9]*)\""),
         ("003_LauncherVI/src/SettingsPane.3.xaml.cs", "ThemePackStatus\\.Tag = \"([a-z][A-Za-z0-9]*)\""),
+        ("003_LauncherVI/src/MainWindow.Helpers.cs", "=> \"([a-z][A-Za-z0-9]*)\","),
+        ("003_LauncherVI/src/SettingsPane.xaml", "\\bTag=\"([a-z][A-Za-z0-9]*)\""),
     ];
 
     [Fact]
