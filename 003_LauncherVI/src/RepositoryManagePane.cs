@@ -898,14 +898,14 @@ public sealed partial class RepositoryManagePane : UserControl
     {
         LocalRepository? repository = _repositories.FirstOrDefault(entry => Same(entry.Repo, _focusRepo));
         if (repository == null || _busy) return;
-        // Shader caches are deleted only when some were found and the box is ticked. With no cache
-        // folders, the checkbox state is ignored.
-        bool deleteFiles = repository.ShaderDirectories.Count > 0 && DeleteShadersCheckBox.IsChecked == true;
+        // Build folders are always deleted. Shader caches are deleted only when some were found and
+        // the box is ticked. With no cache folders, the checkbox state is ignored.
+        bool deleteShaders = repository.ShaderDirectories.Count > 0 && DeleteShadersCheckBox.IsChecked == true;
         var dialog = LauncherDialog.Create(
             XamlRoot,
             DialogTheme(),
             _loc("repoManageConfirmTitle"),
-            LauncherDialog.Scroll(LauncherDialog.Text(DescribeRemoval(repository, deleteFiles), DialogTheme())),
+            LauncherDialog.Scroll(LauncherDialog.Text(DescribeRemoval(repository, deleteShaders), DialogTheme())),
             _loc("repoManageUninstall"),
             closeButtonText: _loc("cancel"),
             defaultButton: ContentDialogButton.Close);
@@ -914,16 +914,9 @@ public sealed partial class RepositoryManagePane : UserControl
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
 
         LauncherSettings settings = LauncherRuntime.Settings;
-        RepositoryRemovalPlan plan = LauncherRepositoryRemoval.Plan(
-            repository.Repo,
-            repository.Versions.SelectMany(version => version.Directories).Append(repository.PrimaryDirectory),
-            repository.ShaderDirectories,
-            deleteFiles,
-            deleteFiles,
-            LauncherPaths.DataDir,
-            settings.GameDir);
+        RepositoryRemovalPlan plan = PlanRemoval(repository, deleteShaders, settings);
         _busy = true;
-        SetRemovalBusyUi(true, repository.Title, deleteFiles);
+        SetRemovalBusyUi(true, repository.Title, true);
         // Progress is reported on the worker thread. Each report is queued onto the UI thread, and
         // the handler captures only the title string.
         var progressHandler = new Action<RepositoryRemovalProgress>(progress =>
@@ -935,7 +928,7 @@ public sealed partial class RepositoryManagePane : UserControl
             RepositoryRemovalOutcome result = LauncherRepositoryRemoval.Execute(
                 plan,
                 progress => progressHandler(progress));
-            if (result.Ok && deleteFiles)
+            if (result.Ok)
             {
                 // The cleanup text is queued before the empty parent folders are pruned. Pruning
                 // stops at EffectivePortsDir.
@@ -962,18 +955,18 @@ public sealed partial class RepositoryManagePane : UserControl
         repository.CurrentVersion = string.Empty;
         repository.InstalledAt = string.Empty;
         repository.InstallBytes = 0;
-        if (deleteFiles)
+        repository.PrimaryFolderExists = false;
+        if (deleteShaders)
         {
             repository.ShaderBytes = 0;
             repository.ShaderDirectories.Clear();
-            repository.PrimaryFolderExists = false;
         }
 
         // _busy must be false before SetRemovalBusyUi, or RefreshDetail would leave the actions
         // disabled.
         _busy = false;
         SetRemovalBusyUi(false);
-        Notice(string.Format(CultureInfo.CurrentCulture, _loc(deleteFiles ? "repoManageRemoved" : "repoManageUnregistered"), repository.Title));
+        Notice(string.Format(CultureInfo.CurrentCulture, _loc("repoManageRemoved"), repository.Title));
         Reload(false);
         RepositoryStateChanged?.Invoke(this, EventArgs.Empty);
     }
@@ -1101,6 +1094,20 @@ public sealed partial class RepositoryManagePane : UserControl
             settings.Ui.SelectedVersion = string.Empty;
         LauncherSettingsStore.Save(settings);
     }
+
+    /// <summary>
+    /// The folders of every version plus the primary one are always planned; the shader caches
+    /// only when <paramref name="deleteShaders" /> is set.
+    /// </summary>
+    private static RepositoryRemovalPlan PlanRemoval(LocalRepository repository, bool deleteShaders, LauncherSettings settings)
+        => LauncherRepositoryRemoval.Plan(
+            repository.Repo,
+            repository.Versions.SelectMany(version => version.Directories).Append(repository.PrimaryDirectory),
+            repository.ShaderDirectories,
+            true,
+            deleteShaders,
+            LauncherPaths.DataDir,
+            settings.GameDir);
 
     private string DescribeRemoval(LocalRepository repository, bool deleteShaders)
     {

@@ -65,6 +65,30 @@ public sealed class RepositoryPanesTests
         Assert.Empty(LauncherInstalledBuilds.Load());
     }
 
+    [Fact]
+    public void UninstallWithTheShaderBoxUntickedStillPlansEveryBuildFolder()
+    {
+        var root = EngineDataDir.Use();
+        List<string> Paths(object item, string name) => (List<string>)item.GetType().GetProperty(name, Any)!.GetValue(item)!;
+        var older = Path.Combine(root, "ports", "owner_port", "v1");
+        var newer = Path.Combine(root, "ports", "owner_port", "v2");
+        var repository = Nested("LocalRepository", ("Repo", "owner/port"), ("PrimaryDirectory", newer));
+        var versions = repository.GetType().GetProperty("Versions", Any)!.GetValue(repository)!;
+        foreach (var folder in new[] { older, newer })
+        {
+            var version = Nested("LocalVersion", ("Repo", "owner/port"));
+            Paths(version, "Directories").Add(folder);
+            versions.GetType().GetMethod("Add")!.Invoke(versions, [version]);
+        }
+        Paths(repository, "ShaderDirectories").Add(Path.Combine(root, "shaders", "owner_port"));
+
+        // The box unticked, as Uninstall_Click passes it.
+        var plan = (RepositoryRemovalPlan)typeof(RepositoryManagePane).GetMethod("PlanRemoval", Any)!
+            .Invoke(null, [repository, false, LauncherRuntime.Settings])!;
+
+        Assert.Equal([older, newer], plan.Folders.Order());
+    }
+
     private static string MakeSaves(string savesDir, string slot, string content)
     {
         var version = Path.Combine(savesDir, "1234567", "user1", slot, "v2");
