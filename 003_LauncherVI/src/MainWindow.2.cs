@@ -544,14 +544,23 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
             return true;
         }
 
+        SetLaunchHintSticky(_text.Get(FailGamePathPreflight(job, settings) ? "launchGameDirMissingHint" : "launchGameDirInvalidHint"));
+        return false;
+    }
+
+    /// <summary>
+    /// 游戏目录未设置或里面找不到游戏程序时，把原因写进启动任务并让它以失败结束；返回是否是游戏目录未设置
+    /// </summary>
+    internal static bool FailGamePathPreflight(LauncherJob job, LauncherSettings settings)
+    {
         var missingGamePath = string.IsNullOrWhiteSpace(settings.GameDir);
         // When no executable name is set, the message shows the default name.
         var reason = missingGamePath
             ? "未设置游戏目录"
             : $"游戏目录里找不到游戏程序（gameDir={settings.GameDir}，gameExe={(settings.GameExe.Length > 0 ? settings.GameExe : "game_scarlett_master.exe")}）";
         job.Log($"启动前预检未通过：{reason}；这份契约的启动参数引用了游戏路径，端口没有它就会在自己的目录里找游戏然后退出。请到「设置 → 游戏目录」里指定。", "error");
-        SetLaunchHintSticky(_text.Get(missingGamePath ? "launchGameDirMissingHint" : "launchGameDirInvalidHint"));
-        return false;
+        job.Finish(LauncherJobState.Failed, null, reason);
+        return missingGamePath;
     }
 
     /// <summary>

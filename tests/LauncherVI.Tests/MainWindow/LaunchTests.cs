@@ -48,6 +48,19 @@ public sealed class LaunchTests
     }
 
     [Fact]
+    public void LaunchStoppedByTheGamePathPreflightEndsItsJobFailed()
+    {
+        EngineDataDir.Use();
+        var job = LauncherRuntime.Jobs.Start("launch", "启动游戏", "owner/demo");
+
+        // The game directory is unset, as PreflightGamePathAsync finds it.
+        global::LauncherVI.MainWindow.FailGamePathPreflight(job, LauncherRuntime.Settings);
+
+        Assert.Equal(LauncherJobState.Failed, job.Snapshot().State);
+        Assert.Equal("未设置游戏目录", job.Snapshot().Error);
+    }
+
+    [Fact]
     public void ExitCodeAndCrashLogOfAMadeUpCrashAreDescribed()
     {
         var dir = EngineDataDir.Use();
