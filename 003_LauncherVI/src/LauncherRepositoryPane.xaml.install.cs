@@ -59,12 +59,7 @@ public sealed partial class LauncherRepositoryPane
                 .ConfigureAwait(true);
             // If this job is no longer the current one, nothing is recorded.
             if (!ReferenceEquals(_job, job)) return;
-            InstalledBuild record = new()
-            {
-                Repo = repository.Repo, Version = version.Name, BuildId = build.Id, Directory = directory,
-                FileName = build.Asset.FileName, SizeBytes = build.Asset.SizeBytes, Sha256 = build.Asset.Sha256,
-                InstalledAt = DateTime.UtcNow.ToString("o")
-            };
+            InstalledBuild record = DownloadedBuild(repository, version, build, directory, result);
             // 构建本身已经完整部署成功；自动迁移是附属流程，失败只记日志，不影响部署结果。
             record = LauncherInstalledBuilds.Record(record);
             try
@@ -114,6 +109,18 @@ public sealed partial class LauncherRepositoryPane
             }
         }
     }
+
+    /// <summary>
+    /// The record names the folder the downloader put the file in: the ports root plus the asset's
+    /// storagePath when the catalog gives one, otherwise the version's own folder.
+    /// </summary>
+    internal static InstalledBuild DownloadedBuild(
+        RepositoryRecord repository, RepositoryVersion version, RepositoryBuild build, string directory, RepositoryDownloadOutcome result) => new()
+    {
+        Repo = repository.Repo, Version = version.Name, BuildId = build.Id, Directory = Path.GetDirectoryName(result.File) ?? directory,
+        FileName = build.Asset.FileName, SizeBytes = build.Asset.SizeBytes, Sha256 = build.Asset.Sha256,
+        InstalledAt = DateTime.UtcNow.ToString("o")
+    };
 
     private static string? AccessToken() => LauncherAuth.AccessToken;
 

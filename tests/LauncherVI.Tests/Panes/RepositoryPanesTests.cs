@@ -89,6 +89,26 @@ public sealed class RepositoryPanesTests
         Assert.Equal([older, newer], plan.Folders.Order());
     }
 
+    [Fact]
+    public async Task InstallOfAnAssetWithAStoragePathRecordsTheFolderTheFileIsIn()
+    {
+        var root = EngineDataDir.Use();
+        var settings = LauncherRuntime.Settings;
+        settings.DeployRoot = Path.Combine(root, "ports");
+        var build = new RepositoryBuild { Id = "b1", Asset = new() { AssetId = "a1", FileName = "port.exe", SizeBytes = 1, StoragePath = "shared/port" } };
+        var version = new RepositoryVersion { Name = "v1", Builds = [build] };
+        var repository = new RepositoryRecord { Repo = "owner/port", Versions = [version] };
+        var downloader = new RepositoryDownloader(new HttpClient(new StubServer(_ => StubServer.Bytes("x"u8.ToArray()))),
+            "https://console.launcher.example", "https://api.launcher.example/repos");
+
+        // As StartApiInstall does it: download into the version's folder, then record.
+        var directory = settings.RepoDirFor(repository.Repo, version.Name, build.Id);
+        var result = await downloader.DownloadAsync(build.Asset, directory, null, null, CancellationToken.None, settings.EffectivePortsDir);
+        LauncherInstalledBuilds.Record(LauncherRepositoryPane.DownloadedBuild(repository, version, build, directory, result));
+
+        Assert.NotNull(LauncherInstalledBuilds.Find("owner/port", "v1", "b1"));
+    }
+
     private static string MakeSaves(string savesDir, string slot, string content)
     {
         var version = Path.Combine(savesDir, "1234567", "user1", slot, "v2");
