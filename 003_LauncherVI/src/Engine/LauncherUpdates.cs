@@ -483,16 +483,18 @@ internal static class LauncherUpdates
 
     /// <summary>
     /// 从本站仓库目录拉取目标仓库最新构建并安装，记录为已部署的端口。
+    /// <paramref name="downloader" /> 为空时走共用下载通道。
     /// </summary>
     internal static async Task<DeployOutcome> ApplyAsync(
         LauncherJob job,
         string repo,
         LauncherAdapterRegistry registry,
         LauncherCatalog catalog,
-        CancellationToken cancellation)
+        CancellationToken cancellation,
+        RepositoryDownloader? downloader = null)
     {
         var settings = LauncherSettingsStore.Current;
-        var downloader = new RepositoryDownloader(
+        downloader ??= new RepositoryDownloader(
             LauncherHttpAccess.Client,
             "https://console.launcher.example",
             "https://api.launcher.example/repos");
@@ -500,22 +502,33 @@ internal static class LauncherUpdates
         // null.
         var knownVersion = settings.Updates.LastResult?.Updates
             .FirstOrDefault(entry => LauncherRepositoryInstall.Same(entry.Repo, repo))?.LatestVersion;
-        var result = await LauncherRepositoryInstall.InstallAsync(
-                await downloader.FetchCatalogAsync(cancellation).ConfigureAwait(false),
-                settings,
-                downloader,
-                repo,
-                string.IsNullOrWhiteSpace(knownVersion) ? null : knownVersion,
-                LauncherAuth.AccessToken,
-                null,
-                cancellation)
-            .ConfigureAwait(false);
+        RepositoryInstallResult result;
+        try
+        {
+            result = await LauncherRepositoryInstall.InstallAsync(
+                    await downloader.FetchCatalogAsync(cancellation).ConfigureAwait(false),
+                    settings,
+                    downloader,
+                    repo,
+                    string.IsNullOrWhiteSpace(knownVersion) ? null : knownVersion,
+                    LauncherAuth.AccessToken,
+                    null,
+                    cancellation)
+                .ConfigureAwait(false);
+        }
+        catch (Exception error)
+        {
+            // A catalog that cannot be fetched, or a cancel, ends the job as well; the caller
+            // still gets the exception.
+            job.Finish(LauncherJobState.Failed, null, error.Message);
+            throw;
+        }
         var build = result.Build;
         // On failure nothing is written to settings.
         if (!result.Ok || build is null)
         {
             var failure = string.IsNullOrWhiteSpace(result.Message) ? "从本站仓库目录下载失败" : result.Message;
-            job.Log(failure, "warn");
+            job.Finish(LauncherJobState.Failed, null, failure);
             return new DeployOutcome { Error = failure };
         }
 
@@ -543,6 +556,7 @@ internal static class LauncherUpdates
         }
 
         job.Log($"已从本站仓库目录更新到 {build.Version}", "info");
+        job.Finish(LauncherJobState.Done);
         return new DeployOutcome { Port = deployment };
     }
 }

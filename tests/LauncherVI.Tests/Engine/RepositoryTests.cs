@@ -37,6 +37,10 @@ public sealed class RepositoryTests
     private static RepositoryDownloader Downloader(StubServer server) =>
         new(new HttpClient(server), "https://console.launcher.example", "https://api.launcher.example/repos");
 
+    /// <summary>Serves the catalog from its address and the payload for any asset.</summary>
+    private static RepositoryDownloader CatalogDownloader() => Downloader(new StubServer(request => StubServer.Bytes(
+        request.RequestUri!.Host == "api.launcher.example" ? Encoding.UTF8.GetBytes(CatalogJson(PayloadSha)) : Payload)));
+
     private static RepositoryBuildAsset Asset(string sha) =>
         new() { AssetId = "a2", FileName = "port.exe", SizeBytes = Payload.Length, Sha256 = sha };
 
@@ -138,5 +142,27 @@ public sealed class RepositoryTests
         Assert.Equal("2024.06.02.1", result.Build!.Version);
         Assert.NotNull(LauncherInstalledBuilds.Find("owner/port", "2024.06.02.1", "default"));
         Assert.Equal(Payload, File.ReadAllBytes(Path.Combine(result.Build.Directory, result.Build.FileName)));
+    }
+
+    [Fact]
+    public async Task PortUpdateJobsEndDoneOrFailedWithTheError()
+    {
+        var data = EngineDataDir.Use();
+        LauncherRuntime.Settings.DeployRoot = Path.Combine(data, "repo");
+        var downloader = CatalogDownloader();
+
+        // As the main window's port update runs each repository: a job of its own, then ApplyAsync on it.
+        async Task<LauncherJobSnapshot> Update(string repo)
+        {
+            var job = LauncherRuntime.Jobs.Start("update", repo, repo);
+            await LauncherUpdates.ApplyAsync(job, repo, LauncherRuntime.Adapters, LauncherRuntime.Catalog, CancellationToken.None, downloader);
+            return job.Snapshot();
+        }
+        var updated = await Update("owner/port");
+        var missing = await Update("owner/gone");
+
+        Assert.Equal(LauncherJobState.Done, updated.State);
+        Assert.Equal(LauncherJobState.Failed, missing.State);
+        Assert.Equal("本站仓库目录中没有 owner/gone", missing.Error);
     }
 }
