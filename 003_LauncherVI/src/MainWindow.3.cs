@@ -196,7 +196,7 @@ public sealed partial class MainWindow
             Launch = adapter?.Launch,
             Preload = adapter?.Preload
         };
-        LauncherRuntime.Settings.Installed[repo] = port;
+        LauncherRuntime.Settings.MarkInstalled(port);
         return port;
     }
 

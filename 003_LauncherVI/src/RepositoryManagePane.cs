@@ -1054,7 +1054,7 @@ public sealed partial class RepositoryManagePane : UserControl
         LauncherAdapter? adapter = LauncherRuntime.AdapterFor(repository.Repo);
         // This replaces the launch record. The adapter id falls back to the previous record's id,
         // then to empty.
-        settings.Installed[repository.Repo] = new InstalledPort
+        settings.MarkInstalled(new InstalledPort
         {
             Repo = repository.Repo,
             PortDir = build.Directory,
@@ -1066,7 +1066,7 @@ public sealed partial class RepositoryManagePane : UserControl
             Source = "repository",
             Launch = adapter?.Launch,
             Preload = adapter?.Preload
-        };
+        });
         // Shader compilation state is cleared because it was recorded for the build that was
         // active before the switch.
         settings.ForgetShaderCompiled(repository.Repo);

@@ -432,8 +432,9 @@ sealed class LauncherSettings
     internal void MarkInstalled(InstalledPort entry)
     {
         // Entries are keyed by their Repo, and a later entry for the same repo replaces the
-        // earlier one.
+        // earlier one. Its version becomes the one last seen for the repo.
         Installed[entry.Repo] = entry;
+        SeenVersions[entry.Repo] = entry.Version;
     }
 
     internal void UnmarkInstalled(string repo)

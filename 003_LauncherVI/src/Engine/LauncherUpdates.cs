@@ -541,11 +541,9 @@ internal static class LauncherUpdates
             SizeBytes = build.SizeBytes,
             DeployedAt = build.InstalledAt,
         };
-        // Replaces any previous deployment record for the repo before the cache cleanup runs.
-        settings.Installed[build.Repo] = deployment;
-        LauncherSettingsStore.Save(settings);
         // The cache is cleared only when the option is on and a non-empty seen version differs
-        // exactly from the new one. A repo never seen keeps its cache.
+        // exactly from the new one. A repo never seen keeps its cache. This runs before the
+        // deployment record is replaced, so a per-version cache folder is still the old version's.
         if (settings.Precompile.ClearOnVersionChange &&
             settings.SeenVersions.TryGetValue(build.Repo, out var seenVersion) &&
             seenVersion.Length > 0 &&
@@ -554,6 +552,9 @@ internal static class LauncherUpdates
             job.Log($"版本 {seenVersion} → {build.Version}，清理旧着色器缓存", "warn");
             LauncherPrecompile.ClearCache(settings, build.Repo);
         }
+        // Replaces any previous deployment record for the repo and records its version as seen.
+        settings.MarkInstalled(deployment);
+        LauncherSettingsStore.Save(settings);
 
         job.Log($"已从本站仓库目录更新到 {build.Version}", "info");
         job.Finish(LauncherJobState.Done);

@@ -165,4 +165,29 @@ public sealed class RepositoryTests
         Assert.Equal(LauncherJobState.Failed, missing.State);
         Assert.Equal("本站仓库目录中没有 owner/gone", missing.Error);
     }
+
+    [Fact]
+    public async Task UpdateToAnotherVersionClearsTheOldCacheOfASeenRepositoryOnly()
+    {
+        var data = EngineDataDir.Use();
+        var settings = LauncherRuntime.Settings;
+        settings.DeployRoot = Path.Combine(data, "repo");
+        settings.Precompile.ClearOnVersionChange = true;
+        var downloader = CatalogDownloader();
+        string Cache() => Directory.CreateDirectory(LauncherPrecompile.PortCacheDir(settings, "owner/port")).FullName;
+        Task Update(string version)
+        {
+            settings.Updates.LastResult = new UpdateCheckResult { Updates = [new UpdateCandidate { Repo = "owner/port", LatestVersion = version }] };
+            return LauncherUpdates.ApplyAsync(LauncherRuntime.Jobs.Start("update", "owner/port", "owner/port"), "owner/port",
+                LauncherRuntime.Adapters, LauncherRuntime.Catalog, CancellationToken.None, downloader);
+        }
+
+        var unseen = Cache();
+        await Update("2024.05.01.1");
+        var older = Cache();
+        await Update("2024.06.02.1");
+
+        Assert.True(Directory.Exists(unseen));
+        Assert.False(Directory.Exists(older));
+    }
 }
