@@ -36,7 +36,14 @@ internal static class UpdateHelperProtocol
         // allowed at Protect.
         if (protectedBytes.Length is < 64 or > 600_000)
             throw new InvalidDataException("Update handoff file size is invalid.");
-        byte[] bytes = Transform(protectedBytes, false);
+        return Read(Transform(protectedBytes, false));
+    }
+
+    /// <summary>
+    /// Checks the unsealed handoff: exactly the eight fields, each in its accepted form.
+    /// </summary>
+    internal static UpdateHelperRequest Read(byte[] bytes)
+    {
         using var document = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 4 });
         JsonElement root = document.RootElement;
         // Remove returns false both for a name not in the set and for one seen twice, so an
@@ -52,7 +59,7 @@ internal static class UpdateHelperProtocol
         var request = JsonSerializer.Deserialize<UpdateHelperRequest>(bytes) ?? throw new InvalidDataException("Updater handoff is invalid.");
         if (request.Schema != 1
             || !UpdateVersion.IsValid(request.InstalledVersion)
-            || !Regex.IsMatch(request.PackageFile, @"\ALauncherVI-[0-9]+(?:\.[0-9]+){2}(?:\.[0-9]+|-(?:alpha|rc)(?:\.[0-9]{1,9})?)\.zip\z")
+            || !Regex.IsMatch(request.PackageFile, @"\ALauncherVI-[0-9]+(?:\.[0-9]+){2}(?:\.[0-9]+|-(?:alpha|rc)(?:\.[0-9]{1,9})?)?\.zip\z")
             || !int.TryParse(request.ParentPid, out int parentPid) || parentPid <= 0
             || !long.TryParse(request.ParentStartUtcTicks, out long parentTicks) || parentTicks <= 0)
             throw new InvalidDataException("Updater handoff values are invalid.");

@@ -165,6 +165,19 @@ public sealed class UpdateFlowTests : IDisposable
             UpdateHealthReporter.ReportIfRequestedAsync([UpdateHealthReporter.ArgumentPrefix + "../x"], CancellationToken.None));
     }
 
+    [Fact]
+    public void HelperHandoffTakesEveryPackageNameTheFeedSigns()
+    {
+        using var client = Client(_ => throw new InvalidOperationException());
+        foreach (var version in new[] { "1.2.3", "1.2.3.4", "1.2.3-rc", "1.2.3-alpha.2" })
+        {
+            var release = client.VerifyConfiguredEnvelope(Sign(version, new byte[10], runtime: null), Feeds[0]);
+            var handoff = new UpdateHelperRequest(1, _install, "1.0.0.0", release.FeedUri.AbsoluteUri,
+                Convert.ToBase64String(release.ExportSignedManifest()), release.PackageFile, "42", "1");
+            Assert.Equal("LauncherVI-" + version + ".zip", UpdateHelperProtocol.Read(JsonSerializer.SerializeToUtf8Bytes(handoff)).PackageFile);
+        }
+    }
+
     private UpdateFeedClient Client(Func<Uri, HttpResponseMessage> respond)
         => new(UpdateTrustConfiguration.ForTesting(_key.ExportSubjectPublicKeyInfoPem(), Feeds), new Handler(respond));
 
