@@ -49,6 +49,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
         CancellationToken installToken =
             linkedBackgroundCancellation?.Token ?? action.Token;
         _updateAction = action;
+        UpdateUiSnapshot? failure = null;
         PublishUpdateState(UpdateUiSnapshot.Preparing(release.Version));
         try
         {
@@ -124,7 +125,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
             LauncherLog.Write(
                 "updates",
                 $"更新需要重新安装（本机 {exception.Installed} / 清单 {exception.Required}）");
-            PublishUpdateState(UpdateUiSnapshot.Failed(
+            PublishUpdateState(failure = UpdateUiSnapshot.Failed(
                 _text.Get("updateRequiresRuntimeReinstall")));
         }
         catch (OperationCanceledException) when (!isBackground)
@@ -147,7 +148,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
                     or System.ComponentModel.Win32Exception))
         {
             LauncherLog.Write("updates", $"更新下载失败：{exception.Message}");
-            PublishUpdateState(UpdateUiSnapshot.Failed(
+            PublishUpdateState(failure = UpdateUiSnapshot.Failed(
                 $"{_text.Get("updateFailed")}\n{exception.Message}"));
         }
         finally
@@ -158,7 +159,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
             {
                 _updateAction = null;
                 // A background run with no update left returns to idle. Otherwise the offer is
-                // restored unless a download is in progress.
+                // restored, keeping a failure and its reason, unless a download is in progress.
                 if (_updateActivity == UpdateUiActivity.BackgroundCheck &&
                     _availableUpdate is null &&
                     !_lifetime.IsCancellationRequested)
@@ -167,9 +168,10 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
                 }
                 else if (_updateActivity != UpdateUiActivity.Downloading)
                 {
-                    PublishUpdateState(UpdateUiSnapshot.Available(
+                    PublishUpdateState(UpdateUiSnapshot.AfterInstall(
                         release,
-                        isSkipped: IsSkippedUpdate(release)));
+                        isSkipped: IsSkippedUpdate(release),
+                        failure));
                 }
             }
         }

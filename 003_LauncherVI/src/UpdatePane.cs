@@ -198,7 +198,7 @@ public sealed partial class UpdatePane : UserControl
         var version = string.IsNullOrWhiteSpace(snapshot.Version) ? null : snapshot.Version.Trim();
         var progress = snapshot.ProgressPercent;
         var active = snapshot.IsWorking;
-        StatusValue.Text = _loc(snapshot.StatusKey);
+        StatusValue.Text = snapshot.StatusText(_loc);
         StatusValue.Foreground = StatusBrush(snapshot.Activity);
         StatusRing.IsActive = active;
         StatusRing.Visibility = active ? Visibility.Visible : Visibility.Collapsed;

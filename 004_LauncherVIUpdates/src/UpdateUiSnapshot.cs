@@ -52,6 +52,13 @@ public sealed record UpdateUiSnapshot(
     public static UpdateUiSnapshot Failed(string message)
         => new(UpdateUiActivity.Failed, null, null, false, false, true) { Status = message };
 
+    /// <summary>
+    /// The offer an install leaves when it ends without closing the launcher. After a failure it
+    /// stays Failed with its reason, so the user sees why, and can still install again.
+    /// </summary>
+    public static UpdateUiSnapshot AfterInstall(UpdateRelease release, bool isSkipped, UpdateUiSnapshot? failure)
+        => Available(release, isSkipped) with { Activity = failure?.Activity ?? UpdateUiActivity.Available, Status = failure?.Status };
+
     public static UpdateUiSnapshot Idle(string version)
         => new(UpdateUiActivity.Idle, version, null, false, false, true);
 
@@ -70,6 +77,11 @@ public sealed record UpdateUiSnapshot(
             return Math.Clamp(progress, 0, 100);
         }
     }
+
+    /// <summary>
+    /// The status line's text: Status when set, otherwise the StatusKey text.
+    /// </summary>
+    public string StatusText(Func<string, string> localize) => Status ?? localize(StatusKey);
 
     /// <summary>
     /// Enum values outside the listed cases fall back to the failed text key.

@@ -178,6 +178,18 @@ public sealed class UpdateFlowTests : IDisposable
         }
     }
 
+    [Fact]
+    public void AFailedInstallKeepsItsReasonBesideTheOffer()
+    {
+        using var client = Client(_ => throw new InvalidOperationException());
+        var release = client.VerifyConfiguredEnvelope(Sign("1.2.3", new byte[10], runtime: null), Feeds[0]);
+        var shown = UpdateUiSnapshot.AfterInstall(release, false, UpdateUiSnapshot.Failed("Update failed\nDisk full"));
+        Assert.Equal("Update failed\nDisk full", shown.StatusText(key => key));
+        Assert.Equal(UpdateUiActivity.Failed, shown.Activity);
+        Assert.True(shown.CanInstall);
+        Assert.Equal("1.2.3", shown.Version);
+    }
+
     private UpdateFeedClient Client(Func<Uri, HttpResponseMessage> respond)
         => new(UpdateTrustConfiguration.ForTesting(_key.ExportSubjectPublicKeyInfoPem(), Feeds), new Handler(respond));
 
