@@ -34,8 +34,10 @@ public static class Program
     [MethodImpl(MethodImplOptions.NoInlining)]
     static int RunApp()
     {
-        // This unpackaged app finds the Windows App Runtime 1.8 through the SDK's bootstrapper
-        // before any WinUI type is used; when it is missing, the state is reported to the user.
+#if !MICROSOFT_WINDOWSAPPSDK_SELFCONTAINED
+        // The framework-dependent build finds the Windows App Runtime 1.8 through the SDK's bootstrapper
+        // before any WinUI type is used; when it is missing, the state is reported to the user. The
+        // self-contained Windows build carries the runtime beside the exe and looks for no package.
         if (!Bootstrap.TryInitialize(
                 Microsoft.WindowsAppSDK.Release.MajorMinor,
                 Microsoft.WindowsAppSDK.Release.VersionTag,
@@ -45,6 +47,7 @@ public static class Program
         {
             return ReportMissingRuntime($"0x{hresult:X8}");
         }
+#endif
         try
         {
             // COM wrappers must be set up before Application.Start creates any WinRT object.
