@@ -165,6 +165,31 @@ public sealed class UpdateFlowTests : IDisposable
             UpdateHealthReporter.ReportIfRequestedAsync([UpdateHealthReporter.ArgumentPrefix + "../x"], CancellationToken.None));
     }
 
+    [Fact]
+    public void HelperHandoffTakesEveryPackageNameTheFeedSigns()
+    {
+        using var client = Client(_ => throw new InvalidOperationException());
+        foreach (var version in new[] { "1.2.3", "1.2.3.4", "1.2.3-rc", "1.2.3-alpha.2" })
+        {
+            var release = client.VerifyConfiguredEnvelope(Sign(version, new byte[10], runtime: null), Feeds[0]);
+            var handoff = new UpdateHelperRequest(1, _install, "1.0.0.0", release.FeedUri.AbsoluteUri,
+                Convert.ToBase64String(release.ExportSignedManifest()), release.PackageFile, "42", "1");
+            Assert.Equal("LauncherVI-" + version + ".zip", UpdateHelperProtocol.Read(JsonSerializer.SerializeToUtf8Bytes(handoff)).PackageFile);
+        }
+    }
+
+    [Fact]
+    public void AFailedInstallKeepsItsReasonBesideTheOffer()
+    {
+        using var client = Client(_ => throw new InvalidOperationException());
+        var release = client.VerifyConfiguredEnvelope(Sign("1.2.3", new byte[10], runtime: null), Feeds[0]);
+        var shown = UpdateUiSnapshot.AfterInstall(release, false, UpdateUiSnapshot.Failed("Update failed\nDisk full"));
+        Assert.Equal("Update failed\nDisk full", shown.StatusText(key => key));
+        Assert.Equal(UpdateUiActivity.Failed, shown.Activity);
+        Assert.True(shown.CanInstall);
+        Assert.Equal("1.2.3", shown.Version);
+    }
+
     private UpdateFeedClient Client(Func<Uri, HttpResponseMessage> respond)
         => new(UpdateTrustConfiguration.ForTesting(_key.ExportSubjectPublicKeyInfoPem(), Feeds), new Handler(respond));
 
