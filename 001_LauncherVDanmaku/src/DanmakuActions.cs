@@ -1441,12 +1441,16 @@ internal sealed partial class DanmakuActions : IDisposable
                 false, System.Array.Empty<DanmakuMessage>(), false,
                 $"{ErrorText(reply.Body, "取历史失败")}（HTTP {reply.Status}）");
 
-        if (!TryReadMessages(reply.Body, take, out var messages, out var partial))
+        if (!TryReadMessages(reply.Body, newestFirstAlready ? take : int.MaxValue, out var messages, out var partial))
             return new DanmakuHistoryResult(false, System.Array.Empty<DanmakuMessage>(), false, "响应结构不认识（没有 messages 数组）");
 
-        // take is applied while parsing, before the reversal. recent therefore keeps the first
-        // take entries in server order and then flips them to newest first.
-        if (!newestFirstAlready) messages.Reverse();
+        // recent arrives oldest first, so it keeps the last take entries in server order and
+        // then flips them to newest first.
+        if (!newestFirstAlready)
+        {
+            if (messages.Count > take) messages.RemoveRange(0, messages.Count - take);
+            messages.Reverse();
+        }
         _log.Info($"{endpoint}：{messages.Count} 条（partial={partial.ToString().ToLowerInvariant()}）");
         return new DanmakuHistoryResult(true, messages, partial, string.Empty);
     }

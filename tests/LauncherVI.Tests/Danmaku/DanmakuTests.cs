@@ -217,7 +217,7 @@ public sealed class DanmakuTests
     }
 
     [Fact]
-    public async Task RecentKeepsTheServerOrderUpToTheLimitThenTurnsItNewestFirstWhileHistoryStaysAsSent()
+    public async Task RecentKeepsTheNewestUpToTheLimitAndTurnsThemNewestFirstWhileHistoryStaysAsSent()
     {
         static string Item(int n) => $"{{\"id\":\"0f8fad5b-d9cb-469f-a165-70867728950{n}\",\"text\":\"t{n}\"}}";
         var body = "{\"messages\":[" + Item(1) + "," + Item(2) + "," + Item(3) + "],\"partial\":true}";
@@ -227,7 +227,7 @@ public sealed class DanmakuTests
         var history = await actions.GetHistoryAsync(2);
 
         Assert.Equal((true, true), (recent.Ok, recent.Partial));
-        Assert.Equal(new[] { "t2", "t1" }, recent.Messages.Select(m => m.Text));
+        Assert.Equal(new[] { "t3", "t2" }, recent.Messages.Select(m => m.Text));
         Assert.Equal(new[] { "t1", "t2" }, history.Messages.Select(m => m.Text));
     }
 
