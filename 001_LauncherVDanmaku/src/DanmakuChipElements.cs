@@ -528,11 +528,12 @@ internal static partial class DanmakuChip
 
             // A new Show cancels any collapse deadline left by an earlier Hide, so a row shown
             // again is not removed when the old fade would have finished.
+            bool fadingOut = _collapseAt > 0;
             _collapseAt = 0;
             _whale.SetSpeed(level, tps, cps);
-            // An already visible row gets no new fade-in, so repeated Show calls only refresh the
-            // label and speed and restart the whale, without flickering.
-            if (_row.Visibility == Visibility.Visible)
+            // An already visible row that is not fading out gets no new fade-in, so repeated Show
+            // calls only refresh the label and speed and restart the whale, without flickering.
+            if (_row.Visibility == Visibility.Visible && !fadingOut)
             {
                 _whale.Start();
                 return;
