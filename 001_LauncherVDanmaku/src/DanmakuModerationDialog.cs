@@ -270,10 +270,12 @@ namespace LauncherV.Danmaku
                             new DanmakuWordDecisionRequest(target.ReviewId, chosen, decisionSource: "word.review"), cancel).ConfigureAwait(true)
                         : null;
                     // A decision that reports a mute stands in for the mute result, and its
-                    // duration is reused with no second call. Any other case submits a plain mute
-                    // with the chosen duration.
+                    // duration is reused with no second call. A word review that did not mute stays
+                    // unmuted; a message target submits a plain mute with the chosen duration.
                     muted = decided?.Muted == true
                         ? new DanmakuMuteActionResult(true, decided.Duration)
+                        : target.Kind == DanmakuModerationTargetKind.WordReview
+                        ? new DanmakuMuteActionResult(false, string.Empty)
                         : await _actions.SubmitMuteUserAsync(
                             new DanmakuMuteUserRequest(target.SubjectId, source: target.Source, duration: chosen, reason: reason), cancel).ConfigureAwait(true);
                 }
