@@ -236,6 +236,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
             // then rolled back if it fails.
             if (liked)
             {
+                liked = false;
                 visual.UpdateLike(visual.Likes, false);
                 // The prior cache entry is kept so a failure can restore it.
                 DanmakuMessage? before = null;
