@@ -64,6 +64,7 @@ internal sealed class InstalledExtraFile
 internal static class LauncherInstalledBuilds
 {
     private static readonly object Gate = new();
+    private static bool loadFailed;
     /// <summary>
     /// Web defaults write camelCase property names and match them case-insensitively on read, so
     /// renaming a property changes the file format.
@@ -81,6 +82,7 @@ internal static class LauncherInstalledBuilds
         {
             try
             {
+                loadFailed = false;
                 // A missing file is a normal first run and yields an empty list without logging.
                 if (!File.Exists(StoreFile))
                 {
@@ -99,11 +101,26 @@ internal static class LauncherInstalledBuilds
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
             {
-                // An unreadable or corrupt store reads as empty, so a later Record rewrites the
-                // file with only the entries it holds then.
+                // An unreadable store reads as empty, and Write leaves the file alone until a later
+                // Load succeeds. A corrupt store is set aside first, so the next write starts a new file.
+                loadFailed = exception is not JsonException || !SetAsideCorruptStore();
                 LauncherLog.Write("repository", "读取已部署构建记录失败：" + exception.Message);
                 return [];
             }
+        }
+    }
+
+    private static bool SetAsideCorruptStore()
+    {
+        try
+        {
+            File.Move(StoreFile, StoreFile + ".corrupt-" + DateTime.Now.ToString("yyyyMMdd-HHmmss",
+                System.Globalization.CultureInfo.InvariantCulture), overwrite: true);
+            return true;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return false;
         }
     }
 
@@ -308,6 +325,12 @@ internal static class LauncherInstalledBuilds
     /// </summary>
     private static void Write(List<InstalledBuild> list)
     {
+        if (loadFailed)
+        {
+            LauncherLog.Write("repository", "已部署构建记录读取失败，本次不写入。");
+            return;
+        }
+
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(StoreFile) ?? LauncherPaths.DataDir);

@@ -145,6 +145,18 @@ public sealed class RepositoryTests
     }
 
     [Fact]
+    public void ACorruptBuildRecordStoreIsSetAsideBeforeTheNextRecord()
+    {
+        var data = EngineDataDir.Use();
+        File.WriteAllText(LauncherInstalledBuilds.StoreFile, "[{ not json");
+
+        LauncherInstalledBuilds.Record(new InstalledBuild { Repo = "owner/port", Version = "v1", BuildId = "b1", FileName = "port.exe" });
+
+        Assert.Single(LauncherInstalledBuilds.Load());
+        Assert.Equal("[{ not json", File.ReadAllText(Assert.Single(Directory.GetFiles(data, "launcher-builds.json.corrupt-*"))));
+    }
+
+    [Fact]
     public async Task PortUpdateJobsEndDoneOrFailedWithTheError()
     {
         var data = EngineDataDir.Use();
