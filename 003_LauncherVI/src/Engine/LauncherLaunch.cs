@@ -138,6 +138,11 @@ internal static partial class LauncherLaunch
                     ? "未注入画面与 S/X 模式预设环境变量，由游戏内菜单自由设置（可在「启动参数」中开启覆盖）"
                     : null)
         };
+        if (version is null)
+        {
+            error = "version.json 没有声明启动程序";
+            return null;
+        }
         return LauncherVersionContract.BuildLaunchPlan(version, context, out error, extras);
     }
 
@@ -172,9 +177,9 @@ internal static partial class LauncherLaunch
         // Executable precedence is the contract's launch executable, then the entry point, then
         // the installed exe name. Only the file name is compared, with either slash accepted as a
         // separator.
-        var entry = version.Launch.Executable.Length > 0
+        var entry = version is not null && version.Launch.Executable.Length > 0
             ? version.Launch.Executable
-            : version.Executable?.EntryPoint ?? installed.Exe;
+            : version?.Executable?.EntryPoint ?? installed.Exe;
         int separator = entry.LastIndexOfAny(['/', '\\']);
         string fileName = separator < 0 ? entry : entry[(separator + 1)..];
         return string.Equals(fileName, "leonida.exe", StringComparison.OrdinalIgnoreCase);
