@@ -59,7 +59,7 @@ internal static class LauncherLocalRepository
             if (!File.Exists(candidate)) continue;
             try
             {
-                using var document = JsonDocument.Parse(File.ReadAllBytes(candidate), new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
+                using var document = JsonDocument.Parse(File.ReadAllText(candidate), new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
                 var root = document.RootElement;
                 var element = root;
                 // A "launch" object takes precedence, and root-level arguments are then never
@@ -232,8 +232,22 @@ internal static class LauncherLocalRepository
             if (tokens.Count == 0) continue;
             if (tokens[0].Equals("start", StringComparison.OrdinalIgnoreCase) || tokens[0].Equals("call", StringComparison.OrdinalIgnoreCase))
             {
+                var isStart = tokens[0].Equals("start", StringComparison.OrdinalIgnoreCase);
                 tokens.RemoveAt(0);
                 if (tokens.Count > 0 && tokens[0].Length == 0) tokens.RemoveAt(0);
+                if (isStart)
+                {
+                    // START takes a leading quoted argument as the window title; an empty "" yields no token.
+                    var rest = line.StartsWith("start", StringComparison.OrdinalIgnoreCase) ? line[5..].TrimStart() : string.Empty;
+                    if (rest.StartsWith('"') && !rest.StartsWith("\"\"", StringComparison.Ordinal) && tokens.Count > 0) tokens.RemoveAt(0);
+                    // START switches come before the command; /D, /NODE and /AFFINITY take a value.
+                    while (tokens.Count > 0 && tokens[0].StartsWith('/'))
+                    {
+                        var takesValue = tokens[0].Equals("/d", StringComparison.OrdinalIgnoreCase) || tokens[0].Equals("/node", StringComparison.OrdinalIgnoreCase) || tokens[0].Equals("/affinity", StringComparison.OrdinalIgnoreCase);
+                        tokens.RemoveAt(0);
+                        if (takesValue && tokens.Count > 0) tokens.RemoveAt(0);
+                    }
+                }
             }
             if (tokens.Count == 0) continue;
             // A first token without .exe is looked up on PATH. If it is not found, the line is

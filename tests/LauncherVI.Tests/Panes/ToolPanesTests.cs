@@ -93,4 +93,22 @@ public sealed class ToolPanesTests
         Assert.Contains("--dlss", args);
         Assert.Equal("fps", env["DXVK_HUD"]);
     }
+
+    [Fact]
+    public void LocalRepositoryReadsALaunchFileWithAByteOrderMarkAndAStartLineWithATitle()
+    {
+        var dir = EngineDataDir.Use();
+        var exe = Path.Combine(dir, "game.exe");
+        File.WriteAllText(exe, "x");
+        File.WriteAllText(Path.Combine(dir, "launch.json"), "{\"args\":[\"-windowed\"]}", new System.Text.UTF8Encoding(true));
+        var script = Path.Combine(dir, "run.cmd");
+        File.WriteAllText(script, "start \"My Game\" game.exe -windowed\r\n");
+
+        Assert.True(LauncherLocalRepository.TryDetectArguments(exe, out var detected, out _));
+        Assert.Equal(["-windowed"], detected);
+        Assert.True(LauncherLocalRepository.TryReadBatchScript(script, "", out var executable, out var arguments, out _, out var error), error);
+        Assert.Equal(exe, executable);
+        Assert.Equal(["-windowed"], arguments);
+    }
+
 }
