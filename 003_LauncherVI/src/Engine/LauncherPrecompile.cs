@@ -757,6 +757,7 @@ internal static class LauncherPrecompile
         bool sawZeroKnown = false;
         bool sawLarpPreloadDone = false;
         List<string> errorLines = new();
+        object lineLock = new();
         DateTime startedAt = DateTime.UtcNow;
 
         // Called for every stdout and stderr line. Progress is only ever raised, never lowered,
@@ -870,8 +871,8 @@ internal static class LauncherPrecompile
             progress?.Report(new PrecompileProgress(lastPercent, 0, 0, line, 0, 0, 0, null));
         }
 
-        process.OutputDataReceived += (_, args) => HandleLine(args.Data);
-        process.ErrorDataReceived += (_, args) => HandleLine(args.Data);
+        process.OutputDataReceived += (_, args) => { lock (lineLock) { HandleLine(args.Data); } };
+        process.ErrorDataReceived += (_, args) => { lock (lineLock) { HandleLine(args.Data); } };
         try
         {
             process.Start();
