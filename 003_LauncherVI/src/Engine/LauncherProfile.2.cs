@@ -523,7 +523,7 @@ internal static class LauncherProfile
 			return null;
 		}
 		// “免菜单免构建”分支把另一种参数用作标记（`%~1"=="INSTALL_DIRECT"`）时，%~1 不是游戏范本。
-		if (Regex.IsMatch(text, "%~1\"?\\s*==\\s*\"[^\"]*\"", RegexOptions.IgnoreCase)
+		if (Regex.IsMatch(text, "%~1\"?\\s*==\\s*\"[^\"]+\"", RegexOptions.IgnoreCase)
 			&& !Regex.IsMatch(text, @"%~1\s*\\[^""\r\n]*\.exe", RegexOptions.IgnoreCase))
 		{
 			return null;
@@ -1372,10 +1372,10 @@ internal static class LauncherProfile
 		// name. With no prefix it gets none.
 		if (DerivePreload(subGrammars) is { } preload)
 		{
-			// 预热跑在最初选定的入口上（文档 §2.7.3）。
+			// 预热跑在提供这个预热子命令的程序上（文档 §2.7.3）。
 			profile.Preload = new AdapterPreload
 			{
-				Exe = entry,
+				Exe = probeTarget,
 				ArgsTemplate = LaunchTemplateItem.Parse(new JsonArray(preload.ArgsTemplate.Select(arg => (JsonNode?)JsonValue.Create(arg)).ToArray())),
 				CacheEnvKeys = cacheKeys.Count > 0 ? cacheKeys : prefix.Length > 0 ? [prefix + "_CACHE_DIR"] : [],
 				SupportsMode = preload.Mode == "preload",

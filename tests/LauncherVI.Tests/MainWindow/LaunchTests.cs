@@ -88,6 +88,14 @@ public sealed class LaunchTests
     }
 
     [Fact]
+    public void AScriptThatOnlyChecksForAMissingArgumentStillTakesTheGame()
+    {
+        var taken = LauncherProfile.ScriptTakesGameArg("@echo off\r\nif \"%~1\"==\"\" goto build\r\nengine.exe \"%~1\"\r\n");
+
+        Assert.NotNull(taken);
+    }
+
+    [Fact]
     public async Task ProfileDetectionAndTrackedStartUseAStandInPortProgram()
     {
         if (OperatingSystem.IsWindows())
