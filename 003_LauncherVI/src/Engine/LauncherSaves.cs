@@ -656,7 +656,8 @@ internal static class LauncherSaves
         var saves = settings.Saves;
         // The repo's own active slot wins when it is set and non-empty. Otherwise the global
         // ActiveSlot is used, and the pending entry is looked up under the empty-string key.
-        var scoped = saves.ActiveSlots.TryGetValue(repo!, out var repoSlot)
+        string? repoSlot = null;
+        var scoped = repo != null && saves.ActiveSlots.TryGetValue(repo, out repoSlot)
             && !string.IsNullOrEmpty(repoSlot);
         var lookupKey = scoped ? repo! : string.Empty;
         var slot = scoped ? repoSlot! : saves.ActiveSlot;
