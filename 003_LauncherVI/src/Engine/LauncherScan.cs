@@ -179,8 +179,8 @@ internal static class LauncherScan
             }
             var content = File.ReadAllText(file);
             // Takes the first line that starts with game_dir = and a quoted value. The lazy match
-            // stops at the first quote of either kind, and an empty value does not match.
-            var match = Regex.Match(content, "^\\s*game_dir\\s*=\\s*['\"](.+?)['\"]",
+            // stops at the first quote of the same kind as the opening one, and an empty value does not match.
+            var match = Regex.Match(content, "^\\s*game_dir\\s*=\\s*(['\"])(.+?)\\1",
                 RegexOptions.Multiline);
             if (!match.Success)
             {
@@ -188,7 +188,7 @@ internal static class LauncherScan
             }
             // Collapses doubled backslashes, so C:\\Games\\X becomes C:\Games\X. Single-quoted
             // values get the same treatment.
-            var dirValue = match.Groups[1].Value.Replace(@"\\", @"\");
+            var dirValue = match.Groups[2].Value.Replace(@"\\", @"\");
             // An existing file path is accepted as well as a directory.
             return Directory.Exists(dirValue) || File.Exists(dirValue) ? dirValue : string.Empty;
         }

@@ -111,4 +111,13 @@ public sealed class ToolPanesTests
         Assert.Equal(["-windowed"], arguments);
     }
 
+    [Fact]
+    public void VictoryTomlKeepsAnApostropheInADoubleQuotedGameDir()
+    {
+        var dir = EngineDataDir.Use();
+        var game = Directory.CreateDirectory(Path.Combine(dir, "Bob's Games")).FullName;
+        File.WriteAllText(Path.Combine(dir, "victory.toml"), $"game_dir = \"{game}\"\n");
+
+        Assert.Equal(game, LauncherScan.ReadVictoryToml(dir));
+    }
 }
