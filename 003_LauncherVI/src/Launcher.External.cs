@@ -481,9 +481,18 @@ private async Task ApplyAccountAsync(LauncherAccount account, CancellationToken 
 {
     var png = ReadAccountAvatar(account.Avatar);
     var sampleSize = GetAccountAvatarSampleSize();
-    var (greeting, full) = png is null
-        ? default
-        : await DecodeAccountAvatarAsync(png, sampleSize);
+    ImageSource? greeting = null, full = null;
+    if (png is not null)
+    {
+        try
+        {
+            (greeting, full) = await DecodeAccountAvatarAsync(png, sampleSize);
+        }
+        catch (COMException)
+        {
+            // An avatar that cannot be decoded is treated as no avatar.
+        }
+    }
     cancellation.ThrowIfCancellationRequested();
     // The PNG is kept only if it decoded, since resampling relies on it being decodable.
     _accountAvatarPng = full is null ? null : png;
@@ -817,7 +826,7 @@ private async void AccountPreferencesLoadRequested(object? sender, EventArgs arg
         _accountPreferencesFetchedAt = DateTimeOffset.UtcNow;
         ApplyAccountPreferences(preferences, true);
     }
-    catch (Exception ex) when (ex is HttpRequestException or IOException or JsonException or InvalidDataException or LauncherAuthorizationUnavailableException)
+    catch (Exception ex) when (ex is HttpRequestException or IOException or JsonException or InvalidDataException or LauncherAuthorizationUnavailableException or OperationCanceledException)
     {
         if (!_closed)
         {
@@ -865,7 +874,7 @@ private async void AccountPreferencesSaveRequested(
         _accountPreferencesFetchedAt = DateTimeOffset.UtcNow;
         ApplyAccountPreferences(result, true, _text.Get("accountPreferenceSaved"));
     }
-    catch (Exception ex) when (ex is HttpRequestException or IOException or JsonException or InvalidDataException or LauncherAuthorizationUnavailableException)
+    catch (Exception ex) when (ex is HttpRequestException or IOException or JsonException or InvalidDataException or LauncherAuthorizationUnavailableException or OperationCanceledException)
     {
         if (!_closed)
         {
@@ -902,7 +911,7 @@ private async void RefreshAccountPreferences(bool force)
             return;
         }
     }
-    catch (Exception ex) when (ex is HttpRequestException or IOException or JsonException or LauncherAuthorizationException)
+    catch (Exception ex) when (ex is HttpRequestException or IOException or JsonException or LauncherAuthorizationException or OperationCanceledException)
     {
         return;
     }
