@@ -81,11 +81,12 @@ public sealed partial class LauncherDashboardCard : Microsoft.UI.Xaml.Controls.U
             _compactPrimary == compactPrimary &&
             CardProgress.Visibility == (progress is null ? Visibility.Collapsed : Visibility.Visible) &&
             (progress is null || CardProgress.Value == (double)progress.Value) &&
-            CardPageIndicator.Text == pageIndicator &&
+            CardPageIndicator.Text == (pageIndicator ?? string.Empty) &&
+            CardNavigation.Visibility == (pageIndicator is null ? Visibility.Collapsed : Visibility.Visible) &&
             PreviousButton.IsEnabled == (previousName is not null) &&
             NextButton.IsEnabled == (nextName is not null) &&
-            AutomationProperties.GetName(PreviousButton) == previousName &&
-            AutomationProperties.GetName(NextButton) == nextName &&
+            AutomationProperties.GetName(PreviousButton) == (previousName ?? string.Empty) &&
+            AutomationProperties.GetName(NextButton) == (nextName ?? string.Empty) &&
             _archiveItemCount == archiveItemCount &&
             _openUrl == openUrl)
         {
