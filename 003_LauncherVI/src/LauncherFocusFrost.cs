@@ -37,6 +37,12 @@ internal sealed class LauncherFocusFrost
         public long BorderThicknessCallbackToken { get; set; }
         public bool IsRewrapping { get; set; }
         public Brush? OriginalBackground { get; set; }
+        public bool HasLocalOriginalBackground { get; set; }
+        public object? OriginalPaddingValue { get; init; }
+        public object? OriginalHorizontalContentValue { get; init; }
+        public object? OriginalVerticalContentValue { get; init; }
+        public RoutedEventHandler? GotFocusHandler { get; set; }
+        public RoutedEventHandler? LostFocusHandler { get; set; }
         public Storyboard? OpacityStoryboard { get; set; }
         public bool IsKeyboardFocused { get; set; }
         public bool IsPinnedHighlight { get; set; }
@@ -107,6 +113,12 @@ internal sealed class LauncherFocusFrost
         entry.OriginalBorderBrush = entry.HasLocalOriginalBorderBrush ? local as Brush : null;
     }
 
+    static void RestoreLocalValue(DependencyObject target, DependencyProperty property, object? value)
+    {
+        if (value is null || value == DependencyProperty.UnsetValue) target.ClearValue(property);
+        else target.SetValue(property, value);
+    }
+
     static void RestoreOriginalBorderBrush(FrostEntry entry)
     {
         // Restore only while the button still shows our focus brush. If something else replaced
@@ -121,6 +133,9 @@ internal sealed class LauncherFocusFrost
         // Attaching a button twice does nothing.
         if (_lookup.TryGetValue(button, out _)) return;
         var content = button.Content;
+        var localPadding = button.ReadLocalValue(Control.PaddingProperty);
+        var localHorizontalContent = button.ReadLocalValue(Control.HorizontalContentAlignmentProperty);
+        var localVerticalContent = button.ReadLocalValue(Control.VerticalContentAlignmentProperty);
         // Button padding is zeroed below and moved onto the content host. If neither a local value
         // nor the style sets it, 12,6,12,6 is used.
         var padding = HasLocalOrStyledValue(button, Control.PaddingProperty)
@@ -192,7 +207,11 @@ internal sealed class LauncherFocusFrost
             FrostLayer = frostLayer,
             FrostBrush = frostBrush,
             IsPrimaryAccent = isPrimaryAccent,
-            OriginalBackground = button.Background
+            OriginalBackground = button.Background,
+            HasLocalOriginalBackground = button.ReadLocalValue(Control.BackgroundProperty) != DependencyProperty.UnsetValue,
+            OriginalPaddingValue = localPadding,
+            OriginalHorizontalContentValue = localHorizontalContent,
+            OriginalVerticalContentValue = localVerticalContent
         };
         entry.ContentCallbackToken = button.RegisterPropertyChangedCallback(ContentControl.ContentProperty, (_, _) =>
         {
@@ -216,18 +235,20 @@ internal sealed class LauncherFocusFrost
         entry.BorderThicknessCallbackToken = button.RegisterPropertyChangedCallback(Control.BorderThicknessProperty, (_, _) => SyncEntryGeometry(entry));
         _entries.Add(entry);
         _lookup.Add(button, entry);
-        button.GotFocus += (_, _) =>
+        entry.GotFocusHandler = (_, _) =>
         {
             // Focus from pointer or code also raises GotFocus, but only keyboard focus activates
             // the plate.
             entry.IsKeyboardFocused = button.FocusState == FocusState.Keyboard;
             ApplyEntryState(entry, animate: true);
         };
-        button.LostFocus += (_, _) =>
+        button.GotFocus += entry.GotFocusHandler;
+        entry.LostFocusHandler = (_, _) =>
         {
             entry.IsKeyboardFocused = false;
             ApplyEntryState(entry, animate: true);
         };
+        button.LostFocus += entry.LostFocusHandler;
         // Before the first UpdateTheme there is no palette, so only the background is chosen,
         // keeping the initial colours set above.
         if (_hasPalette)
@@ -268,6 +289,14 @@ internal sealed class LauncherFocusFrost
             button.UnregisterPropertyChangedCallback(Control.BorderThicknessProperty, entry.BorderThicknessCallbackToken);
             entry.BorderThicknessCallbackToken = 0;
         }
+        if (entry.GotFocusHandler is not null) button.GotFocus -= entry.GotFocusHandler;
+        if (entry.LostFocusHandler is not null) button.LostFocus -= entry.LostFocusHandler;
+        var content = entry.ContentHost.Content;
+        entry.ContentHost.Content = null;
+        button.Content = content;
+        RestoreLocalValue(button, Control.PaddingProperty, entry.OriginalPaddingValue);
+        RestoreLocalValue(button, Control.HorizontalContentAlignmentProperty, entry.OriginalHorizontalContentValue);
+        RestoreLocalValue(button, Control.VerticalContentAlignmentProperty, entry.OriginalVerticalContentValue);
         _lookup.Remove(button);
         _entries.Remove(entry);
     }
@@ -390,9 +419,10 @@ internal sealed class LauncherFocusFrost
             entry.FrostLayer.Visibility = Visibility.Collapsed;
             RestoreOriginalBorderBrush(entry);
             // High contrast always shows the saved background, even while focused.
-            if (entry.IsPrimaryAccent && entry.OriginalBackground is not null)
+            if (entry.IsPrimaryAccent && entry.Button.Background is SolidColorBrush { Color.A: 0 })
             {
-                entry.Button.Background = entry.OriginalBackground;
+                if (entry.HasLocalOriginalBackground) entry.Button.Background = entry.OriginalBackground;
+                else entry.Button.ClearValue(Control.BackgroundProperty);
             }
             return;
         }
@@ -427,14 +457,18 @@ internal sealed class LauncherFocusFrost
                 // A transparent fill is never saved, so repeated activation keeps the real fill as
                 // the one to restore.
                 if (entry.Button.Background is not SolidColorBrush { Color.A: 0 })
+                {
                     entry.OriginalBackground = entry.Button.Background;
+                    entry.HasLocalOriginalBackground = entry.Button.ReadLocalValue(Control.BackgroundProperty) != DependencyProperty.UnsetValue;
+                }
                 // The primary accent's fill is made transparent while active, so the frost plate
                 // shows as the fill.
                 entry.Button.Background = new SolidColorBrush(Colors.Transparent);
             }
-            else if (entry.OriginalBackground is not null)
+            else if (entry.Button.Background is SolidColorBrush { Color.A: 0 })
             {
-                entry.Button.Background = entry.OriginalBackground;
+                if (entry.HasLocalOriginalBackground) entry.Button.Background = entry.OriginalBackground;
+                else entry.Button.ClearValue(Control.BackgroundProperty);
             }
         }
         var targetOpacity = active ? 1d : 0d;
