@@ -581,9 +581,10 @@ public sealed partial class LauncherRepositoryPane : UserControl
             SaveOperationResult deleted = LauncherSaves.DeleteSlot(dir, slotId);
             if (!deleted.Ok) { ShowSavesNoticeText(deleted.Error ?? Get("savesDeleteFailed")); return; }
             // 如果删掉的是当前激活槽位，整个激活状态一起归零，避免引用一个已经不存在的槽位。
-            if (string.Equals(settings.Saves.ActiveSlot, slotId, StringComparison.OrdinalIgnoreCase))
+            bool sharedActive = string.Equals(settings.Saves.ActiveSlot, slotId, StringComparison.OrdinalIgnoreCase);
+            if (sharedActive || settings.Saves.ActiveSlots.Values.Any(v => string.Equals(v, slotId, StringComparison.OrdinalIgnoreCase)))
             {
-                settings.Saves.ActiveSlot = string.Empty;
+                if (sharedActive) settings.Saves.ActiveSlot = string.Empty;
                 // The keys are collected into a list first, because removing from ActiveSlots
                 // while enumerating it would throw.
                 List<string> repos = settings.Saves.ActiveSlots
@@ -596,7 +597,7 @@ public sealed partial class LauncherRepositoryPane : UserControl
                 }
                 // Also drops the source that MarkActiveSlot stored under the empty key when no
                 // repo was selected.
-                settings.Saves.PendingSlotSources.Remove(string.Empty);
+                if (sharedActive) settings.Saves.PendingSlotSources.Remove(string.Empty);
                 LauncherRuntime.Save();
             }
             ShowSavesNotice("savesDeleteDone");
