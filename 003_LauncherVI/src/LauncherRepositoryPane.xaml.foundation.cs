@@ -356,7 +356,7 @@ public sealed partial class LauncherRepositoryPane : UserControl
         RepositoryListPanel.Children.Clear();
         _rows.Clear();
         // DemoCancelButton is the one button kept across rebuilds.
-        _focusStops.RemoveAll(control => control is Button button && !ReferenceEquals(button, DemoCancelButton));
+        _focusStops.RemoveAll(control => !ReferenceEquals(control, DemoCancelButton));
 
         // Precedence is loading, then error, then an empty catalog. Each one replaces the list
         // with a single line of text.
@@ -470,7 +470,14 @@ public sealed partial class LauncherRepositoryPane : UserControl
             ? RepositoryBuildMatcher.SelectByVendors(builds, LauncherRepositoryFilterStore.SelectedBrands)
             : null;
         if (builds.Count <= 1)
+        {
             row.BuildBox.Visibility = Visibility.Collapsed;
+            if (builds.Count == 1)
+            {
+                row.BuildBox.Items.Add(new ComboBoxItem { Tag = builds[0] });
+                row.BuildBox.SelectedIndex = 0;
+            }
+        }
         else
         {
             row.BuildBox.Visibility = Visibility.Visible;
