@@ -703,6 +703,9 @@ public sealed partial class LauncherRepositoryPickerPanel : UserControl
                 || !string.Equals(a.IconPath, b.IconPath, StringComparison.OrdinalIgnoreCase)
                 || a.Installed != b.Installed || a.Deployable != b.Deployable
                 || a.IsNew != b.IsNew
+                || !ReferenceEquals(a.StatusBrush, b.StatusBrush) || !ReferenceEquals(a.NewBadgeBrush, b.NewBadgeBrush)
+                || (a.StatusBackground as SolidColorBrush)?.Color != (b.StatusBackground as SolidColorBrush)?.Color
+                || (a.NewBadgeBackground as SolidColorBrush)?.Color != (b.NewBadgeBackground as SolidColorBrush)?.Color
                 || a.ChipCornerRadius != b.ChipCornerRadius || a.IconCornerRadius != b.IconCornerRadius)
             {
                 return false;
@@ -1379,10 +1382,7 @@ public sealed partial class LauncherRepositoryPickerPanel : UserControl
             return;
         }
         List.SelectedIndex = target;
-        if (List.ContainerFromIndex(target) is not null)
-        {
-            List.ScrollIntoView(_items[target], ScrollIntoViewAlignment.Leading);
-        }
+        List.ScrollIntoView(_items[target], ScrollIntoViewAlignment.Leading);
         DeferFocus(List, FocusState.Keyboard);
     }
 
