@@ -45,7 +45,9 @@ internal sealed class LauncherWorkshopRegistry
             return LoadCore();
     }
 
-    private List<WorkshopRecord> LoadCore()
+    private List<WorkshopRecord> LoadCore() => LoadCore(throwOnError: false);
+
+    private List<WorkshopRecord> LoadCore(bool throwOnError)
     {
         if (!File.Exists(_filePath)) return new();
         try
@@ -79,7 +81,11 @@ internal sealed class LauncherWorkshopRegistry
             }
             return out_;
         }
-        catch { return new(); }
+        catch (Exception ex) when (throwOnError && ex is not (IOException or UnauthorizedAccessException))
+        {
+            throw new InvalidDataException("workshop-installed.json could not be read.", ex);
+        }
+        catch when (!throwOnError) { return new(); }
     }
 
     /// <summary>Normalizes kind, source, layout, file lists, file hashes and the config path token.</summary>
@@ -160,7 +166,7 @@ internal sealed class LauncherWorkshopRegistry
         {
             // Reading, changing and writing all happen under one lock, so concurrent in-process
             // updates cannot lose each other's changes.
-            var list = LoadCore();
+            var list = LoadCore(throwOnError: true);
             var idx = FindMatchingIndex(list, record);
             if (idx >= 0)
                 list[idx] = record;
@@ -175,7 +181,7 @@ internal sealed class LauncherWorkshopRegistry
         NormalizeRecord(replacement);
         lock (s_gate)
         {
-            var list = LoadCore();
+            var list = LoadCore(throwOnError: true);
             // The exact previous entry is removed first, so a replacement that changes the target
             // or path does not leave the old entry behind. If the replacement's identity equals
             // another stored entry, that entry is overwritten instead of duplicated.

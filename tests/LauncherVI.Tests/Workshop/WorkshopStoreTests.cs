@@ -127,6 +127,21 @@ public sealed class WorkshopStoreTests
     }
 
     [Fact]
+    public void AnUnreadableInstalledListIsNotOverwrittenByTheNextInstall()
+    {
+        var dir = EngineDataDir.Use();
+        var build = Directory.CreateDirectory(Path.Combine(dir, "ports", "v1")).FullName;
+        var file = Path.Combine(LauncherPaths.DataDir, "workshop-installed.json");
+        File.WriteAllText(file, "{ not json");
+
+        var import = LauncherWorkshopStore.ImportLocalModToRepos(
+            ModZip(dir), [new ModTargetBuild("owner/port", "2026.01.01.1", "default", build, "port.exe")], null, null, null, "en");
+
+        Assert.Equal(0, import.InstalledCount);
+        Assert.Equal("{ not json", File.ReadAllText(file));
+    }
+
+    [Fact]
     public void ModsMigrateToAnUpgradedBuildKeepingTheirState()
     {
         var dir = EngineDataDir.Use();
