@@ -58,6 +58,9 @@ public sealed partial class MainWindow
         }
     }
 
+    private LauncherConfiguration? _pendingConfiguration;
+    private bool _pendingConfigurationHooked;
+
     private void InitializeLabels()
     {
         LaunchLabel.Text = _text.Get("launch");
@@ -90,6 +93,7 @@ public sealed partial class MainWindow
 	        LauncherConfiguration config,
 	        bool deferPanelLoad = false)
     {
+        _pendingConfiguration = null;
         _configuration = config;
         RefreshRepositoryList(deferPanelLoad);
         ApplyStageAppearance();
@@ -116,7 +120,18 @@ public sealed partial class MainWindow
             if (RepositoryPicker.IsOpen)
             {
                 // 弹窗展开时不重排；待选择变化后再应用配置
-                RepositoryPicker.SelectionChanged += (_, _) => ApplyConfiguration(config);
+                _pendingConfiguration = config;
+                if (!_pendingConfigurationHooked)
+                {
+                    _pendingConfigurationHooked = true;
+                    RepositoryPicker.SelectionChanged += (_, _) =>
+                    {
+                        if (_pendingConfiguration is { } pending)
+                        {
+                            ApplyConfiguration(pending);
+                        }
+                    };
+                }
             }
             else
             {
