@@ -193,10 +193,10 @@ internal sealed class PlayerActivityGate : IDisposable
                             stickPushingSinceUtc[slot] = 0;
                             continue;
                         }
-                        var pushing = Math.Abs(state.Gamepad.sThumbLX) > StickDeadzone
-                                       || Math.Abs(state.Gamepad.sThumbLY) > StickDeadzone
-                                       || Math.Abs(state.Gamepad.sThumbRX) > StickDeadzone
-                                       || Math.Abs(state.Gamepad.sThumbRY) > StickDeadzone;
+                        var pushing = Math.Abs((int)state.Gamepad.sThumbLX) > StickDeadzone
+                                       || Math.Abs((int)state.Gamepad.sThumbLY) > StickDeadzone
+                                       || Math.Abs((int)state.Gamepad.sThumbRX) > StickDeadzone
+                                       || Math.Abs((int)state.Gamepad.sThumbRY) > StickDeadzone;
                         if (pushing)
                         {
                             // As with keys, the first pushing poll starts the timer, and a later
