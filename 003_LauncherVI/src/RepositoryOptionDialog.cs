@@ -180,7 +180,9 @@ internal sealed class RepositoryOptionEditor
                     : string.Empty,
                 NumberBox number => double.IsNaN(number.Value)
                     ? setting.DefaultValue
-                    : ((int)Math.Round(number.Value)).ToString(CultureInfo.InvariantCulture),
+                    : string.Equals(setting.Type, "integer", StringComparison.OrdinalIgnoreCase)
+                        ? ((int)Math.Round(number.Value)).ToString(CultureInfo.InvariantCulture)
+                        : number.Value.ToString("0.###", CultureInfo.InvariantCulture),
                 TextBox text => (text.Text ?? string.Empty).Trim(),
                 _ => string.Empty
             };
