@@ -150,6 +150,7 @@ namespace LauncherVI
                 {
                     AppearanceSaveStatus.Visibility = Visibility.Collapsed;
                 }
+                AppearanceSaveStatus.Opacity = failed ? 1 : 0;
                 storyboard.Stop();
             };
             _saveStatusStoryboard = storyboard;
