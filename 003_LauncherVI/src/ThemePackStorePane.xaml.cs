@@ -570,6 +570,7 @@ public sealed partial class ThemePackStorePane : UserControl
 
         string? downloaded = null;
         var installed = false;
+        var removed = false;
         try
         {
             var progress = new Progress<LauncherThemeDownloadProgress>(
@@ -588,8 +589,10 @@ public sealed partial class ThemePackStorePane : UserControl
                 // identifier, so replacing it in place keeps the user's active
                 // selection pointing at the same pack.
                 store.Uninstall(entry.Id);
+                removed = true;
             }
-            var pack = await store.InstallArchiveAsync(downloaded, cancellation.Token);
+            // Once the old pack is gone only the settings lifetime may stop the install.
+            var pack = await store.InstallArchiveAsync(downloaded, removed ? _lifetime : cancellation.Token);
             installed = true;
             // The recorded catalog version is what StatusText later compares with the catalog to
             // offer an update.
@@ -644,11 +647,12 @@ public sealed partial class ThemePackStorePane : UserControl
         finally
         {
             // Deletes the archive only when cancellation arrived after the download finished but
-            // before the install completed, for example Cancel pressed while Installing. Failed
-            // installs keep the file; see the message above.
+            // before the install completed, for example Cancel pressed while Installing, and no
+            // older copy of the pack was removed. Failed installs keep the file; see the message above.
             if (cancellation.IsCancellationRequested
                 && downloaded is not null
-                && !installed)
+                && !installed
+                && !removed)
             {
                 TryDeleteFile(downloaded);
             }
@@ -666,7 +670,7 @@ public sealed partial class ThemePackStorePane : UserControl
 
         // Raised after the final Render and outside the try, so an exception from a handler is not
         // reported as an install failure on the row.
-        if (installed)
+        if (installed || removed)
         {
             PackInstalled?.Invoke();
         }
