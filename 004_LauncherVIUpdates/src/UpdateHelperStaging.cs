@@ -85,7 +85,7 @@ internal sealed class UpdateHelperStaging
         {
             // The marker must exist before any payload is copied, because cleanup only accepts a
             // slot that holds one, including the cleanup in the catch below.
-            CreateActiveLockFile(staging).Dispose();
+            using var activeLock = CreateActiveLockFile(staging);
             foreach (var file in files)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -216,7 +216,7 @@ internal sealed class UpdateHelperStaging
                      File.Exists(Path.Combine(entry, ActiveLockFileName))))
                     throw new InvalidOperationException("Update cleanup reported success while the slot or marker still exists.");
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
             {
                 // Failed cleanup must not block either a new update or launching.
                 continue;
@@ -244,7 +244,7 @@ internal sealed class UpdateHelperStaging
             EnsureNoReparseTree(slot);
             return DeleteManagedContents(slot);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
             // When an error occurs, this reports success only if the slot is already gone.
             return !Directory.Exists(path);

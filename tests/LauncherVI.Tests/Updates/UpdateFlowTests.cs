@@ -153,6 +153,20 @@ public sealed class UpdateFlowTests : IDisposable
     }
 
     [Fact]
+    public void StaleCleanupPassesOverASlotWithoutItsMarkerAndClearsTheOthers()
+    {
+        var parent = Path.Combine(_root, ".launchervi-update-runtime", "staging");
+        var bare = Directory.CreateDirectory(Path.Combine(parent, "helper-" + Guid.NewGuid().ToString("N"))).FullName;
+        var marked = Directory.CreateDirectory(Path.Combine(parent, "helper-" + Guid.NewGuid().ToString("N"))).FullName;
+        File.WriteAllText(Path.Combine(marked, UpdateHelperStaging.ActiveLockFileName), "");
+
+        UpdateHelperStaging.CleanupStale(parent, "helper-", TimeSpan.Zero);
+
+        Assert.True(Directory.Exists(bare));
+        Assert.False(Directory.Exists(marked));
+    }
+
+    [Fact]
     public async Task HealthReportReachesTheWaitingHelper()
     {
         var pipe = UpdateHealthReporter.NewPipeName();
