@@ -1683,6 +1683,7 @@ public sealed partial class WorkshopPane : UserControl
                     downloadProgress,
                     _lifetime).ConfigureAwait(true);
 
+                var removed = false;
                 try
                 {
                     // The old pack is removed only after the new archive has downloaded. A failed
@@ -1690,6 +1691,7 @@ public sealed partial class WorkshopPane : UserControl
                     if (_installedThemeIds.Contains(item.Id))
                     {
                         _themeStore.Uninstall(item.Id);
+                        removed = true;
                     }
 
                     await _themeStore.InstallArchiveAsync(archivePath, _lifetime).ConfigureAwait(true);
@@ -1697,6 +1699,13 @@ public sealed partial class WorkshopPane : UserControl
                         item.ThemeEntry.Id,
                         item.ThemeEntry.Version,
                         DateTimeOffset.UtcNow);
+                }
+                catch when (removed)
+                {
+                    // The old copy is gone, so the list must stop showing it as installed.
+                    ReloadLocalState();
+                    ThemePackInstalled?.Invoke(this, EventArgs.Empty);
+                    throw;
                 }
                 finally
                 {
