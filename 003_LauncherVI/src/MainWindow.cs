@@ -518,7 +518,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
     }
 
 #if LAUNCHERVI_SUPERSEDED
-    // Superseded by the self-contained FolderPicker in MainWindow.7.xaml.cs (FilePickerBridge,
+    // Superseded by the self-contained FolderPicker in MainWindow.CustomRepository.cs (FilePickerBridge,
     // NativeFileDialogs and GetWindowHandle exist nowhere). AvatarSampling_Loaded below names
     // elements of another program and nothing subscribes it.
     async Task<string?> PickGameDirectoryAsync()
