@@ -138,7 +138,7 @@ public sealed partial class MainWindow : IPluginHostBridge
         // button handlers attached below.
         UpdateDialogState state = new UpdateDialogState
         {
-            boj = this,
+            owner = this,
             action = action,
             version = version
         };
@@ -246,9 +246,9 @@ public sealed partial class MainWindow : IPluginHostBridge
         // from earlier.
         state.download = null;
         state.installing = false;
-        state.dialog.PrimaryButtonClick += state.boo;
-        state.dialog.SecondaryButtonClick += state.bop;
-        state.dialog.CloseButtonClick += state.boq;
+        state.dialog.PrimaryButtonClick += state.OnInstallClick;
+        state.dialog.SecondaryButtonClick += state.OnLaterClick;
+        state.dialog.CloseButtonClick += state.OnIgnoreClick;
         _updateDialogOpen = true;
 
         ContentDialogResult finalResult;
