@@ -88,7 +88,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
             _context.Log.Error("加载历史弹幕失败", ex);
         }
     }
-    private sealed partial class dc
+    private sealed partial class StyleFlyoutScope
     {
         internal void SyncTagChecks(IReadOnlyList<string> activeTags)
         {
@@ -116,7 +116,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
         }
         internal void OnPreferencesChanged(DanmakuPreferencesResult next)
         {
-            akx(next.SelectedColor);
+            paintColor(next.SelectedColor);
             SyncTagChecks(next.SelectedRankTags);
             // Hide the notice only after a successful result while online.
             if (next.Ok && notice is { Visibility: Visibility.Visible } && !offline)
@@ -134,30 +134,30 @@ internal sealed partial class DanmakuOverlay : IDisposable
         }
         internal void OnFollowColorChecked(object _, RoutedEventArgs __)
         {
-            aku._sponsorTagFollowColor = true;
+            overlay._sponsorTagFollowColor = true;
         }
         internal void OnFollowColorUnchecked(object _, RoutedEventArgs __)
         {
-            aku._sponsorTagFollowColor = false;
+            overlay._sponsorTagFollowColor = false;
         }
         internal async void SaveRankTags()
         {
-            if (aku._disposed || revertingChecks)
+            if (overlay._disposed || revertingChecks)
             {
                 return;
             }
             // This snapshot may be null. The rollback then falls back to prefs.RankTags.
-            List<string> previous = aku._selectedRankTags?.ToList();
+            List<string> previous = overlay._selectedRankTags?.ToList();
             List<string> selected = tagChecks.Where(x => x.Item2.IsChecked.GetValueOrDefault()).Select(x => x.Item1).ToList();
-            aku._selectedRankTags = selected;
+            overlay._selectedRankTags = selected;
             try
             {
-                DanmakuPreferencesSaveResult result = await aku.SaveSelectionAsync(statusText).ConfigureAwait(true);
+                DanmakuPreferencesSaveResult result = await overlay.SaveSelectionAsync(statusText).ConfigureAwait(true);
                 // A queued save counts as accepted, so nothing is rolled back. Only an outright
                 // failure restores the previous tags and checks.
-                if (!result.Ok && !result.Queued && !aku._disposed)
+                if (!result.Ok && !result.Queued && !overlay._disposed)
                 {
-                    aku._selectedRankTags = previous;
+                    overlay._selectedRankTags = previous;
                     HashSet<string> expected = new(previous ?? prefs.RankTags, StringComparer.Ordinal);
                     revertingChecks = true;
                     try
@@ -175,7 +175,7 @@ internal sealed partial class DanmakuOverlay : IDisposable
             }
             catch (Exception ex)
             {
-                aku._context.Log.Error("保存装备徽章失败", ex);
+                overlay._context.Log.Error("保存装备徽章失败", ex);
             }
         }
     }
@@ -183,32 +183,32 @@ internal sealed partial class DanmakuOverlay : IDisposable
     {
         internal async void OnSwatchClick(object _, RoutedEventArgs __)
         {
-            if (owner.aku._disposed)
+            if (owner.overlay._disposed)
             {
                 return;
             }
-            string previous = owner.aku._selectedColor;
-            owner.aku._selectedColor = captured;
-            owner.akx(owner.aku._selectedColor);
+            string previous = owner.overlay._selectedColor;
+            owner.overlay._selectedColor = captured;
+            owner.paintColor(owner.overlay._selectedColor);
             try
             {
-                DanmakuPreferencesSaveResult result = await owner.aku.SaveSelectionAsync(owner.statusText).ConfigureAwait(true);
+                DanmakuPreferencesSaveResult result = await owner.overlay.SaveSelectionAsync(owner.statusText).ConfigureAwait(true);
                 // Roll back only if the colour is still this swatch's. A later click made during
                 // the save keeps its own choice.
-                if (!result.Ok && !result.Queued && !owner.aku._disposed && string.Equals(owner.aku._selectedColor, captured, StringComparison.Ordinal))
+                if (!result.Ok && !result.Queued && !owner.overlay._disposed && string.Equals(owner.overlay._selectedColor, captured, StringComparison.Ordinal))
                 {
-                    owner.aku._selectedColor = previous;
-                    owner.akx(owner.aku._selectedColor);
+                    owner.overlay._selectedColor = previous;
+                    owner.paintColor(owner.overlay._selectedColor);
                 }
             }
             catch (Exception ex)
             {
-                owner.aku._context.Log.Error("保存弹幕颜色失败", ex);
+                owner.overlay._context.Log.Error("保存弹幕颜色失败", ex);
             }
         }
         public string captured;
 
-        public dc owner;
+        public StyleFlyoutScope owner;
     }
     private sealed class ComposerScope
     {

@@ -432,10 +432,10 @@ internal sealed partial class DanmakuOverlay
         }
     }
 
-    private sealed partial class dc
+    private sealed partial class StyleFlyoutScope
     {
-        internal DanmakuOverlay aku;
-        internal Action<string> akx;
+        internal DanmakuOverlay overlay;
+        internal Action<string> paintColor;
         internal TextBlock statusText;
         internal FrameworkElement? notice;
         internal bool offline;
