@@ -46,8 +46,8 @@ public sealed partial class MainWindow : IPluginHostBridge
         // The fill is translucent white on dark palettes and translucent black on light ones.
         Border dataCard = new Border { CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), BorderBrush = new SolidColorBrush(theme.Line), Background = new SolidColorBrush(_palette.IsDark ? Microsoft.UI.ColorHelper.FromArgb(18, 255, 255, 255) : Microsoft.UI.ColorHelper.FromArgb((byte)60, 0, 0, 0)), Padding = new Thickness(13, 10, 13, 10) };
         StackPanel dataList = new StackPanel { Spacing = 8 };
-        dataList.Children.Add(ShowingHardwareTelemH("\uE950", "硬件配置", "显卡（GPU、显存与驱动）、处理器（CPU）、内存（容量/代数/频率）与系统版本", theme.Accent, theme.Text, theme.Muted));
-        dataList.Children.Add(ShowingHardwareTelemH("\uE9D9", "运行性能与画质", "所选仓库/构建版本、渲染与输出分辨率、超分/光追/插帧状态、平均帧率与 1% Low 帧、显存与 GPU 负载、脱敏报错信息等", theme.Accent, theme.Text, theme.Muted));
+        dataList.Children.Add(ConsentDataRow("\uE950", "硬件配置", "显卡（GPU、显存与驱动）、处理器（CPU）、内存（容量/代数/频率）与系统版本", theme.Accent, theme.Text, theme.Muted));
+        dataList.Children.Add(ConsentDataRow("\uE9D9", "运行性能与画质", "所选仓库/构建版本、渲染与输出分辨率、超分/光追/插帧状态、平均帧率与 1% Low 帧、显存与 GPU 负载、脱敏报错信息等", theme.Accent, theme.Text, theme.Muted));
         dataList.Children.Add(new Border { Height = 1, Background = new SolidColorBrush(theme.Line), Margin = new Thickness(0, 1, 0, 1) });
         Grid noticeGrid = new Grid { ColumnSpacing = 8 };
         noticeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
