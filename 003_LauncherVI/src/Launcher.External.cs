@@ -297,13 +297,13 @@ private void UpdateAccountDisplay()
     if (_account is null && _rememberedAccount is { } remembered &&
         _accountStatus == "accountNeedsSignIn")
     {
-        var remembered_name = string.IsNullOrWhiteSpace(remembered.Nickname)
+        var rememberedName = string.IsNullOrWhiteSpace(remembered.Nickname)
             ? remembered.Username
             : remembered.Nickname;
         notice = string.Format(
             CultureInfo.CurrentCulture,
             _text.Get("accountNeedsSignInNamed"),
-            remembered_name,
+            rememberedName,
             remembered.Uid);
     }
 
@@ -367,18 +367,18 @@ private static byte[]? ReadAccountAvatar(string? data)
 /// </summary>
 private (int Greeting, int Preferences) GetAccountAvatarSampleSize()
 {
-    var user_scale = (_appearance.UiScale ?? 100) / 100.0;
+    var userScale = (_appearance.UiScale ?? 100) / 100.0;
     var raster = Root.XamlRoot?.RasterizationScale ?? 1;
-    var pixels_per_dip = user_scale * raster;
+    var pixelsPerDip = userScale * raster;
     int SampleSize(double diameter) => Math.Clamp(
-        (int)Math.Round(diameter * pixels_per_dip, MidpointRounding.AwayFromZero),
+        (int)Math.Round(diameter * pixelsPerDip, MidpointRounding.AwayFromZero),
         1,
         AccountAvatarSourcePixels);
     var greeting = SampleSize(GreetingAvatar.Width);
     // When the settings avatar is not found or has no positive width, the full source size is
     // used.
-    return (greeting, PreferencesPane.FindName("AccountAvatar") is FrameworkElement { Width: > 0 } settings_avatar ?
-        SampleSize(settings_avatar.Width) : AccountAvatarSourcePixels);
+    return (greeting, PreferencesPane.FindName("AccountAvatar") is FrameworkElement { Width: > 0 } settingsAvatar ?
+        SampleSize(settingsAvatar.Width) : AccountAvatarSourcePixels);
 }
 
 private void RequestAccountAvatarResample()
@@ -763,9 +763,9 @@ internal async Task<bool> HandlePluginAuthRejectedAsync(string failedToken, Canc
 
                 // Checked again on the UI thread because the account may have changed while the
                 // work was queued.
-                if (_account is { } current_account && current_account.Uid == account.Uid)
+                if (_account is { } currentAccount && currentAccount.Uid == account.Uid)
                 {
-                    ExpireAccountSession(current_account);
+                    ExpireAccountSession(currentAccount);
                 }
             });
         }
@@ -896,8 +896,8 @@ private void AccountPreferencesSignedOut()
 /// </summary>
 private async void RefreshAccountPreferences(bool force)
 {
-    var account_uid = _account?.Uid;
-    if (account_uid is null)
+    var accountUid = _account?.Uid;
+    if (accountUid is null)
     {
         return;
     }
@@ -906,7 +906,7 @@ private async void RefreshAccountPreferences(bool force)
     try
     {
         preferences = await LauncherAccountClient.GetPreferencesAsync(CancellationToken.None);
-        if (_closed || _account?.Uid != account_uid)
+        if (_closed || _account?.Uid != accountUid)
         {
             return;
         }
