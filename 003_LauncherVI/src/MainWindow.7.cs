@@ -155,10 +155,10 @@ public sealed partial class MainWindow : IPluginHostBridge
         }
 
         string notesText = notesOverride ?? string.Empty;
-        bool failedText = notesFailedOverride;
+        bool notesFailed = notesFailedOverride;
         // Notes are fetched only when the caller passed neither text nor a failure flag. An empty
         // override still counts as supplied.
-        if (notesOverride is null && !failedText)
+        if (notesOverride is null && !notesFailed)
         {
             UpdateRelease? release = _availableUpdate;
             if (release is not null)
@@ -167,7 +167,7 @@ public sealed partial class MainWindow : IPluginHostBridge
                 // elements, and those must be created on the dispatcher thread.
                 UpdateNotesResult fetched = await FetchUpdateNotesAsync(state.version, release.FeedUri, state.action.Token).ConfigureAwait(true);
                 notesText = fetched.Notes ?? string.Empty;
-                failedText = fetched.Failed;
+                notesFailed = fetched.Failed;
             }
         }
 
@@ -175,7 +175,7 @@ public sealed partial class MainWindow : IPluginHostBridge
         // shown.
         if (string.IsNullOrWhiteSpace(notesText))
         {
-            notesText = _text.Get(failedText ? "updateDialogNotesFailed" : "updateDialogNotesUnavailable");
+            notesText = _text.Get(notesFailed ? "updateDialogNotesFailed" : "updateDialogNotesUnavailable");
         }
 
         // Checked again after the notes fetch, because the window may have closed or the action

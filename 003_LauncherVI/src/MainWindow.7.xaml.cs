@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
    ? new(saved, StringComparer.OrdinalIgnoreCase) : new(StringComparer.OrdinalIgnoreCase);
   string? verifiedRepo = null;
   bool busy = false;
-  LauncherDialogTheme cdt = LauncherDialogTheme.FromPalette(_palette,_appearance.WindowStyle==AppearanceWindowStyle.Windows11);
+  LauncherDialogTheme theme = LauncherDialogTheme.FromPalette(_palette,_appearance.WindowStyle==AppearanceWindowStyle.Windows11);
   // 基础（地址）与本地（程序/参数）两层参数面板——单选切换
   RadioButtons modes = new()
   {
@@ -49,14 +49,14 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
    Text = gameDir.Length > 0 ? gameDir : _text.Get("customRepositoryGamePathUnset"), IsReadOnly = true };
   AutomationProperties.SetAutomationId(gamePath,"CustomRepositoryGamePath");
   // 说明不塞进 gamePath 控件的 Header——改为独立只读文本 + 打开按钮
-  TextBlock gamePathHint = LauncherDialog.Text(_text.Get("customRepositoryGamePathHint"), cdt, false, 13);
+  TextBlock gamePathHint = LauncherDialog.Text(_text.Get("customRepositoryGamePathHint"), theme, false, 13);
   HyperlinkButton gamePathOpen = new() { Content = _text.Get("customRepositoryGamePathOpen"), Padding = new Thickness(0) };
   AutomationProperties.SetAutomationId(gamePathOpen,"CustomRepositoryOpenGameDirectory");
   TextBox file = new() { Header = _text.Get("customRepositoryExecutable"), Text = path, IsReadOnly = true };
   AutomationProperties.SetAutomationId(file,"CustomRepositoryExecutable");
   Button browse = new() { Content = _text.Get("customRepositoryChoose") };
   AutomationProperties.SetAutomationId(browse,"CustomRepositoryBrowse");
-  StackPanel local = RepositoryOptionDialog.CreateLocalArgumentsEditor(_text, cdt, settings.CustomRepositoryArguments, out TextBox arguments,
+  StackPanel local = RepositoryOptionDialog.CreateLocalArgumentsEditor(_text, theme, settings.CustomRepositoryArguments, out TextBox arguments,
    settings.CustomRepositoryPassLaunchParams, out CheckBox passLaunchParams);
   TextBox environmentBox = new() { Header = _text.Get("customRepositoryEnvironment"), IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 48, MaxHeight = 110 };
   AutomationProperties.SetAutomationId(environmentBox,"CustomRepositoryEnvironment");
@@ -95,14 +95,14 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
   local.Children.Insert(1, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { detect, detectScript } });
   // 本地参数面板：游戏目录 + 说明/打开按钮 + 选择器 + 本地选项 + 环境变量只读展示
   StackPanel localControls = new() { Spacing = 8, Children = { gamePath, gamePathHint, gamePathOpen, file, browse, local, environmentBox } };
-  TextBlock info = LauncherDialog.Text(string.Empty, cdt, false, 13);
+  TextBlock info = LauncherDialog.Text(string.Empty, theme, false, 13);
   StackPanel panel = new() { Spacing = 12 };
   panel.Children.Add(modes);
   panel.Children.Add(info);
   panel.Children.Add(address);
   panel.Children.Add(localControls);
   panel.Children.Add(status);
-  ContentDialog dialog = LauncherDialog.Create(root, cdt, _text.Get("customRepository"), LauncherDialog.Scroll(panel, 340),
+  ContentDialog dialog = LauncherDialog.Create(root, theme, _text.Get("customRepository"), LauncherDialog.Scroll(panel, 340),
    _text.Get("customRepositoryUse"), path.Length > 0 ? _text.Get("customRepositoryRemove") : null, _text.Get("cancel"), ContentDialogButton.None);
   // The handlers (mode switch, executable and script pickers, argument detection, catalog check
   // of an address) live in ConfigureCustomRepositoryDialog; its results are read after the dialog.
