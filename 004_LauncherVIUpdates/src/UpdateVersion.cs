@@ -39,10 +39,10 @@ internal static class UpdateVersion
 
     internal static string MapReleaseLabel(string value)
     {
-        var abi = Regex.Match(value, @"\A(0|[1-9][0-9]{0,9})\.(0|[1-9][0-9]{0,9})\.(0|[1-9][0-9]{0,9})\z", RegexOptions.CultureInvariant);
-        if (abi.Success)
+        var stable = Regex.Match(value, @"\A(0|[1-9][0-9]{0,9})\.(0|[1-9][0-9]{0,9})\.(0|[1-9][0-9]{0,9})\z", RegexOptions.CultureInvariant);
+        if (stable.Success)
         {
-            return $"{int.Parse(abi.Groups[1].Value)}.{int.Parse(abi.Groups[2].Value)}.{int.Parse(abi.Groups[3].Value)}.0";
+            return $"{int.Parse(stable.Groups[1].Value)}.{int.Parse(stable.Groups[2].Value)}.{int.Parse(stable.Groups[3].Value)}.0";
         }
         var match = Regex.Match(value, @"\A(0|[1-9][0-9]{0,9})\.(0|[1-9][0-9]{0,9})\.(0|[1-9][0-9]{0,9})-(alpha|rc)(?:\.([0-9]{1,9}))?\z", RegexOptions.CultureInvariant);
         if (!match.Success)
