@@ -11,7 +11,7 @@ namespace LauncherVI.Engine;
 /// </summary>
 internal static class LauncherBlake3
 {
-    private static readonly uint[] Ivy =
+    private static readonly uint[] IV =
     [
         0x6A09E667, 0xBB67AE85, 0x3C6EF372, 0xA54FF53A,
         0x510E527F, 0x9B05688C, 0x1F83D9AB, 0x5BE0CD19,
@@ -76,7 +76,7 @@ internal static class LauncherBlake3
 
     private static uint[] ChunkChainingValue(ReadOnlySpan<byte> chunk, ulong counter, out NodeOutput last)
     {
-        uint[] cv = (uint[])Ivy.Clone();
+        uint[] cv = (uint[])IV.Clone();
         // At least one block is processed, so an empty chunk still compresses one zero-length
         // block.
         int blocks = Math.Max(1, (chunk.Length + BlockLength - 1) / BlockLength);
@@ -111,7 +111,7 @@ internal static class LauncherBlake3
         Array.Copy(left, 0, words, 0, 8);
         Array.Copy(right, 0, words, 8, 8);
         // Parent nodes always use counter 0 and a full 64-byte block.
-        return Compress(Ivy, words, 0, BlockLength, FlagParent)[..8];
+        return Compress(IV, words, 0, BlockLength, FlagParent)[..8];
     }
 
     private static NodeOutput ParentNode(uint[] left, uint[] right)
@@ -119,7 +119,7 @@ internal static class LauncherBlake3
         uint[] words = new uint[16];
         Array.Copy(left, 0, words, 0, 8);
         Array.Copy(right, 0, words, 8, 8);
-        return new NodeOutput(Ivy, words, BlockLength, FlagParent);
+        return new NodeOutput(IV, words, BlockLength, FlagParent);
     }
 
     private static uint[] BlockWords(ReadOnlySpan<byte> chunk, int block, out int length)
@@ -144,7 +144,7 @@ internal static class LauncherBlake3
         var state = new[]
         {
             cv[0], cv[1], cv[2], cv[3], cv[4], cv[5], cv[6], cv[7],
-            Ivy[0], Ivy[1], Ivy[2], Ivy[3],
+            IV[0], IV[1], IV[2], IV[3],
             (uint)counter, (uint)(counter >> 32), (uint)blockLength, flags,
         };
         var block = (uint[])blockWords.Clone();
