@@ -864,7 +864,7 @@ internal static class LauncherPrecompile
             // This fallback is used when a line has no parsable progress. It follows elapsed time:
             // 1 − e^(−t/180) gives about 63% at 3 minutes and 86% at 6 minutes. It is never 100%,
             // and Math.Max keeps it from moving backwards.
-            lastPercent = Math.Max(lastPercent, Ramp2(elapsed) * 100);
+            lastPercent = Math.Max(lastPercent, ElapsedRamp(elapsed) * 100);
             // Line count gives a second floor: 100 lines gives 4 + 40 = 44. Both are capped at 92.
             job.SetProgress(Math.Min(92, Math.Max(4 + lines * 0.4, 4 + lastPercent / 100 * 88)), "预编译着色器与管线",
                 line.Length > 120 ? line[..120] : line);
@@ -951,7 +951,7 @@ internal static class LauncherPrecompile
         return (true, string.Empty, plan.CacheDir, process.ExitCode);
     }
 
-    private static double Ramp2(double elapsedSeconds)
+    private static double ElapsedRamp(double elapsedSeconds)
     {
         return 1 - Math.Exp(-elapsedSeconds / 180);
     }
