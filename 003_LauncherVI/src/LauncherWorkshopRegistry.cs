@@ -98,7 +98,7 @@ internal sealed class LauncherWorkshopRegistry
         r.Files ??= new List<string>();
         r.DisabledFiles ??= new List<string>();
         r.ProxyFiles ??= new List<string>();
-        var fh = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var fileHashes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (r.FileHashes != null)
         {
             foreach (var kv in r.FileHashes)
@@ -106,11 +106,11 @@ internal sealed class LauncherWorkshopRegistry
                 if (string.IsNullOrWhiteSpace(kv.Key) || string.IsNullOrWhiteSpace(kv.Value)) continue;
                 // Keys use forward slashes, and the dictionary ignores case. "A\b.dll" and
                 // "a/B.dll" therefore collapse into one entry, and the last one wins.
-                fh[kv.Key.Replace('\\', '/')] = kv.Value.Trim().ToLowerInvariant();
+                fileHashes[kv.Key.Replace('\\', '/')] = kv.Value.Trim().ToLowerInvariant();
             }
         }
 
-        r.FileHashes = fh;
+        r.FileHashes = fileHashes;
         // Drop any host-FS path previously stored (schema leak). Engine-relative token only.
         r.ConfigPath = LauncherWorkshopCatalogParser.NormalizeSafeConfigPathToken(r.ConfigPath);
     }
