@@ -57,7 +57,7 @@ internal sealed record DanmakuMuteState(bool Muted, DateTimeOffset? ExpiresAt, b
                 && expiry.ValueKind == JsonValueKind.String
                     ? expiry.GetString() ?? string.Empty
                     : string.Empty;
-            DateTimeOffset? expiry2 = null;
+            DateTimeOffset? mutedUntil = null;
             if (expiresAt.Length > 0)
             {
                 // A present but unreadable stamp rejects the whole snapshot instead of being taken
@@ -67,12 +67,12 @@ internal sealed record DanmakuMuteState(bool Muted, DateTimeOffset? ExpiresAt, b
                     return false;
                 }
 
-                expiry2 = parsed;
+                mutedUntil = parsed;
             }
 
             // A snapshot whose expiry already lapsed is the lifted mute:
             // honouring it verbatim would flash "禁言" into the cleared state.
-            if (muted && expiry2 is not null && expiry2.Value <= DateTimeOffset.Now)
+            if (muted && mutedUntil is not null && mutedUntil.Value <= DateTimeOffset.Now)
             {
                 state = Clean;
                 return true;
@@ -80,13 +80,13 @@ internal sealed record DanmakuMuteState(bool Muted, DateTimeOffset? ExpiresAt, b
 
             // Only a timed mute can be a community mute; an unmuted or permanent snapshot always
             // comes out with Community false.
-            bool community = muted && expiry2 is not null
+            bool community = muted && mutedUntil is not null
                 && document.RootElement.TryGetProperty("source", out var source)
                 && source.ValueKind == JsonValueKind.String
                 && string.Equals(source.GetString(), "community", StringComparison.Ordinal);
             // The expiry is dropped when not muted, so an unmuted state never carries a stale
             // stamp, and a mute with no expiresAt becomes Permanent.
-            state = new DanmakuMuteState(muted, muted ? expiry2 : null, community);
+            state = new DanmakuMuteState(muted, muted ? mutedUntil : null, community);
             return true;
         }
         catch (JsonException)

@@ -75,11 +75,11 @@ internal static class LauncherPrecompileParsing
         }
 
         // 通用的 a/b 分数行。
-        var fraction2 = Regex.Match(text, @"(\d+)\s*/\s*(\d+)");
-        if (fraction2.Success && int.TryParse(fraction2.Groups[2].Value, out var total2) && total2 > 0)
+        var ratio = Regex.Match(text, @"(\d+)\s*/\s*(\d+)");
+        if (ratio.Success && int.TryParse(ratio.Groups[2].Value, out var ratioTotal) && ratioTotal > 0)
         {
-            var index = int.TryParse(fraction2.Groups[1].Value, out var n) ? n : 0;
-            return (index * 100.0 / total2, $"{index}/{total2}");
+            var index = int.TryParse(ratio.Groups[1].Value, out var n) ? n : 0;
+            return (index * 100.0 / ratioTotal, $"{index}/{ratioTotal}");
         }
 
         // Completion and stage markers are checked only after all numeric patterns, so a marker

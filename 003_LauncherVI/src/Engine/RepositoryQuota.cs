@@ -19,7 +19,7 @@ internal sealed record RepositoryQuota(
         try
         {
             JsonNode? root = JsonNode.Parse(json);
-            JsonObject? quota = root is JsonObject root1 ? root1["quota"] as JsonObject : null;
+            JsonObject? quota = root is JsonObject rootObject ? rootObject["quota"] as JsonObject : null;
             // Accepts the quota either wrapped in a "quota" object or as the root object itself.
             JsonNode? node = quota ?? root;
             if (node is not JsonObject record)
