@@ -406,9 +406,9 @@ internal sealed record DanmakuMessage(
             if (page.Length > 0)
             {
                 if (IsValidPageKey(page) && DanmakuAnswerLinks.TryResolvePage(page,
-                    "https://launcher.example/", "zh-CN", out string pageUrl,
-                    out string pageName)) citations.Add(new DanmakuCitation(pageUrl,
-                    pageName));
+                    "https://launcher.example/", "zh-CN", out string pageLabel,
+                    out string pageUrl)) citations.Add(new DanmakuCitation(pageLabel,
+                    pageUrl));
                 continue;
             }
             string url = ReadString(item, "url").Trim();
