@@ -510,11 +510,11 @@ namespace LauncherV.Danmaku
             }
             // Exits run after entries, so one call can drop two levels. Example: at level 4, tps
             // 20 falls below 60, giving 3, then below 24, giving 2. At 65 tps it stays 4.
-            if (level == 4 && tps < 75 * SpeedExitRatio)
+            if (level == 4 && tps < EnterLevel4Tps * SpeedExitRatio)
             {
                 level = 3;
             }
-            if (level == 3 && tps < 30 * SpeedExitRatio)
+            if (level == 3 && tps < EnterLevel3Tps * SpeedExitRatio)
             {
                 level = 2;
             }

@@ -25,7 +25,7 @@ internal sealed class DanmakuSpeedGauge
         var serverLedRamp = serverLevel is null && requested >= 2 && Level >= 2;
         // With no server level, shifts among levels 2 and up wait 900 ms after the last change,
         // while drops to 1 go through at once.
-        if (serverLedRamp && _changedAtMs != long.MinValue && nowMs - _changedAtMs < 900)
+        if (serverLedRamp && _changedAtMs != long.MinValue && nowMs - _changedAtMs < DanmakuActivity.SpeedMinDwellMs)
             return Level;
 
         Level = requested;

@@ -290,7 +290,7 @@ internal sealed class LauncherPluginHost
             }
             // Only the folder itself and its direct children are searched; the first child that
             // holds a plugin.json is used.
-            var source = File.Exists(Path.Combine(sourceDirectory, "plugin.json"))
+            var source = File.Exists(Path.Combine(sourceDirectory, PluginContract.ManifestFileName))
                 ? sourceDirectory
                 : FindManifestParent(sourceDirectory);
             // An empty result means no manifest was found, or the folder could not be listed.
@@ -303,7 +303,7 @@ internal sealed class LauncherPluginHost
             // 注意：plugin.json 可能读失败（文件损坏 / 权限 / JSON 非法），不能让它把整个安装流程拖垮。
             try
             {
-                using var manifestStream = File.OpenRead(Path.Combine(source, "plugin.json"));
+                using var manifestStream = File.OpenRead(Path.Combine(source, PluginContract.ManifestFileName));
                 var incoming = JsonSerializer.Deserialize<PluginManifest>(manifestStream, PluginJson.Options);
                 if (incoming is not null && incoming.Id.Length > 0 &&
                     _plugins.Any(p => p.IsBuiltIn && string.Equals(p.Manifest.Id, incoming.Id, StringComparison.OrdinalIgnoreCase)))
@@ -345,7 +345,7 @@ internal sealed class LauncherPluginHost
         {
             foreach (var child in Directory.GetDirectories(directory))
             {
-                if (File.Exists(Path.Combine(child, "plugin.json")))
+                if (File.Exists(Path.Combine(child, PluginContract.ManifestFileName)))
                 {
                     return child;
                 }
@@ -480,10 +480,10 @@ internal sealed class LauncherPluginHost
     /// <summary>安装插件的落点。内置插件随安装包分发，不安装到这里。</summary>
     internal static string PluginRootForManagement() => UserPluginRoot();
 
-    internal static string BuiltInPluginRoot() => Path.Combine(AppContext.BaseDirectory, "plugins");
+    internal static string BuiltInPluginRoot() => Path.Combine(AppContext.BaseDirectory, PluginContract.PluginDirectoryName);
 
     internal static string UserPluginRoot()
-        => Path.Combine(LauncherPaths.DataDir, "plugins");
+        => Path.Combine(LauncherPaths.DataDir, PluginContract.PluginDirectoryName);
 
     internal static string PluginRoot() => BuiltInPluginRoot();
 
@@ -583,7 +583,7 @@ internal sealed class LauncherPluginHost
         {
             return true;
         }
-        var manifestPath = Path.Combine(folder, "plugin.json");
+        var manifestPath = Path.Combine(folder, PluginContract.ManifestFileName);
         if (!File.Exists(manifestPath))
         {
             return false;
@@ -700,7 +700,7 @@ internal sealed class LauncherPluginHost
             return true;
         }
         // 用 manifest id 做二次判定：folder 名被玩家改名后不至于重复加载同一插件。
-        var manifestPath = Path.Combine(folder, "plugin.json");
+        var manifestPath = Path.Combine(folder, PluginContract.ManifestFileName);
         if (!File.Exists(manifestPath))
         {
             return true; // 缺清单的目录本来就加载不了，不应该再走一次加载流程
@@ -726,7 +726,7 @@ internal sealed class LauncherPluginHost
     private void LoadOne(string folder, bool initiallyDisabled = false, bool isBuiltIn = false)
     {
         var folderName = Path.GetFileName(folder);
-        var manifestPath = Path.Combine(folder, "plugin.json");
+        var manifestPath = Path.Combine(folder, PluginContract.ManifestFileName);
         if (!File.Exists(manifestPath))
         {
             LauncherLog.Write("plugins", folderName + "：缺少 plugin.json，已跳过");

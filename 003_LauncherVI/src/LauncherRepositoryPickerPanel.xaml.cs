@@ -1497,7 +1497,7 @@ public sealed partial class LauncherRepositoryPickerPanel : UserControl
             // item.
             return;
         }
-        LauncherCornerStyle.Apply(args.ItemContainer, Control.CornerRadiusProperty, new CornerRadius(6));
+        LauncherCornerStyle.Apply(args.ItemContainer, Control.CornerRadiusProperty, new CornerRadius(RowDesignCornerRadius));
         if (args.Item is LauncherRepositoryPickerItem item)
         {
             AutomationProperties.SetAutomationId(args.ItemContainer, item.AutomationId);

@@ -127,7 +127,7 @@ internal sealed class LauncherThemeCatalogClient
             {
                 // This is a 1 MiB cap (1,048,576 bytes), read under the same deadline as the
                 // headers.
-                bytes = await ReadCappedAsync(response, 1024 * 1024, attempt.Token).ConfigureAwait(false);
+                bytes = await ReadCappedAsync(response, LauncherThemeCatalog.MaxDocumentBytes, attempt.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (!cancellation.IsCancellationRequested)
             {

@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
         }
 
         // Without a parsed percent the bar is held at 96.
-        var percent = progress is (var progressPercent, _) ? ShaderBandEnd + Math.Clamp(progressPercent, 0.0, 100.0) * 4 / 100 : 96;
+        var percent = progress is (var progressPercent, _) ? ShaderBandEnd + Math.Clamp(progressPercent, 0.0, 100.0) * 4 / 100 : ShaderBandEnd + 1;
         // A total of 0 is treated as having no counts, and the caption falls back to the generic
         // starting text.
         var text = counts is (var shaderDone, var shaderTotal) && shaderTotal > 0
@@ -430,12 +430,12 @@ public sealed partial class MainWindow : Window, IPluginHostBridge
         var attempts = settings.PipelineWarmAttempts(repo, version);
         // At most 2 attempts are allowed per repo and version. The log counts the coming attempt
         // as attempts + 1 of 2.
-        if (attempts >= 2)
+        if (attempts >= LauncherSettings.PipelineWarmAttemptLimit)
         {
             job.Log("管线预热已达尝试上限，本次跳过；再玩一局、索引变了会再补一次", "info");
             return false;
         }
-        job.Log($"着色器已翻译，管线尚未预热（第 {attempts + 1}/{2} 次尝试）", "info");
+        job.Log($"着色器已翻译，管线尚未预热（第 {attempts + 1}/{LauncherSettings.PipelineWarmAttemptLimit} 次尝试）", "info");
         return true;
     }
 

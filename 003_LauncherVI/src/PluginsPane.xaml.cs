@@ -781,7 +781,7 @@ public sealed partial class PluginsPane : UserControl
 
     private async Task<bool> ConfirmRemoveAsync(LauncherPluginHost host, string pluginName)
     {
-        if (host.GetPreference("skipRemoveWarning", false))
+        if (host.GetPreference(LauncherPluginHost.SkipRemoveWarningKey, false))
         {
             return true;
         }
@@ -828,7 +828,7 @@ public sealed partial class PluginsPane : UserControl
         // "Don't ask again" is stored only when the removal is confirmed.
         if (dontAsk.IsChecked == true)
         {
-            host.SetPreference("skipRemoveWarning", true);
+            host.SetPreference(LauncherPluginHost.SkipRemoveWarningKey, true);
         }
         return true;
     }
