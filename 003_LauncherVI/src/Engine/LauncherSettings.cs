@@ -237,7 +237,7 @@ internal sealed class UiSettings
         = new(StringComparer.OrdinalIgnoreCase);
 }
 
-/// <summary>自适配重试用的一条静默形态（见 docs/adaptation-framework-plan.md §4.1 形态 G）。</summary>
+/// <summary>自适配重试用的一条静默形态。</summary>
 internal sealed class SilentOverride
 {
     public string Exe { get; set; } = string.Empty;
