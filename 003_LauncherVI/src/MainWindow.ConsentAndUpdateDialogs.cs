@@ -46,8 +46,8 @@ public sealed partial class MainWindow : IPluginHostBridge
         // The fill is translucent white on dark palettes and translucent black on light ones.
         Border dataCard = new Border { CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), BorderBrush = new SolidColorBrush(theme.Line), Background = new SolidColorBrush(_palette.IsDark ? Microsoft.UI.ColorHelper.FromArgb(18, 255, 255, 255) : Microsoft.UI.ColorHelper.FromArgb((byte)60, 0, 0, 0)), Padding = new Thickness(13, 10, 13, 10) };
         StackPanel dataList = new StackPanel { Spacing = 8 };
-        dataList.Children.Add(ShowingHardwareTelemH("\uE950", "硬件配置", "显卡（GPU、显存与驱动）、处理器（CPU）、内存（容量/代数/频率）与系统版本", theme.Accent, theme.Text, theme.Muted));
-        dataList.Children.Add(ShowingHardwareTelemH("\uE9D9", "运行性能与画质", "所选仓库/构建版本、渲染与输出分辨率、超分/光追/插帧状态、平均帧率与 1% Low 帧、显存与 GPU 负载、脱敏报错信息等", theme.Accent, theme.Text, theme.Muted));
+        dataList.Children.Add(ConsentDataRow("\uE950", "硬件配置", "显卡（GPU、显存与驱动）、处理器（CPU）、内存（容量/代数/频率）与系统版本", theme.Accent, theme.Text, theme.Muted));
+        dataList.Children.Add(ConsentDataRow("\uE9D9", "运行性能与画质", "所选仓库/构建版本、渲染与输出分辨率、超分/光追/插帧状态、平均帧率与 1% Low 帧、显存与 GPU 负载、脱敏报错信息等", theme.Accent, theme.Text, theme.Muted));
         dataList.Children.Add(new Border { Height = 1, Background = new SolidColorBrush(theme.Line), Margin = new Thickness(0, 1, 0, 1) });
         Grid noticeGrid = new Grid { ColumnSpacing = 8 };
         noticeGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -138,7 +138,7 @@ public sealed partial class MainWindow : IPluginHostBridge
         // button handlers attached below.
         UpdateDialogState state = new UpdateDialogState
         {
-            boj = this,
+            owner = this,
             action = action,
             version = version
         };
@@ -155,10 +155,10 @@ public sealed partial class MainWindow : IPluginHostBridge
         }
 
         string notesText = notesOverride ?? string.Empty;
-        bool failedText = notesFailedOverride;
+        bool notesFailed = notesFailedOverride;
         // Notes are fetched only when the caller passed neither text nor a failure flag. An empty
         // override still counts as supplied.
-        if (notesOverride is null && !failedText)
+        if (notesOverride is null && !notesFailed)
         {
             UpdateRelease? release = _availableUpdate;
             if (release is not null)
@@ -167,7 +167,7 @@ public sealed partial class MainWindow : IPluginHostBridge
                 // elements, and those must be created on the dispatcher thread.
                 UpdateNotesResult fetched = await FetchUpdateNotesAsync(state.version, release.FeedUri, state.action.Token).ConfigureAwait(true);
                 notesText = fetched.Notes ?? string.Empty;
-                failedText = fetched.Failed;
+                notesFailed = fetched.Failed;
             }
         }
 
@@ -175,7 +175,7 @@ public sealed partial class MainWindow : IPluginHostBridge
         // shown.
         if (string.IsNullOrWhiteSpace(notesText))
         {
-            notesText = _text.Get(failedText ? "updateDialogNotesFailed" : "updateDialogNotesUnavailable");
+            notesText = _text.Get(notesFailed ? "updateDialogNotesFailed" : "updateDialogNotesUnavailable");
         }
 
         // Checked again after the notes fetch, because the window may have closed or the action
@@ -246,9 +246,9 @@ public sealed partial class MainWindow : IPluginHostBridge
         // from earlier.
         state.download = null;
         state.installing = false;
-        state.dialog.PrimaryButtonClick += state.boo;
-        state.dialog.SecondaryButtonClick += state.bop;
-        state.dialog.CloseButtonClick += state.boq;
+        state.dialog.PrimaryButtonClick += state.OnInstallClick;
+        state.dialog.SecondaryButtonClick += state.OnLaterClick;
+        state.dialog.CloseButtonClick += state.OnIgnoreClick;
         _updateDialogOpen = true;
 
         ContentDialogResult finalResult;
