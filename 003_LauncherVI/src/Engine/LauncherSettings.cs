@@ -1,363 +1,658 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Text.Json.Serialization;
 
 namespace LauncherVI.Engine;
 
-/// <summary>远端 victory_vi.exe 投放记录（见 docs/ARCHITECTURE.md §6）。</summary>
-internal sealed class InstalledPort
+/// <summary>
+/// Settings object saved as JSON. Normalize repairs anything loaded or created before use.
+/// </summary>
+sealed class LauncherSettings
 {
-    /// <summary>适配包贡献的启动线路；可选，缺省时回退到内核自己的启动逻辑。</summary>
-    public AdapterLaunch? Launch { get; set; }
+    // Bumped when a migration is added below; Normalize upgrades older files.
+    internal const int SchemaVersion = 1;
+    internal const int PipelineWarmAttemptLimit = 2;
 
-    /// <summary>适配包贡献的预编译线路；可选。</summary>
-    public AdapterPreload? Preload { get; set; }
+    public int Schema { get; set; } = SchemaVersion;
 
-    /// <summary>适配包 id（adapter-libvictoria 等）；空 = 旧记录按源码仓库反查。</summary>
-    public string AdapterId { get; set; } = string.Empty;
+    // Game folder the launcher starts from.
+    public string GameDir { get; set; } = string.Empty;
 
-    /// <summary>来源：adopt（从便携包收养的基底）/ build（自编译烧入）；空 = 旧版部署记录。</summary>
-    public string Source { get; set; } = string.Empty;
+    public string GameExe { get; set; } = string.Empty;
 
-    /// <summary>自编译记录的分支（stable/nightly）。</summary>
-    public string BuildBranch { get; set; } = string.Empty;
+    // Where the launcher deploys repos. Empty = auto <GameDir>\repo.
+    public string DeployRoot { get; set; } = string.Empty;
 
-    /// <summary>自编译记录的精确源码提交（40 位 SHA）。</summary>
-    public string BuildCommit { get; set; } = string.Empty;
+    // Where the launcher puts its own shader cache directory. Empty = auto
+    // <GameDir>\cache.
+    public string ShaderRoot { get; set; } = string.Empty;
 
-    /// <summary>预构建的构造方式：extract / direct；空 = 旧记录（按 VI 版本线预估回退）。</summary>
-    public string BuildMethod { get; set; } = string.Empty;
+    public LaunchParamsSettings Params { get; set; } = new LaunchParamsSettings();
 
-    /// <summary>产出说明（如「补丁1-3」）；旧记录沿用补丁1-3 的默认措辞。</summary>
-    public string BuildRecipe { get; set; } = string.Empty;
+    public Dictionary<string, LaunchParamsSettings> RepoParams { get; set; } =
+        new Dictionary<string, LaunchParamsSettings>(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>核实度（exact/estimated）；旧记录视作已核实。</summary>
-    public string BuildConfidence { get; set; } = string.Empty;
+    public PrecompileSettings Precompile { get; set; } = new PrecompileSettings();
 
-    /// <summary>自编译记录的编译配置（profile/default/custom）。</summary>
-    public string BuildProfile { get; set; } = string.Empty;
+    public BuildSettings Build { get; set; } = new BuildSettings();
 
-    /// <summary>自编译按时目录（runtime\ports\&lt;aid&gt;\builds\vi-&lt;commit7&gt;-&lt;时间&gt;）。</summary>
-    public string BuildTargetDir { get; set; } = string.Empty;
+    public CloudSettings Cloud { get; set; } = new CloudSettings();
 
-    /// <summary>自编译完成时间戳；与 BuildTargetDir（最新覆盖）配合定位唯一成品。</summary>
-    public string BuiltAt { get; set; } = string.Empty;
+    public UiSettings Ui { get; set; } = new UiSettings();
 
-    /// <summary>
-    /// Not serialized. Source is matched ignoring case, and an empty or unknown Source is neither
-    /// adopted nor built.
-    /// </summary>
+    public LaunchSettings Launch { get; set; } = new LaunchSettings();
+
+    public UpdateSettings Updates { get; set; } = new UpdateSettings();
+
+    public SaveSettings Saves { get; set; } = new SaveSettings();
+
+    public Dictionary<string, CloneEntry> Clones { get; set; } =
+        new Dictionary<string, CloneEntry>(StringComparer.OrdinalIgnoreCase);
+
+    public Dictionary<string, InstalledPort> Installed { get; set; } =
+        new Dictionary<string, InstalledPort>(StringComparer.OrdinalIgnoreCase);
+
+    public Dictionary<string, string> SeenVersions { get; set; } =
+        new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+    public LaunchStats Stats { get; set; } = new LaunchStats();
+
+    public TelemetrySettings Telemetry { get; set; } = new TelemetrySettings();
+
     [JsonIgnore]
-    internal bool IsAdopted => string.Equals(Source, "adopt", StringComparison.OrdinalIgnoreCase);
+    internal bool HasGameDirectory => !string.IsNullOrWhiteSpace(GameDir);
+
+    internal static string DefaultDeployRootFor(string gameDir) =>
+        string.IsNullOrWhiteSpace(gameDir) ? string.Empty : Path.Combine(gameDir.Trim(), "repo");
+
+    internal static string DefaultShaderRootFor(string gameDir) =>
+        string.IsNullOrWhiteSpace(gameDir) ? string.Empty : Path.Combine(gameDir.Trim(), "cache");
 
     [JsonIgnore]
-    internal bool IsBuilt => string.Equals(Source, "build", StringComparison.OrdinalIgnoreCase);
+    internal string EffectivePortsDir =>
+        string.IsNullOrWhiteSpace(DeployRoot) ? DefaultDeployRootFor(GameDir) : DeployRoot;
 
-    /// <summary>
-    /// Not serialized. It is empty when Exe is blank. Path.Combine returns Exe unchanged when Exe
-    /// is rooted, and returns Exe alone when PortDir is empty.
-    /// </summary>
     [JsonIgnore]
-    internal string ExePath => string.IsNullOrWhiteSpace(Exe) ? string.Empty : Path.Combine(PortDir, Exe);
+    internal string EffectiveShaderDir =>
+        string.IsNullOrWhiteSpace(ShaderRoot) ? DefaultShaderRootFor(GameDir) : ShaderRoot;
 
-    public string Repo { get; set; } = string.Empty;
-    public string PortDir { get; set; } = string.Empty;
-    public string Exe { get; set; } = string.Empty;
-    public string Version { get; set; } = string.Empty;
-    public string DeployedAt { get; set; } = string.Empty;
-    public long SizeBytes { get; set; }
-}
-
-/// <summary>启动参数里的一条自定义条目：name 为开关名或带引号的路径，value 仅开关有用。</summary>
-internal sealed class LaunchSetEntry
-{
-    public string Name { get; set; } = string.Empty;
-    /// <summary>
-    /// With these defaults, an entry created with only a name is enabled with value "1".
-    /// </summary>
-    public string Value { get; set; } = "1";
-    public bool Enabled { get; set; } = true;
-}
-
-/// <summary>启动参数设置。</summary>
-internal sealed class LaunchParamsSettings
-{
-    /// <summary>
-    /// These initializers apply to a fresh instance and to any property absent from the stored
-    /// JSON. Res is kept as a string.
-    /// </summary>
-    public string Res { get; set; } = "1440";
-    public string Dlss { get; set; } = "quality";
-    public string FgType { get; set; } = "auto";
-    public int Fps { get; set; } = 1000;
-    public string RayTracing { get; set; } = "off";
-    public string TextureQuality { get; set; } = "high";
-    public string VSync { get; set; } = "off";
-
-    /// <summary>
-    /// Framegen, FramegenReady, SeriesS and OverrideGameSettings start at 0 or false.
-    /// </summary>
-    public int Framegen { get; set; }
-
-    public bool FramegenReady { get; set; }
-
-    public bool SeriesS { get; set; }
-
-    public bool OverrideGameSettings { get; set; }
-
-    /// <summary>custom set 追加条目。</summary>
-    public List<LaunchSetEntry> ExtraSets { get; set; } = [];
-
-    /// <summary>自由追加的原始参数。</summary>
-    public List<string> ExtraArgs { get; set; } = [];
-
-    /// <summary>
-    /// Entries are copied one by one, so editing the clone's entries leaves this instance
-    /// untouched, and null entries are dropped. Strings are immutable, so ExtraArgs only needs a
-    /// new list.
-    /// </summary>
-    internal LaunchParamsSettings Clone() => new()
+    internal bool SetGameDirectory(string gameDir)
     {
-        Res = Res,
-        Dlss = Dlss,
-        Framegen = Framegen,
-        FgType = FgType,
-        Fps = Fps,
-        RayTracing = RayTracing,
-        TextureQuality = TextureQuality,
-        VSync = VSync,
-        SeriesS = SeriesS,
-        OverrideGameSettings = OverrideGameSettings,
-        FramegenReady = FramegenReady,
-        ExtraSets = ExtraSets
-            .Where(entry => entry is not null)
-            .Select(entry => new LaunchSetEntry { Name = entry.Name, Value = entry.Value, Enabled = entry.Enabled })
-            .ToList(),
-        ExtraArgs = [.. ExtraArgs],
-    };
-}
-
-/// <summary>预编译渲染管线设置（config.json 的 precompile 段）。</summary>
-internal sealed class PrecompileSettings
-{
-    /// <summary>
-    /// OnLaunch starts true. Jobs and DefaultsVersion start at 0.
-    /// </summary>
-    public bool OnLaunch { get; set; } = true;
-    public string CacheMode { get; set; } = "perPort";
-    public string CacheDir { get; set; } = string.Empty;
-    public string Mode { get; set; } = "auto";
-    public int Jobs { get; set; }
-    public List<string> ExtraArgs { get; set; } = [];
-    public bool ClearOnVersionChange { get; set; }
-    public int DefaultsVersion { get; set; }
-
-    /// <summary>path → sha256，已编译构件的校对记录。</summary>
-    public Dictionary<string, string> Compiled { get; set; } = new(StringComparer.OrdinalIgnoreCase);
-
-    /// <summary>path → features（--prewarm 的热身记录，带 feature 区分）。</summary>
-    public Dictionary<string, string> PipelineWarm { get; set; } = new(StringComparer.OrdinalIgnoreCase);
-
-    /// <summary>path → 原因（iGPU 短期 7d 记忆，机型降级后自动重试）。</summary>
-    public Dictionary<string, string> Unsupported { get; set; } = new(StringComparer.OrdinalIgnoreCase);
-}
-
-/// <summary>自编译工作台设置（源码仓库、编译配置、烧入目标、自动跟主线）。</summary>
-internal sealed class BuildSettings
-{
-    public string SourceMode { get; set; } = "auto";
-    public string TargetDir { get; set; } = string.Empty;
-    public int Jobs { get; set; }
-    public string Rustflags { get; set; } = string.Empty;
-    public bool KeepSource { get; set; }
-    /// <summary>
-    /// AutoUpdate starts true. The other build options start empty or zero.
-    /// </summary>
-    public bool AutoUpdate { get; set; } = true;
-}
-
-/// <summary>云端档案设置。旧仪表盘/开奖/Cookie/昵称/排行榜字段会被忽略，不读也不写。</summary>
-internal sealed class CloudSettings
-{
-    private const string DashboardEndpoint = "https://vi.launcher.example/api/dashboard";
-    private const int ArchiveTtlMinutes = 360;
-
-    /// <summary>
-    /// Fixed in code and ignored by JSON, so a value left in config.json neither overrides it nor
-    /// gets written back.
-    /// </summary>
-    [JsonIgnore]
-    public string DashboardUrl => DashboardEndpoint;
-
-    /// <summary>
-    /// 360 minutes, i.e. six hours.
-    /// </summary>
-    [JsonIgnore]
-    public int ManifestTtlMinutes => ArchiveTtlMinutes;
-
-    /// <summary>下载代理（兼容显示）：有效自定义代理返回 URL，Off / System 视为无代理。</summary>
-    [JsonIgnore]
-    public string Proxy
-    {
-        // Read live from the connection settings on every call and never persisted. Any mode other
-        // than Custom, or a null proxy, gives an empty string.
-        get
+        // Empty selection clears the binding without guessing a new folder.
+        var normalized = (gameDir ?? string.Empty).Trim();
+        GameDir = normalized;
+        // Any non-empty folder gets this fixed executable name. Clearing the folder also clears
+        // the executable.
+        GameExe = normalized.Length > 0 ? "game_scarlett_master.exe" : string.Empty;
+        if (normalized.Length == 0)
+            return false;
+        // First successful choice can follow into fresh deploy/cache folders
+        // when those are still empty. Explicit user values always stay put.
+        var followed = false;
+        // Only empty roots follow the new folder. The return value is true if either root was
+        // filled in.
+        if (string.IsNullOrWhiteSpace(DeployRoot))
         {
-            var (mode, proxy) = LauncherConnectionRuntime.Settings.ProxyFor(LauncherNetworkScope.Download);
-            return mode == LauncherProxyMode.Custom && proxy is not null
-                ? proxy.ToString()
-                : string.Empty;
+            DeployRoot = DefaultDeployRootFor(normalized);
+            followed = true;
+        }
+        if (string.IsNullOrWhiteSpace(ShaderRoot))
+        {
+            ShaderRoot = DefaultShaderRootFor(normalized);
+            followed = true;
+        }
+        return followed;
+    }
+
+    internal string RepoDirFor(string repo, string version, string buildId)
+    {
+        var root = EffectivePortsDir;
+        // With no game folder and no explicit root, callers get an empty path instead of a
+        // relative one.
+        if (root.Length == 0) return string.Empty;
+        return Path.Combine(root, LauncherPaths.RepoSegment(repo), LauncherPaths.SafeSegment(version),
+            LauncherPaths.SafeSegment(buildId));
+    }
+
+    internal string ShaderDirFor(string repo, string version)
+    {
+        var root = EffectiveShaderDir;
+        if (root.Length == 0) return string.Empty;
+        return Path.Combine(root, LauncherPaths.RepoSegment(repo), LauncherPaths.SafeSegment(version));
+    }
+
+    // Launch profile answers remembered per repo.
+    internal IReadOnlyDictionary<string, string> LaunchProfileFor(string repo) =>
+        repo.Length > 0 && Ui.LaunchProfiles.TryGetValue(repo, out var profile)
+            ? profile : EmptyLaunchProfile;
+
+    internal bool HasLaunchProfile(string repo) =>
+        repo.Length > 0 && Ui.LaunchProfiles.TryGetValue(repo, out var profile) && profile.Keys.Any(key => !key.StartsWith("extra.", StringComparison.OrdinalIgnoreCase));
+
+    internal void SaveLaunchProfile(string repo, IReadOnlyDictionary<string, string> values)
+    {
+        if (repo.Length == 0) return;
+        var profile = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var item in values)
+            if (item.Key.Length > 0 && !string.IsNullOrWhiteSpace(item.Value))
+                profile[item.Key] = item.Value;
+        // A profile left empty after filtering is removed rather than stored empty.
+        if (profile.Count == 0) Ui.LaunchProfiles.Remove(repo);
+        else Ui.LaunchProfiles[repo] = profile;
+    }
+
+    internal void ClearLaunchProfile(string repo)
+    {
+        if (repo.Length > 0) Ui.LaunchProfiles.Remove(repo);
+    }
+
+    // Per-repo launch-parameter override. @local never receives one.
+    internal static bool SupportsRepoParamsOverride(string repo) =>
+        !string.IsNullOrWhiteSpace(repo) &&
+        !string.Equals(repo, "@local", StringComparison.OrdinalIgnoreCase);
+
+    internal bool HasRepoParamsOverride(string repo)
+    {
+        // Keys are stored trimmed, so the lookup trims too.
+        return SupportsRepoParamsOverride(repo) &&
+               RepoParams.ContainsKey(repo.Trim());
+    }
+
+    internal LaunchParamsSettings EffectiveParamsFor(string repo)
+    {
+        if (!SupportsRepoParamsOverride(repo) ||
+            !RepoParams.TryGetValue(repo.Trim(), out var repoParams) ||
+            repoParams == null)
+            return Params;
+        return repoParams;
+    }
+
+    internal void SetRepoParamsOverride(string repo, bool enabled)
+    {
+        if (!SupportsRepoParamsOverride(repo)) return;
+        var cleanRepo = repo.Trim();
+        if (enabled)
+        {
+            // The first enable seeds the override from the global params. Enabling again keeps an
+            // existing override.
+            if (!RepoParams.ContainsKey(cleanRepo))
+                RepoParams[cleanRepo] = Params.Clone();
+            SyncParamsToLaunchProfile(cleanRepo);
+        }
+        else
+        {
+            // Original global values remain in Params for the next enable.
+            RepoParams.Remove(cleanRepo);
+            // With the override removed, EffectiveParamsFor falls back to the global Params, so
+            // the profile is rewritten from them.
+            SyncParamsToLaunchProfile(cleanRepo);
         }
     }
-}
 
-/// <summary>界面设置。自定义仓库启动物只存在本机 config.json，不参与分享码。</summary>
-internal sealed class UiSettings
-{
-    /// <summary>自定义仓库固定启动器向启动物转发 Victory 服务器生成的启动参数。</summary>
-    public bool CustomRepositoryPassLaunchParams { get; set; }
+    // Mirror current params into the repo's saved launch profile so Run keeps
+    // launching from the dialog values.
+    internal void SyncParamsToLaunchProfile(string? targetRepo = null)
+    {
+        // Defaults to the selected repo, and the name is trimmed before lookup.
+        var repo = (targetRepo ?? Ui.SelectedRepo).Trim();
+        if (repo.Length == 0 ||
+            !Ui.LaunchProfiles.TryGetValue(repo, out var profile)) return;
+        // Only keys the profile already holds are rewritten. No new answers are added.
+        var p = EffectiveParamsFor(repo);
+        if (profile.ContainsKey("resolution")) profile["resolution"] = p.Res;
+        if (profile.ContainsKey("res")) profile["res"] = p.Res;
+        if (profile.ContainsKey("dlss")) profile["dlss"] = p.Dlss;
+        // fsrQuality is written only for the three values it shares with the DLSS setting. Any
+        // other DLSS value leaves it untouched.
+        if (profile.ContainsKey("fsrQuality") &&
+            (p.Dlss == "quality" || p.Dlss == "balanced" || p.Dlss == "performance"))
+            profile["fsrQuality"] = p.Dlss;
+        if (profile.ContainsKey("fgType")) profile["fgType"] = p.FgType;
+        if (profile.ContainsKey("framegen"))
+            profile["framegen"] = p.Framegen.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        if (profile.ContainsKey("frameGeneration"))
+            profile["frameGeneration"] = p.Framegen > 0 ? "1" : "0";
+        if (profile.ContainsKey("fps"))
+            profile["fps"] = p.Fps.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        if (profile.ContainsKey("raytracing")) profile["raytracing"] = p.RayTracing;
+        if (profile.ContainsKey("textureQuality")) profile["textureQuality"] = p.TextureQuality;
+        if (profile.ContainsKey("vsync")) profile["vsync"] = p.VSync;
+        if (profile.ContainsKey("seriesS")) profile["seriesS"] = p.SeriesS ? "true" : "false";
+        if (profile.ContainsKey("console")) profile["console"] = p.SeriesS ? "series-s" : "series-x";
+    }
 
-    public string SelectedRepo { get; set; } = string.Empty;
-    public string CustomRepositoryExecutable { get; set; } = string.Empty;
-    public string[] CustomRepositoryArguments { get; set; } = [];
-    /// <summary>
-    /// A fresh instance matches environment names ignoring case. The other dictionaries built with
-    /// OrdinalIgnoreCase in this file behave the same way.
-    /// </summary>
-    public Dictionary<string, string> CustomRepositoryEnvironment { get; set; }
-        = new(StringComparer.OrdinalIgnoreCase);
-    public string SelectedVersion { get; set; } = string.Empty;
-    /// <summary>
-    /// Scale starts at 1.0 and LogMode at true.
-    /// </summary>
-    public double Scale { get; set; } = 1.0;
-    public bool LogMode { get; set; } = true;
-    public string Language { get; set; } = string.Empty;
+    internal void SyncLaunchProfileToParams(string repo)
+    {
+        if (repo.Length == 0) return;
+        // Profiles sync into params only for the selected repo, or for any repo when nothing is
+        // selected.
+        if (Ui.SelectedRepo.Length > 0 && !string.Equals(Ui.SelectedRepo, repo, StringComparison.OrdinalIgnoreCase)) return;
+        if (!Ui.LaunchProfiles.TryGetValue(repo, out var profile)) return;
+        // This is the stored override or the global Params object itself, so the assignments below
+        // change whichever one applies to this repo.
+        var p = EffectiveParamsFor(repo);
+        // Full "WxH" answers are folded to the short resolution values. Any other text is copied
+        // into Res unchanged.
+        if ((profile.TryGetValue("resolution", out var res) || profile.TryGetValue("res", out res)) && res.Length > 0) p.Res = res switch
+        {
+            "1920x1080" => "1080",
+            "2560x1440" => "1440",
+            "3840x2160" => "4k",
+            _ => res
+        };
+        if ((profile.TryGetValue("dlss", out var dlss) || profile.TryGetValue("fsrQuality", out dlss)) && dlss.Length > 0) p.Dlss = dlss;
+        if (profile.TryGetValue("fgType", out var fg) && fg.Length > 0) p.FgType = fg;
+        if (profile.TryGetValue("framegen", out var framegen) &&
+            int.TryParse(framegen, System.Globalization.NumberStyles.Integer,
+                System.Globalization.CultureInfo.InvariantCulture, out var fgVal))
+        {
+            p.Framegen = fgVal;
+            p.FramegenReady = fgVal > 0;
+        }
+        else if (profile.TryGetValue("frameGeneration", out var frameGeneration))
+        {
+            var enabled = string.Equals(frameGeneration, "1", StringComparison.OrdinalIgnoreCase) ||
+                          string.Equals(frameGeneration, "true", StringComparison.OrdinalIgnoreCase);
+            // Turning frame generation on keeps any existing multiplier of 2 or more and lifts 0
+            // or 1 to 2. For example, 4 stays 4 and 0 becomes 2.
+            p.Framegen = enabled ? Math.Max(2, p.Framegen) : 0;
+            p.FramegenReady = enabled;
+        }
+        if (profile.TryGetValue("fps", out var fps) &&
+            int.TryParse(fps, System.Globalization.NumberStyles.Integer,
+                System.Globalization.CultureInfo.InvariantCulture, out var fpsVal)) p.Fps = fpsVal;
+        if (profile.TryGetValue("raytracing", out var ray) && ray.Length > 0) p.RayTracing = ray;
+        if (profile.TryGetValue("textureQuality", out var tex) && tex.Length > 0) p.TextureQuality = tex;
+        if (profile.TryGetValue("vsync", out var vs) && vs.Length > 0) p.VSync = vs;
+        if (profile.TryGetValue("seriesS", out var sx))
+            p.SeriesS = string.Equals(sx, "true", StringComparison.OrdinalIgnoreCase) || sx == "1";
+        else if (profile.TryGetValue("console", out var cs) && cs.Length > 0)
+            p.SeriesS = string.Equals(cs, "series-s", StringComparison.OrdinalIgnoreCase);
+    }
 
-    /// <summary>各仓库自己的启动参数快照。</summary>
-    public Dictionary<string, Dictionary<string, string>> LaunchProfiles { get; set; }
-        = new(StringComparer.OrdinalIgnoreCase);
-}
+    // Shader-present check per repo@version: a release counts as compiled
+    // only once its marker for that version has been recorded.
+    internal bool IsShaderCompiled(string repo, string version)
+    {
+        return repo.Length > 0 && version.Length > 0 &&
+               Precompile.Compiled.TryGetValue(repo, out var mark) &&
+               mark.StartsWith(version + "|", StringComparison.OrdinalIgnoreCase);
+    }
 
-/// <summary>自适配重试用的一条静默形态。</summary>
-internal sealed class SilentOverride
-{
-    public string Exe { get; set; } = string.Empty;
-    public List<string> ArgsTemplate { get; set; } = [];
-}
+    internal bool IsPrecompileUnsupported(string repo, string version)
+    {
+        return repo.Length > 0 && version.Length > 0 &&
+               Precompile.Unsupported.TryGetValue(repo, out var mark) &&
+               string.Equals(mark, version, StringComparison.OrdinalIgnoreCase);
+    }
 
-/// <summary>启动链设置。</summary>
-internal sealed class LaunchSettings
-{
-    /// <summary>
-    /// Silent and SingleInstance start true.
-    /// </summary>
-    public bool Silent { get; set; } = true;
-    public bool SingleInstance { get; set; } = true;
+    internal void MarkPrecompileUnsupported(string repo, string version)
+    {
+        if (repo.Length == 0 || version.Length == 0) return;
+        Precompile.Unsupported[repo] = version;
+    }
 
-    /// <summary>Series S 图形退路（下游限制，只清非官方命令行运行时配置）。</summary>
-    public bool AutoRetrySeriesS { get; set; } = true;
+    internal bool ShadersUsable(string repo, string version)
+        => IsShaderCompiled(repo, version) || IsPrecompileUnsupported(repo, version);
 
-    /// <summary>换 Port 后的静默形态重试；键为 Port 的 AdapterId（空 = 快照型内核）。</summary>
-    public Dictionary<string, SilentOverride> SilentOverrides { get; set; }
-        = new(StringComparer.OrdinalIgnoreCase);
-}
+    internal void MarkShaderCompiled(string repo, string version)
+    {
+        if (repo.Length == 0 || version.Length == 0) return;
+        // Stored as "version|timestamp". IsShaderCompiled matches on the "version|" prefix, so a
+        // mark for "1.20|..." does not count as compiled for "1.2".
+        Precompile.Compiled[repo] = $"{version}|{DateTime.UtcNow:o}";
+    }
 
-/// <summary>最近 clone 目录（见 docs/ARCHITECTURE.md §2.7）。</summary>
-internal sealed class CloneEntry
-{
-    public string Dir { get; set; } = string.Empty;
-    public string Marker { get; set; } = string.Empty;
-    public string AddedAt { get; set; } = string.Empty;
-    public string Source { get; set; } = string.Empty;
-}
+    internal void ForgetShaderCompiled(string repo, string version = "")
+    {
+        if (repo.Length == 0) return;
+        if (version.Length == 0)
+        {
+            Precompile.Compiled.Remove(repo);
+            Precompile.Unsupported.Remove(repo);
+            return;
+        }
+        // With a version given, the compiled mark is removed only when it belongs to that version.
+        // The unsupported mark is removed whatever version it holds.
+        if (IsShaderCompiled(repo, version))
+            Precompile.Compiled.Remove(repo);
+        Precompile.Unsupported.Remove(repo);
+    }
 
-/// <summary>更新设置。托管发行使用运行时更新；主仓沿用最新版优先和旧版 Release 回退。</summary>
-internal sealed class UpdateSettings
-{
-    public bool AutoCheck { get; set; } = true;
-    /// <summary>
-    /// 60 minutes between checks by default.
-    /// </summary>
-    public int IntervalMinutes { get; set; } = 60;
-    public bool AutoApply { get; set; }
-    public string SkippedTag { get; set; } = string.Empty;
-    /// <summary>
-    /// Stored in owner/name form.
-    /// </summary>
-    public string NotesRepo { get; set; } = "example-owner/LauncherVI";
-    public string LastCheckAt { get; set; } = string.Empty;
-    /// <summary>
-    /// Null until a check result has been stored.
-    /// </summary>
-    public UpdateCheckResult? LastResult { get; set; }
-}
+    // Pipeline-warm marker helpers, per repo@version. Each record tracks the
+    // attempt count and the pipeline-cache index stamp; a stamp mismatch no
+    // longer counts as warm.
+    // One-shot: the next recorded attempt is not counted.
+    internal static bool SkipNextWarmAttemptCredit { get; set; }
 
-/// <summary>
-/// All strings start empty, so a field missing from the JSON reads as empty, not null.
-/// </summary>
-internal sealed class UpdateCandidate
-{
-    public string Repo { get; set; } = string.Empty;
-    public string Title { get; set; } = string.Empty;
-    public string CurrentVersion { get; set; } = string.Empty;
-    public string LatestVersion { get; set; } = string.Empty;
-    public string CurrentLabel { get; set; } = string.Empty;
-    public string LatestLabel { get; set; } = string.Empty;
-    public string PublishedAt { get; set; } = string.Empty;
-    public string AssetName { get; set; } = string.Empty;
-    public string AssetUrl { get; set; } = string.Empty;
-    public long AssetSize { get; set; }
-}
+    private static bool TryParsePipelineWarmMark(string? raw, out LauncherPipelineWarmup.WarmRecord mark)
+        => LauncherPipelineWarmup.WarmRecord.TryParse(raw, out mark);
 
-internal sealed class UpdateCheckResult
-{
-    public string CheckedAt { get; set; } = string.Empty;
-    public int CheckedCount { get; set; }
-    public List<UpdateCandidate> Updates { get; set; } = [];
-    /// <summary>
-    /// Nullable, unlike the other strings here, which start empty.
-    /// </summary>
-    public string? Error { get; set; }
-}
+    private static string EncodePipelineWarmMark(
+        string version,
+        int attempts,
+        bool warmed,
+        LauncherPipelineWarmup.IndexStamp index)
+        => new LauncherPipelineWarmup.WarmRecord(version, attempts, warmed, index).Encode();
 
-/// <summary>存档同步设置——切换同步 / 统一备份全局配置，槽位下的存档不在范围（见 docs/save-sync-algorithm-rearch.md）。</summary>
-internal sealed class SaveSettings
-{
-    public bool ApplyOnLaunch { get; set; }
-    public string Dir { get; set; } = string.Empty;
-    public string BackupDir { get; set; } = string.Empty;
-    public bool AutoBackup { get; set; } = true;
-    /// <summary>
-    /// KeepBackups starts at 10 and AutoBackup at true.
-    /// </summary>
-    public int KeepBackups { get; set; } = 10;
-    public string ActiveSlot { get; set; } = string.Empty;
-    public Dictionary<string, string> ActiveSlots { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    internal LauncherPipelineWarmup.IndexStamp CurrentPipelineIndex(string repo)
+        => LauncherPipelineWarmup.IndexStamp.Read(
+            PipelineWarmupDir(repo),
+            LauncherPipelineWarmup.IsLarpRepo(repo));
 
-    /// <summary>keyed by repo: 发出启动但尚未最终校验的游戏进程指纹。</summary>
-    public Dictionary<string, string> PendingSlotSources { get; set; }
-        = new(StringComparer.OrdinalIgnoreCase);
-}
+    internal LauncherPipelineWarmup.IndexStamp RecordedPipelineIndex(string repo, string version)
+    {
+        if (repo.Length == 0 || version.Length == 0)
+            return LauncherPipelineWarmup.IndexStamp.Unknown;
+        // A stamp is returned only when the stored marker is for this same version. Otherwise it
+        // is Unknown.
+        return Precompile.PipelineWarm.TryGetValue(repo, out var mark) &&
+               TryParsePipelineWarmMark(mark, out var parsed) &&
+               string.Equals(parsed.Version, version, StringComparison.OrdinalIgnoreCase)
+            ? parsed.Index
+            : LauncherPipelineWarmup.IndexStamp.Unknown;
+    }
 
-/// <summary>发行统计（原生客户端留作本机信息，安装配额上报随 donor 下线，见 docs/installation-quota-donor-removal-implementation.md）。</summary>
-internal sealed class LaunchStats
-{
-    /// <summary>
-    /// Launches starts at 0. The timestamps stay empty until they are set.
-    /// </summary>
-    public int Launches { get; set; }
-    public string LastLaunchAt { get; set; } = string.Empty;
-    public string LastPrecompileAt { get; set; } = string.Empty;
-}
+    internal string PipelineWarmupDir(string repo)
+        => LauncherPipelineWarmup.IsLarpRepo(repo)
+            ? LauncherPrecompile.PortCacheDir(this, repo)
+            : Path.Combine(LauncherPrecompile.PortCacheDir(this, repo), "pipelines");
 
-/// <summary>安装配额上报与星标协议状态（见 docs/installation-quota-donor-removal.md §召回机制）。</summary>
-internal sealed class TelemetrySettings
-{
-    /// <summary>用户已选同意/不同意即协议版本快照，不等于当前目录版本；0 = 首次运行尚未选择。</summary>
-    public int ConsentVersion { get; set; }
+    internal bool IsPipelineWarm(string repo, string version)
+    {
+        if (repo.Length == 0 || version.Length == 0) return false;
+        return Precompile.PipelineWarm.TryGetValue(repo, out var mark) &&
+               TryParsePipelineWarmMark(mark, out var parsed) &&
+               parsed.IsWarmFor(version, CurrentPipelineIndex(repo));
+    }
 
-    /// <summary>Device Flow 原样状态（unset/pending/granted/expired/unavailable），只允许 consent 写入后落盘。</summary>
-    public string ConsentState { get; set; } = "unset";
+    internal int PipelineWarmAttempts(string repo, string version)
+    {
+        if (repo.Length == 0 || version.Length == 0) return 0;
+        return Precompile.PipelineWarm.TryGetValue(repo, out var mark) &&
+               TryParsePipelineWarmMark(mark, out var parsed) &&
+               string.Equals(parsed.Version, version, StringComparison.OrdinalIgnoreCase)
+            ? parsed.Attempts
+            : 0;
+    }
 
-    /// <summary>本投放 star 协议是否已同步成功。</summary>
-    public bool StarScoutSynced { get; set; }
+    internal int RecordPipelineWarmAttempt(string repo, string version)
+    {
+        if (repo.Length == 0 || version.Length == 0) return 0;
+        // This static flag is shared by every settings instance. It is cleared before returning,
+        // and the current count comes back without rewriting the marker.
+        if (SkipNextWarmAttemptCredit)
+        {
+            SkipNextWarmAttemptCredit = false;
+            return PipelineWarmAttempts(repo, version);
+        }
+        var currentIndex = CurrentPipelineIndex(repo);
+        var warmed = false;
+        var attempts = 0;
+        if (Precompile.PipelineWarm.TryGetValue(repo, out var existing) &&
+            TryParsePipelineWarmMark(existing, out var parsed) &&
+            string.Equals(parsed.Version, version, StringComparison.OrdinalIgnoreCase))
+        {
+            attempts = parsed.Attempts;
+            // The warmed flag carries over only while the cache index stamp is unchanged. A
+            // changed stamp keeps the attempt count but records the entry as not warm.
+            warmed = parsed.Warmed && parsed.Index == currentIndex;
+        }
+        // Capped at 99 so a repeatedly failing warm-up cannot grow the stored count without bound:
+        // 98 becomes 99, and 99 stays 99.
+        attempts = Math.Min(attempts + 1, 99);
+        Precompile.PipelineWarm[repo] = EncodePipelineWarmMark(
+            version,
+            attempts,
+            warmed,
+            currentIndex);
+        return attempts;
+    }
+
+    internal void MarkPipelineWarmed(string repo, string version)
+    {
+        if (repo.Length == 0 || version.Length == 0) return;
+        // Marking warm keeps the attempt count for this version (0 if the marker held another
+        // version) and stamps the current index.
+        Precompile.PipelineWarm[repo] = EncodePipelineWarmMark(
+            version,
+            PipelineWarmAttempts(repo, version),
+            true,
+            CurrentPipelineIndex(repo));
+    }
+
+    // Installed lookup by repo.
+    internal InstalledPort? FindInstalled(string? repo)
+    {
+        return !string.IsNullOrWhiteSpace(repo) && Installed.TryGetValue(repo, out var found) ? found : null;
+    }
+
+    internal void MarkInstalled(InstalledPort entry)
+    {
+        // Entries are keyed by their Repo, and a later entry for the same repo replaces the
+        // earlier one. Its version becomes the one last seen for the repo.
+        Installed[entry.Repo] = entry;
+        SeenVersions[entry.Repo] = entry.Version;
+    }
+
+    internal void UnmarkInstalled(string repo)
+    {
+        // Uninstalling also forgets the version last seen for the repo.
+        Installed.Remove(repo);
+        SeenVersions.Remove(repo);
+    }
+
+    // Bring a loaded / default settings object to the current schema.
+    //   - every enum-string field is clamped to its allowed values so a
+    //     hand-edited or stale settings.json never produces an unknown
+    //     dropdown selection downstream;
+    //   - paths are trimmed;
+    //   - collection entries that are null, empty, or whitespace are dropped;
+    //   - numeric settings and argument lists are capped to bounded sizes.
+    internal LauncherSettings Normalize()
+    {
+        // The schema is set first. The DefaultsVersion steps below do the real upgrades.
+        Schema = SchemaVersion;
+
+        // Text inputs.
+        GameDir = Clean(GameDir);
+        GameExe = Clean(GameExe);
+        DeployRoot = Clean(DeployRoot);
+        ShaderRoot = Clean(ShaderRoot);
+
+        if (Params == null) Params = new LaunchParamsSettings();
+        NormalizeLaunchParams(Params);
+        var repoParams = new Dictionary<string, LaunchParamsSettings>(StringComparer.OrdinalIgnoreCase);
+        // Take(64) limits entries before filtering, so skipped keys still count toward the 64.
+        // Keys that differ only by surrounding spaces collapse to one entry, and the last one
+        // wins.
+        foreach (var entry in (RepoParams ?? new Dictionary<string, LaunchParamsSettings>()).Take(64))
+        {
+            var key = Clean(entry.Key);
+            if (!SupportsRepoParamsOverride(key) || entry.Value == null) continue;
+            NormalizeLaunchParams(entry.Value);
+            repoParams[key] = entry.Value;
+        }
+        RepoParams = repoParams;
+
+        if (Precompile == null) Precompile = new PrecompileSettings();
+        Precompile.CacheMode = Precompile.CacheMode is "shared" or "perPort" ? Precompile.CacheMode : "perPort";
+        // This runs after ShaderRoot has been cleaned. A legacy cache folder moves to ShaderRoot
+        // only when ShaderRoot is empty, and it is cleared either way.
+        var legacyCacheDir = Clean(Precompile.CacheDir);
+        if (legacyCacheDir.Length > 0)
+        {
+            if (string.IsNullOrWhiteSpace(ShaderRoot)) ShaderRoot = legacyCacheDir;
+            Precompile.CacheDir = string.Empty;
+        }
+        Precompile.Jobs = Math.Clamp(Precompile.Jobs, 0, 256);
+        Precompile.Mode = LauncherOptionSets.PrecompileModeValues.Contains(Precompile.Mode, StringComparer.Ordinal) ? Precompile.Mode : "auto";
+        Precompile.ExtraArgs = (Precompile.ExtraArgs ?? new List<string>())
+            .Where(arg => !string.IsNullOrWhiteSpace(arg)).Take(64).ToList();
+
+        // Precompile default migrations: v1 enables precompile on launch,
+        // v2 stops clearing on version change, v3 drops older compile marks.
+        if (Precompile.DefaultsVersion < 1)
+        {
+            Precompile.OnLaunch = true;
+            Precompile.DefaultsVersion = 1;
+        }
+        if (Precompile.DefaultsVersion < 2)
+        {
+            Precompile.ClearOnVersionChange = false;
+            Precompile.DefaultsVersion = 2;
+        }
+        if (Precompile.DefaultsVersion < 3)
+        {
+            // Compiled may still be null here. It is re-created just below.
+            Precompile.Compiled?.Clear();
+            Precompile.DefaultsVersion = 3;
+        }
+
+        if (Precompile.Compiled == null)
+            Precompile.Compiled = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var key in Precompile.Compiled.ToArray())
+            if (string.IsNullOrWhiteSpace(key.Value))
+                Precompile.Compiled.Remove(key.Key);
+        if (Precompile.PipelineWarm == null)
+            Precompile.PipelineWarm = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        // Markers that WarmRecord cannot parse are dropped, so the lookups above can skip entries
+        // of unknown format.
+        foreach (var key in Precompile.PipelineWarm.ToArray())
+            if (!TryParsePipelineWarmMark(key.Value, out _))
+                Precompile.PipelineWarm.Remove(key.Key);
+
+        if (Build == null) Build = new BuildSettings();
+        Build.SourceMode = Build.SourceMode is "auto" or "git" or "zip" ? Build.SourceMode : "auto";
+        Build.Jobs = Math.Clamp(Build.Jobs, 0, 256);
+        Build.TargetDir = Clean(Build.TargetDir);
+        Build.Rustflags = Clean(Build.Rustflags);
+
+        if (Cloud == null) Cloud = new CloudSettings();
+
+        if (Ui == null) Ui = new UiSettings();
+        Ui.SelectedRepo = Clean(Ui.SelectedRepo);
+        Ui.CustomRepositoryExecutable = Clean(Ui.CustomRepositoryExecutable);
+        // Arguments are kept only while a custom executable is set.
+        Ui.CustomRepositoryArguments = Ui.CustomRepositoryExecutable.Length > 0
+            ? LauncherLocalRepository.NormalizeArguments(Ui.CustomRepositoryArguments)
+            : Array.Empty<string>();
+        Ui.SelectedVersion = Clean(Ui.SelectedVersion);
+        Ui.Language = LauncherText.NormalizeLanguage(Ui.Language);
+        if (Ui.LaunchProfiles == null)
+            Ui.LaunchProfiles = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+        foreach (var repoProfile in Ui.LaunchProfiles.ToArray())
+        {
+            var key = Clean(repoProfile.Key);
+            if (key.Length == 0 || repoProfile.Value == null || repoProfile.Value.Count == 0)
+            {
+                Ui.LaunchProfiles.Remove(repoProfile.Key);
+                continue;
+            }
+
+            var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var value in repoProfile.Value.Take(64))
+            {
+                var name = Clean(value.Key);
+                var answer = Clean(value.Value);
+                if (name.Length > 0 && answer.Length > 0) values[name] = answer;
+            }
+            // The original key is removed before re-adding under the cleaned key, so " repo " and
+            // "repo" do not both survive. Each profile keeps at most its first 64 answers.
+            Ui.LaunchProfiles.Remove(repoProfile.Key);
+            if (values.Count > 0) Ui.LaunchProfiles[key] = values;
+        }
+        // Keep font / spacing inside the range the UI was authored against.
+        Ui.Scale = double.IsFinite(Ui.Scale) ? Math.Clamp(Ui.Scale, 0.8, 1.25) : 1.0;
+
+        if (Launch == null) Launch = new LaunchSettings();
+        if (Launch.SilentOverrides == null)
+            Launch.SilentOverrides = new Dictionary<string, SilentOverride>(StringComparer.OrdinalIgnoreCase);
+        // Drop entries whose Exe is empty — they cannot be launched.
+        foreach (var kv in Launch.SilentOverrides.ToArray())
+        {
+            var (key, entry) = kv;
+            if (entry == null || string.IsNullOrWhiteSpace(entry.Exe))
+                Launch.SilentOverrides.Remove(key);
+            else
+                entry.ArgsTemplate = (entry.ArgsTemplate ?? new List<string>())
+                    .Where(arg => !string.IsNullOrWhiteSpace(arg)).Take(32).ToList();
+        }
+
+        if (Updates == null) Updates = new UpdateSettings();
+        // An interval of 0 becomes 5, and 2000 becomes 1440.
+        Updates.IntervalMinutes = Math.Clamp(Updates.IntervalMinutes, 5, 1440);
+        Updates.LastCheckAt = Clean(Updates.LastCheckAt);
+        Updates.SkippedTag = Clean(Updates.SkippedTag);
+        // Falls back to the launcher's own repo when the stored one fails validation.
+        Updates.NotesRepo = GithubApi.IsValidRepo(Updates.NotesRepo) ? Updates.NotesRepo : "JalneNo/LauncherVI";
+        if (Saves == null) Saves = new SaveSettings();
+        Saves.Dir = Clean(Saves.Dir);
+        Saves.BackupDir = Clean(Saves.BackupDir);
+        Saves.KeepBackups = Math.Clamp(Saves.KeepBackups, 0, 200);
+        Saves.ActiveSlot = Clean(Saves.ActiveSlot);
+        if (Saves.ActiveSlots == null) Saves.ActiveSlots = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        // Re-created so slot lookups ignore case however the dictionary was loaded.
+        Saves.PendingSlotSources = new Dictionary<string, string>(
+            Saves.PendingSlotSources ?? new(), StringComparer.OrdinalIgnoreCase);
+        if (Clones == null) Clones = new Dictionary<string, CloneEntry>(StringComparer.OrdinalIgnoreCase);
+        if (Installed == null) Installed = new Dictionary<string, InstalledPort>(StringComparer.OrdinalIgnoreCase);
+        if (SeenVersions == null) SeenVersions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        if (Stats == null) Stats = new LaunchStats();
+
+        // Telemetry state. Unknown consent values fold to "unset"; a missing
+        // telemetry object is a fresh install.
+        if (Telemetry == null) Telemetry = new TelemetrySettings();
+        // Lower-cased first, so "Accepted" is kept as "accepted".
+        var consent = Clean(Telemetry.ConsentState).ToLowerInvariant();
+        Telemetry.ConsentState = consent is "accepted" or "declined" or "unset"
+            ? consent : "unset";
+        Telemetry.ConsentVersion = Math.Clamp(Telemetry.ConsentVersion, 0, 1000);
+
+        // Drop any installed entry without a port folder, and keep each
+        // entry's repo in step with its key.
+        foreach (var kv in Installed.ToArray())
+        {
+            // The dictionary key wins over entry.Repo. Because the comparison is ordinal, a
+            // case-only difference is rewritten too.
+            var (key, entry) = kv;
+            if (entry == null || string.IsNullOrWhiteSpace(entry.PortDir))
+                Installed.Remove(key);
+            else if (!string.Equals(entry.Repo, key, StringComparison.Ordinal))
+                entry.Repo = key;
+        }
+
+        return this;
+    }
+
+    private static void NormalizeLaunchParams(LaunchParamsSettings p)
+    {
+        // Res is checked after trimming, so " 1440 " is kept as "1440".
+        p.Res = LauncherOptionSets.ResValues.Contains(Clean(p.Res), StringComparer.Ordinal) ? Clean(p.Res) : "1440";
+        p.Dlss = LauncherOptionSets.DlssValues.Contains(p.Dlss, StringComparer.Ordinal) ? p.Dlss : "quality";
+        p.Framegen = Math.Clamp(p.Framegen, 0, 6);
+        p.FgType = LauncherOptionSets.FgTypeValues.Contains(p.FgType, StringComparer.Ordinal) ? p.FgType : "auto";
+        p.RayTracing = LauncherOptionSets.RayTracingValues.Contains(p.RayTracing, StringComparer.Ordinal) ? p.RayTracing : "off";
+        p.TextureQuality = LauncherOptionSets.TextureQualityValues.Contains(p.TextureQuality, StringComparer.Ordinal) ? p.TextureQuality : "high";
+        p.VSync = LauncherOptionSets.VSyncValues.Contains(p.VSync, StringComparer.Ordinal) ? p.VSync : "off";
+        // Zero or negative means 1000. Otherwise the value is clamped: 10 becomes 30, and 5000
+        // becomes 1000.
+        p.Fps = Math.Clamp(p.Fps <= 0 ? 1000 : p.Fps, 30, 1000);
+        p.ExtraSets = (p.ExtraSets ?? new()).Where(entry => entry != null && !string.IsNullOrWhiteSpace(entry.Name)).Take(64).ToList();
+        foreach (var entry in p.ExtraSets)
+        {
+            entry.Name = Clean(entry.Name);
+            // A set with no value gets "1", so it acts as an on flag.
+            entry.Value = string.IsNullOrWhiteSpace(entry.Value) ? "1" : Clean(entry.Value);
+        }
+        p.ExtraArgs = (p.ExtraArgs ?? new List<string>())
+            .Where(arg => !string.IsNullOrWhiteSpace(arg)).Take(64).ToList();
+    }
+
+    private static string Clean(string? value) => value?.Trim() ?? string.Empty;
+
+    private static readonly IReadOnlyDictionary<string, string> EmptyLaunchProfile =
+        new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 }
