@@ -114,8 +114,7 @@ internal static class LauncherInstalledBuilds
     {
         try
         {
-            File.Move(StoreFile, StoreFile + ".corrupt-" + DateTime.Now.ToString("yyyyMMdd-HHmmss",
-                System.Globalization.CultureInfo.InvariantCulture), overwrite: true);
+            LauncherPaths.SetAsideCorrupt(StoreFile);
             return true;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)

@@ -392,6 +392,17 @@ internal static class LauncherPaths
     }
 
     /// <summary>
+    /// Moves a corrupt file aside as "&lt;path&gt;.corrupt-&lt;time&gt;" for inspection and returns that name.
+    /// Two failures within the same second reuse the same name, so the later one replaces the earlier.
+    /// </summary>
+    internal static string SetAsideCorrupt(string path)
+    {
+        var backup = path + ".corrupt-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
+        File.Move(path, backup, overwrite: true);
+        return backup;
+    }
+
+    /// <summary>
     /// 把数据目录整体搬到 newDataDir，并在家目录记下新位置；返回搬过去的顶层条目数，同一目录返回 0。
     /// 新目录不能在旧目录之内（反之亦然），里面已有同名条目时不覆盖，抛出 IOException。
     /// </summary>

@@ -73,11 +73,7 @@ internal static class LauncherSettingsStore
             }
 
             // 留一份给排查，下一次保存会重写新文件
-            var backup = LauncherPaths.SettingsFile + ".corrupt-" + DateTime.Now.ToString("yyyyMMdd-HHmmss",
-                System.Globalization.CultureInfo.InvariantCulture);
-            // Two failures within the same second reuse the same backup name, so the later one
-            // replaces the earlier.
-            File.Move(LauncherPaths.SettingsFile, backup, overwrite: true);
+            var backup = LauncherPaths.SetAsideCorrupt(LauncherPaths.SettingsFile);
             LauncherLog.Write("settings", "已把损坏的设置文件留档为 " + Path.GetFileName(backup));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
