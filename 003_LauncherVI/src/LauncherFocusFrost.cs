@@ -119,6 +119,13 @@ internal sealed class LauncherFocusFrost
         else target.SetValue(property, value);
     }
 
+    // A background that came from the style is cleared rather than pinned as a local value.
+    static void RestoreOriginalBackground(FrostEntry entry)
+    {
+        if (entry.HasLocalOriginalBackground) entry.Button.Background = entry.OriginalBackground;
+        else entry.Button.ClearValue(Control.BackgroundProperty);
+    }
+
     static void RestoreOriginalBorderBrush(FrostEntry entry)
     {
         // Restore only while the button still shows our focus brush. If something else replaced
@@ -421,8 +428,7 @@ internal sealed class LauncherFocusFrost
             // High contrast always shows the saved background, even while focused.
             if (entry.IsPrimaryAccent && entry.Button.Background is SolidColorBrush { Color.A: 0 })
             {
-                if (entry.HasLocalOriginalBackground) entry.Button.Background = entry.OriginalBackground;
-                else entry.Button.ClearValue(Control.BackgroundProperty);
+                RestoreOriginalBackground(entry);
             }
             return;
         }
@@ -467,8 +473,7 @@ internal sealed class LauncherFocusFrost
             }
             else if (entry.Button.Background is SolidColorBrush { Color.A: 0 })
             {
-                if (entry.HasLocalOriginalBackground) entry.Button.Background = entry.OriginalBackground;
-                else entry.Button.ClearValue(Control.BackgroundProperty);
+                RestoreOriginalBackground(entry);
             }
         }
         var targetOpacity = active ? 1d : 0d;
