@@ -45,9 +45,7 @@ internal sealed class LauncherWorkshopRegistry
             return LoadCore();
     }
 
-    private List<WorkshopRecord> LoadCore() => LoadCore(throwOnError: false);
-
-    private List<WorkshopRecord> LoadCore(bool throwOnError)
+    private List<WorkshopRecord> LoadCore(bool throwOnError = false)
     {
         if (!File.Exists(_filePath)) return new();
         try
