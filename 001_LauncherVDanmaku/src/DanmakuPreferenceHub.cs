@@ -30,8 +30,8 @@ internal sealed partial class DanmakuPreferenceHub
     private DanmakuPreferencesResult? _snapshot;
     private long _fetchedAtMs;
     /// <summary>
-    /// Invalidate bumps the generation. Each fetch carries the generation it started under, and
-    /// ApplyRemote drops the result if the generation has since moved on.
+    /// Invalidate bumps the generation. Each fetch and save carries the generation it started
+    /// under, and ApplyRemote, MarkLocal and QueuePending drop the result if it has since moved on.
     /// </summary>
     private int _generation;
     private Task<DanmakuPreferencesResult>? _inFlight;
@@ -182,6 +182,8 @@ internal sealed partial class DanmakuPreferenceHub
     {
         // When signed out, nothing is sent and nothing is queued.
         if (!_actions.IsSignedIn) return new DanmakuPreferencesSaveResult(false, DanmakuLocale.PreferenceSignInRequired(null));
+        int generation;
+        lock (_gate) generation = _generation;
         DanmakuPreferencesSaveResult result;
         try
         {
@@ -195,14 +197,14 @@ internal sealed partial class DanmakuPreferenceHub
         if (result.Ok)
         {
             // The snapshot takes the values the server echoed back, not the requested ones.
-            MarkLocal(result.SavedColor, result.SavedRankTags);
+            MarkLocal(result.SavedColor, result.SavedRankTags, generation);
             ClearPending("已同步到账号");
             return result;
         }
-        if (result.Retryable)
+        // Only one pending write is kept. A newer failure replaces the older queued value; a write
+        // whose account has switched meanwhile is not queued for the new one.
+        if (result.Retryable && QueuePending(color, rankTags, result.Detail, generation))
         {
-            // Only one pending write is kept. A newer failure replaces the older queued value.
-            QueuePending(color, rankTags, result.Detail);
             return result with { Queued = true };
         }
         return result;
@@ -212,11 +214,13 @@ internal sealed partial class DanmakuPreferenceHub
     internal async Task<bool> FlushPendingAsync(CancellationToken cancel = default)
     {
         PendingWrite pending;
+        int generation;
         lock (_gate)
         {
             // The pending write is read under the lock; the request itself runs outside it.
             if (_pending is not { } queued || !_actions.IsSignedIn) return false;
             pending = queued;
+            generation = _generation;
         }
         DanmakuPreferencesSaveResult result;
         try
@@ -230,7 +234,7 @@ internal sealed partial class DanmakuPreferenceHub
         }
         if (result.Ok)
         {
-            MarkLocal(result.SavedColor, result.SavedRankTags);
+            MarkLocal(result.SavedColor, result.SavedRankTags, generation);
             ClearPending("排队的那一笔已补发");
             return true;
         }
@@ -258,11 +262,13 @@ internal sealed partial class DanmakuPreferenceHub
         return result.Ok;
     }
 
-    private void MarkLocal(string color, IReadOnlyList<string>? rankTags)
+    private void MarkLocal(string color, IReadOnlyList<string>? rankTags, int generation)
     {
         DanmakuPreferencesResult updated;
         lock (_gate)
         {
+            // As in ApplyRemote, a write that finishes after an account switch is the old account's.
+            if (generation != _generation) return;
             var current = _snapshot;
             var normalized = string.IsNullOrWhiteSpace(color) ? "default" : color.Trim();
             // With no prior snapshot, the available-colour list holds only the chosen colour and
@@ -291,15 +297,17 @@ internal sealed partial class DanmakuPreferenceHub
         if (had) _log.Info("排队的账号外观偏好已清除：" + reason);
     }
 
-    private void QueuePending(string color, IReadOnlyList<string>? rankTags, string reason)
+    private bool QueuePending(string color, IReadOnlyList<string>? rankTags, string reason, int generation)
     {
         lock (_gate)
         {
+            if (generation != _generation) return false;
             _pending = new PendingWrite(
                 string.IsNullOrWhiteSpace(color) ? "default" : color.Trim(),
                 rankTags is null ? null : new List<string>(rankTags));
         }
         _log.Warn("保存账号外观偏好没成功（" + reason + "）：这一笔已排队，恢复后自动同步");
+        return true;
     }
 
     private void RaiseChanged(DanmakuPreferenceChangedEventArgs args)

@@ -247,9 +247,9 @@ internal static class LauncherClones
         return new Dictionary<string, string>(StringComparer.Ordinal) { [location.Env] = location.Dir };
     }
 
-    internal static string RememberClone(string repo, string dir)
+    internal static string RememberClone(string repo, string dir, LauncherAdapter? adapter)
     {
-        var requirement = RequirementFor(repo, null);
+        var requirement = RequirementFor(repo, adapter);
         // Saves the resolved marker root, which may be a child or ancestor of the picked dir.
         // Returns empty and saves nothing when no root is found.
         var chosen = ResolveRoot(dir, requirement?.Marker ?? string.Empty);

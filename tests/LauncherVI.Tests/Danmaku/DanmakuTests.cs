@@ -199,6 +199,28 @@ public sealed class DanmakuTests
     }
 
     [Fact]
+    public async Task APreferenceSaveThatAnAccountSwitchOvertakesIsNeitherQueuedNorCachedForTheNewAccount()
+    {
+        DanmakuPreferenceHub? hub = null;
+        var puts = 0;
+        var handler = new Handler(_ =>
+        {
+            hub!.Invalidate("account switched");
+            return ++puts == 1
+                ? Json(HttpStatusCode.ServiceUnavailable, "{}")
+                : Json(HttpStatusCode.OK, "{\"preferences\":{\"color\":\"mint\"}}");
+        });
+        using var actions = new DanmakuActions(new Log(), new Http(handler), new Settings(), () => StreamUrl, new Account(handler));
+        hub = new DanmakuPreferenceHub(actions, new Log());
+
+        var failed = await hub.SaveAsync("mint", null);
+        Assert.Equal((false, false), (failed.Queued, hub.HasPendingWrite));
+
+        Assert.True((await hub.SaveAsync("mint", null)).Ok);
+        Assert.Null(hub.Snapshot);
+    }
+
+    [Fact]
     public async Task TheWordReviewQueueListsHeldMessagesAndTellsABanWithoutMuteFromAPermanentOne()
     {
         var handler = new Handler(request => request.RequestUri!.AbsolutePath.EndsWith("/status", StringComparison.Ordinal)

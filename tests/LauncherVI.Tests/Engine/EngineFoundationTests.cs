@@ -81,6 +81,7 @@ public sealed class EngineFoundationTests
     [Fact]
     public void JobStateGoesFromRunningToCancelledOrDone()
     {
+        EngineDataDir.Use();
         var jobs = new LauncherJobManager();
         var cancelled = jobs.Start("download", "owner/repo 1.0", "owner/repo");
         Assert.Equal(LauncherJobState.Running, cancelled.State);
@@ -94,9 +95,12 @@ public sealed class EngineFoundationTests
         Assert.Equal(LauncherJobState.Cancelled, cancelled.State);
 
         var finished = jobs.Start("precompile", "owner/repo", "owner/repo");
+        for (var line = 0; line < 500; line++) finished.Log("port output " + line, "debug");
         finished.Finish();
         Assert.Equal(LauncherJobState.Done, finished.State);
         Assert.Equal(100, finished.Snapshot().Progress.Percent);
+        // Debug lines past the disk-log quota still stay in the job's buffer.
+        Assert.Equal(500, finished.Snapshot().Logs.Count);
     }
 
     [Fact]

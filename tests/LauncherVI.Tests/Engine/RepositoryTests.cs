@@ -157,6 +157,20 @@ public sealed class RepositoryTests
     }
 
     [Fact]
+    public void AClonePickedForARepoWhoseAdapterDeclaresTheCloneIsSavedAndFound()
+    {
+        var data = EngineDataDir.Use();
+        var adapter = new LauncherAdapter { Clone = new AdapterClone { Marker = "engine/marker.txt", Env = "ENGINE_REPO" } };
+        var root = Path.Combine(data, "pick");
+        Directory.CreateDirectory(Path.Combine(root, "engine"));
+        File.WriteAllText(Path.Combine(root, "engine", "marker.txt"), "x");
+
+        Assert.Equal(root, LauncherClones.RememberClone("owner/engine", root, adapter));
+        var found = LauncherClones.FindClone("owner/engine", adapter, null);
+        Assert.Equal(("settings", root), (found.Source, found.Dir));
+    }
+
+    [Fact]
     public async Task PortUpdateJobsEndDoneOrFailedWithTheError()
     {
         var data = EngineDataDir.Use();
